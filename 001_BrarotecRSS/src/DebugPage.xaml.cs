@@ -48,7 +48,7 @@ namespace BrarotecRSS
             // appending.
             tbDebug.Text = Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("ApplicationCurrentMemoryUsage").ToString() + "\r\n";
             tbDebug.Text += Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("ApplicationPeakMemoryUsage").ToString() + "\r\n\r\n";
-            tbDebug.Text += Evvevik.Diagnostics.EvvevikDebug.GetDebugBuffer();
+            tbDebug.Text += Rds.Diagnostics.RdsDebug.GetDebugBuffer();
         }
 
         /// <summary>

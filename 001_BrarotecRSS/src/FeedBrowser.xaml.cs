@@ -10,7 +10,7 @@ using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Evvevik.Diagnostics;
 using Evvevik.Syndication;
-using Evvevik.Utilities;
+using Rds.Utilities;
 using Evvevik.Utilities.Compat;
 using Evvevik.Utilities.Controls;
 using BrarotecRSS.Syndication;

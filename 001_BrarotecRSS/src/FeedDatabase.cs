@@ -589,12 +589,12 @@ namespace BrarotecRSS
                                 // The file list is taken once. The same array drives both the
                                 // import loop and the later delete loop, so any file added to the
                                 // directory in between is neither imported nor deleted.
-                                saFiles = isfStore.GetFileNames("Feeds" + "\\" + "*.*");
+                                saFiles = isfStore.GetFileNames("Feeds" + "/" + "*.*");
                                 iCount = saFiles.Length;
 
                                 foreach (string sFile in saFiles)
                                 {
-                                    using (IsolatedStorageFileStream isfsFile = isfStore.OpenFile("Feeds" + "\\" + sFile, FileMode.Open))
+                                    using (IsolatedStorageFileStream isfsFile = isfStore.OpenFile("Feeds" + "/" + sFile, FileMode.Open))
                                     using (BinaryReader brReader = new BinaryReader(isfsFile))
                                     {
                                         fFeed = new Feed();
@@ -668,7 +668,7 @@ namespace BrarotecRSS
 
                                 foreach (string sFile in saFiles)
                                 {
-                                    isfStore.DeleteFile("Feeds" + "\\" + sFile);
+                                    isfStore.DeleteFile("Feeds" + "/" + sFile);
                                 }
 
                                 // The directory is removed only after every file listed in it has
@@ -716,6 +716,7 @@ namespace BrarotecRSS
             List<Feed> flFeeds = SelectFeed(-1);
             List<FeedItem> flFeedItems = null;
             int iIndex = 0;
+            float fPrevVersion = CurrentVersion;
 
             RdsDebug.Log("ExportV1Database: Running...");
 
@@ -752,7 +753,7 @@ namespace BrarotecRSS
 
                         // FileMode.Create overwrites a file with the same name left over from an
                         // earlier export.
-                        using (IsolatedStorageFileStream isfsFile = isfStore.OpenFile("Feeds" + "\\" + "Feed" + iIndex + ".dat", FileMode.Create))
+                        using (IsolatedStorageFileStream isfsFile = isfStore.OpenFile("Feeds" + "/" + "Feed" + iIndex + ".dat", FileMode.Create))
                         using (BinaryWriter bwWriter = new BinaryWriter(isfsFile))
                         {
                             fFeed.SaveSettings(bwWriter, CurrentVersion);
@@ -767,7 +768,7 @@ namespace BrarotecRSS
                 }
             }
 
-            CurrentVersion = 2.1f;
+            CurrentVersion = fPrevVersion;
 
             RdsDebug.Log("ExportV1Database: Complete.");
         }
@@ -823,7 +824,7 @@ namespace BrarotecRSS
                                 // id 12. Other directories still count toward progress.
                                 if (int.TryParse(sDirectory.Replace("Feed", ""), out iFeedId) && iFeedId >= 0)
                                 {
-                                    saFiles = isfStore.GetFileNames(sDirectory + "\\" + "*.*");
+                                    saFiles = isfStore.GetFileNames(sDirectory + "/" + "*.*");
 
                                     foreach (string sFile in saFiles)
                                     {
@@ -833,7 +834,7 @@ namespace BrarotecRSS
                                         // gives item id 7.
                                         if (sFile.ToLower().EndsWith("settings.dat"))
                                         {
-                                            using (IsolatedStorageFileStream isfsFile = isfStore.OpenFile(sDirectory + "\\" + sFile, FileMode.Open))
+                                            using (IsolatedStorageFileStream isfsFile = isfStore.OpenFile(sDirectory + "/" + sFile, FileMode.Open))
                                             using (BinaryReader brReader = new BinaryReader(isfsFile))
                                             {
                                                 fFeed = new Feed();
@@ -851,7 +852,7 @@ namespace BrarotecRSS
                                         }
                                         else if (int.TryParse(sFile.Replace("Item", "").Replace(".dat", ""), out iFeedItemId) && iFeedItemId >= 0)
                                         {
-                                            using (IsolatedStorageFileStream isfsFile = isfStore.OpenFile(sDirectory + "\\" + sFile, FileMode.Open))
+                                            using (IsolatedStorageFileStream isfsFile = isfStore.OpenFile(sDirectory + "/" + sFile, FileMode.Open))
                                             using (BinaryReader brReader = new BinaryReader(isfsFile))
                                             {
                                                 // Each item file starts with a float version, which
@@ -966,16 +967,16 @@ namespace BrarotecRSS
                                         }
                                         else
                                         {
-                                            saFiles = isfStore.GetFileNames(sDirectory + "\\" + "*.*");
+                                            saFiles = isfStore.GetFileNames(sDirectory + "/" + "*.*");
 
                                             foreach (string sFile in saFiles)
                                             {
                                                 // Filter out Feed's items and check against the database.
                                                 if (int.TryParse(sFile.Replace("Item", "").Replace(".dat", ""), out iFeedItemId) && iFeedItemId >= 0)
                                                 {
-                                                    if (!ftFeedTable.Contains(iFeedItemId))
+                                                    if (!ftFeedItemTable.Contains(iFeedItemId))
                                                     {
-                                                        isfStore.DeleteFile(sDirectory + "\\" + sFile);
+                                                        isfStore.DeleteFile(sDirectory + "/" + sFile);
                                                     }
                                                 }
                                             }
@@ -1048,11 +1049,11 @@ namespace BrarotecRSS
 
                             foreach (string sDirectory in saDirectories)
                             {
-                                saFiles = userStorage.GetFileNames(sDirectory + "\\" + "*.*");
+                                saFiles = userStorage.GetFileNames(sDirectory + "/" + "*.*");
 
                                 foreach (string sFile in saFiles)
                                 {
-                                    RdsDebug.Log(sDirectory + "\\" + sFile);
+                                    RdsDebug.Log(sDirectory + "/" + sFile);
                                 }
                             }
                         }

@@ -13,7 +13,7 @@ namespace BrarotecRSS
 {
     /// <summary>
     /// Keeps an in-memory index of stored feed items, one FeedItemIndex per item, and mirrors it to
-    /// IndexPath. Each item's body lives in its own file "Feed{FeedId}\Item{FeedItemId}.dat".
+    /// IndexPath. Each item's body lives in its own file "Feed{FeedId}/Item{FeedItemId}.dat".
     /// Public members take lock(this) before touching the index. Once Shutdown is set, most
     /// operations return false or null without doing any work.
     /// </summary>
@@ -121,7 +121,7 @@ namespace BrarotecRSS
                             // advanced past it.
                             if (fiiInput.GetSettings(myReader, fVersion))
                             {
-                                if (myStore.FileExists(string.Format("Feed{0}\\Item{1}.dat", fiiInput.FeedId, fiiInput.FeedItemId)))
+                                if (myStore.FileExists(string.Format("Feed{0}/Item{1}.dat", fiiInput.FeedId, fiiInput.FeedItemId)))
                                     this.fiilIndexes.Add(fiiInput);
                             }
                         }
@@ -692,7 +692,7 @@ namespace BrarotecRSS
         }
 
         /// <summary>
-        /// Pages through items with the Favorite flag set, using the same cursor rules as Select.
+        /// Pages through items with the Starred flag set, using the same cursor rules as Select.
         /// Paging is always on. On shutdown it returns an empty list, not null.
         /// </summary>
         public List<FeedItem> SelectStarred(FeedContinuation fcContinuation, int iFeedItemId = -1)
@@ -711,7 +711,7 @@ namespace BrarotecRSS
                     return filRetVal;
 
                 var fiilSelectUrls = from i in this.fiilIndexes
-                                     where (i.TagFlags & TagMask.Favorite) == TagMask.Favorite &&
+                                     where (i.TagFlags & TagMask.Starred) == TagMask.Starred &&
                                                 (i.Date < fcContinuation.Date ||
                                                 (i.Date == fcContinuation.Date &&
                                                 i.FeedItemId < fcContinuation.FeedItemId))
@@ -1113,7 +1113,7 @@ namespace BrarotecRSS
                         strTmp = string.Format("Feed{0}", iFeedId);
                         if (!isfStorage.DirectoryExists(strTmp))
                             return null;
-                        strTmp = string.Format("Feed{0}\\Item{1}.dat", iFeedId, iFeedItemId);
+                        strTmp = string.Format("Feed{0}/Item{1}.dat", iFeedId, iFeedItemId);
 
                         if (!isfStorage.FileExists(strTmp))
                             return null;
@@ -1141,7 +1141,7 @@ namespace BrarotecRSS
                             strTmp = string.Format("Feed{0}", iFeedId);
                             if (!myStore.DirectoryExists(strTmp))
                                 return null;
-                            strTmp = string.Format("Feed{0}\\Item{1}.dat", iFeedId, iFeedItemId);
+                            strTmp = string.Format("Feed{0}/Item{1}.dat", iFeedId, iFeedItemId);
 
                             if (!myStore.FileExists(strTmp))
                                 return null;
@@ -1172,7 +1172,7 @@ namespace BrarotecRSS
         }
 
         /// <summary>
-        /// Writes an item to "Feed{Parent.Id}\Item{Id}.dat", creating the feed directory if needed.
+        /// Writes an item to "Feed{Parent.Id}/Item{Id}.dat", creating the feed directory if needed.
         /// fiItem.Parent must be set, and Id must already be assigned. A null Parent throws
         /// NullReferenceException, which is not caught here.
         /// </summary>
@@ -1193,7 +1193,7 @@ namespace BrarotecRSS
                     {
                         if (!isfStorage.DirectoryExists(strTmp))
                             isfStorage.CreateDirectory(strTmp);
-                        strTmp = string.Format("Feed{0}\\Item{1}.dat", fiItem.Parent.Id, fiItem.Id);
+                        strTmp = string.Format("Feed{0}/Item{1}.dat", fiItem.Parent.Id, fiItem.Id);
                         RdsDebug.Log("Saving to " + strTmp + "...");
                         using (IsolatedStorageFileStream myStream = isfStorage.OpenFile(strTmp, FileMode.Create))
                         using (BinaryWriter myWriter = new BinaryWriter(myStream))
@@ -1214,7 +1214,7 @@ namespace BrarotecRSS
                         {
                             if (!myStore.DirectoryExists(strTmp))
                                 myStore.CreateDirectory(strTmp);
-                            strTmp = string.Format("Feed{0}\\Item{1}.dat", fiItem.Parent.Id, fiItem.Id);
+                            strTmp = string.Format("Feed{0}/Item{1}.dat", fiItem.Parent.Id, fiItem.Id);
                             RdsDebug.Log("Saving to " + strTmp + "...");
                             using (IsolatedStorageFileStream myStream = myStore.OpenFile(strTmp, FileMode.Create))
                             using (BinaryWriter myWriter = new BinaryWriter(myStream))
@@ -1251,7 +1251,7 @@ namespace BrarotecRSS
                     if (this.Shutdown)
                         return false;
 
-                    strTmp = string.Format("Feed{0}\\Item{1}.dat", iFeedId, iFeedItemId);
+                    strTmp = string.Format("Feed{0}/Item{1}.dat", iFeedId, iFeedItemId);
 
                     if (isfStorage != null)
                     {

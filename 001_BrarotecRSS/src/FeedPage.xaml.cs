@@ -550,7 +550,7 @@ namespace BrarotecRSS
             {
                 // The tile shows the title of the newest unread article; when there is none, or
                 // the setting is off, the tile gets no title.
-                fi = (from i in fFeed.Items orderby i.Date descending where (i.TagFlags & ItemTagFlags.IsRead) == 0 select i).FirstOrDefault();
+                fi = (from i in fFeed.Items orderby i.Date descending where (i.TagFlags & TagMask.Read) == 0 select i).FirstOrDefault();
             }
 
             if ((object)fi != null)

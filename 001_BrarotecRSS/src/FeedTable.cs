@@ -11,7 +11,7 @@ namespace BrarotecRSS
 {
     /// <summary>
     /// Keeps the sorted index of subscribed feeds in FeedIndex.dat, with each feed's settings
-    /// stored separately as Feed{id}\Settings.dat. Most mutations lock this instance, but
+    /// stored separately as Feed{id}/Settings.dat. Most mutations lock this instance, but
     /// GetAvailableId, GetIndex and WriteDebug lock the list instead, so the two groups do not
     /// exclude each other.
     /// </summary>
@@ -91,7 +91,7 @@ namespace BrarotecRSS
                                     continue;
                                 }
                                 // Make sure the feed has a settings file
-                                if (isfIsolatedStorage.FileExists(String.Format("Feed{0}\\Settings.dat", fiTemp.FeedId)) == false)
+                                if (isfIsolatedStorage.FileExists(String.Format("Feed{0}/Settings.dat", fiTemp.FeedId)) == false)
                                 {
                                     continue;
                                 }
@@ -520,7 +520,7 @@ namespace BrarotecRSS
                             return null;
                         }
 
-                        strDir = String.Format("Feed{0}\\Settings.dat", iFeedId);
+                        strDir = String.Format("Feed{0}/Settings.dat", iFeedId);
                         if (isfIsolatedStorage.FileExists(strDir) == false)
                         {
                             return null;
@@ -581,7 +581,7 @@ namespace BrarotecRSS
                             isfIsolatedStorage.CreateDirectory(strDir);
                         }
 
-                        strDir = String.Format("Feed{0}\\Settings.dat", fFeed.Id);
+                        strDir = String.Format("Feed{0}/Settings.dat", fFeed.Id);
                         using (var isfsFileStream = isfIsolatedStorage.OpenFile(strDir, System.IO.FileMode.Create))
                         {
                             using (BinaryWriter bwWriter = new BinaryWriter(isfsFileStream))
@@ -624,12 +624,12 @@ namespace BrarotecRSS
                         {
                             // Every file is deleted first because the directory must be empty
                             // before DeleteDirectory can remove it.
-                            strFileNames = isfStorage.GetFileNames(strTemp + "\\*.*");
+                            strFileNames = isfStorage.GetFileNames(strTemp + "/*.*");
                             foreach (string s in strFileNames)
                             {
-                                if (isfStorage.FileExists(strTemp + "\\" + s) == true)
+                                if (isfStorage.FileExists(strTemp + "/" + s) == true)
                                 {
-                                    isfStorage.DeleteFile(strTemp + "\\" + s);
+                                    isfStorage.DeleteFile(strTemp + "/" + s);
                                 }
                             }
                             isfStorage.DeleteDirectory(strTemp);
@@ -645,12 +645,12 @@ namespace BrarotecRSS
                             strTemp = String.Format("Feed{0}", iFeedId);
                             if (isfIsolatedStorage.DirectoryExists(strTemp) == true)
                             {
-                                strFileNames = isfIsolatedStorage.GetFileNames(strTemp + "\\*.*");
+                                strFileNames = isfIsolatedStorage.GetFileNames(strTemp + "/*.*");
                                 foreach (string s in strFileNames)
                                 {
-                                    if (isfIsolatedStorage.FileExists(strTemp + "\\" + s) == true)
+                                    if (isfIsolatedStorage.FileExists(strTemp + "/" + s) == true)
                                     {
-                                        isfIsolatedStorage.DeleteFile(strTemp + "\\" + s);
+                                        isfIsolatedStorage.DeleteFile(strTemp + "/" + s);
                                     }
                                 }
                                 isfIsolatedStorage.DeleteDirectory(strTemp);

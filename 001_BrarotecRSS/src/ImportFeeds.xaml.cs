@@ -54,12 +54,12 @@ namespace BrarotecRSS
 			// the item.
 			lbFoundFeeds.SelectedIndex = -1;
 
-			if (Evvevik.Utilities.Controls.Tombstone.GetStateSetting("OpmlUrl", State, out sValue))
+			if (Rds.Utilities.Controls.Tombstone.GetStateSetting("OpmlUrl", State, out sValue))
 				tbUrl.Text = sValue;
 
 			// Restored feeds are appended, not replaced, so the list is only filled from page
 			// state here.
-			if (Evvevik.Utilities.Controls.Tombstone.GetStateSetting("FoundFeeds", State, out ofpList))
+			if (Rds.Utilities.Controls.Tombstone.GetStateSetting("FoundFeeds", State, out ofpList))
 				foreach (FeedProperties fp in ofpList)
 					FoundFeeds.Add(fp);
 		}
@@ -68,8 +68,8 @@ namespace BrarotecRSS
 		{
 			// Saves the typed address and found list in page state so they come back after the app
 			// is resumed.
-			Evvevik.Utilities.Controls.Tombstone.SaveStateSetting("OpmlUrl", State, tbUrl.Text);
-			Evvevik.Utilities.Controls.Tombstone.SaveStateSetting("FoundFeeds", State, FoundFeeds);
+			Rds.Utilities.Controls.Tombstone.SaveStateSetting("OpmlUrl", State, tbUrl.Text);
+			Rds.Utilities.Controls.Tombstone.SaveStateSetting("FoundFeeds", State, FoundFeeds);
 
 			base.OnNavigatedFrom(e);
 		}

@@ -1485,7 +1485,7 @@ namespace BrarotecRSS
                         // The tile shows the newest item without the Read flag, chosen by Date,
                         // and only when the latest-article setting is on; otherwise it gets no
                         // article title.
-                        fiLatestUnreadItem = fTag.Items.OrderByDescending(i => i.Date).FirstOrDefault(i => ((i.TagFlags & FeedItemTagFlags.Read) == 0));
+                        fiLatestUnreadItem = fTag.Items.OrderByDescending(i => i.Date).FirstOrDefault(i => ((i.TagFlags & TagMask.Read) == 0));
                     }
 
                     if (fiLatestUnreadItem != null)

@@ -26,7 +26,7 @@ namespace BrarotecRSS
 	using BrarotecRSS.Syndication;
 	using MiveRex;
 
-	public enum Mobilizer
+	public enum MobilizerV1
 	{
 		Google,
 		InstaPaper,
@@ -971,7 +971,7 @@ namespace BrarotecRSS
 		{
 			List<Feed> flFeeds = null;
 
-			flFeeds = FeedDatabase.SelectFeed();
+			flFeeds = FeedDatabase.SelectFeed(-1);
 			if (GoogleReaderMode)
 			{
 				flFeeds.Sort();
@@ -2814,7 +2814,7 @@ namespace BrarotecRSS
 					App.MainView.GoogleReader.AbortRequest();
 				}
 
-				App.MainView.GoogleReader.GetFeedItems(fFeed.Url, oContinuation as string);
+				App.MainView.GoogleReader.GetFeedItems(fFeed.Url, oContinuation as string, -1);
 			}
 			else
 			{
@@ -3426,7 +3426,7 @@ namespace BrarotecRSS
 							if (bShowTileLatestArticle)
 							{
 								// The newest item by date that does not have the Read tag flag.
-								fi = fFeed.Items.OrderByDescending(i => i.Date).FirstOrDefault(i => ((i.TagFlags & TagFlags.Read) == 0));
+								fi = fFeed.Items.OrderByDescending(i => i.Date).FirstOrDefault(i => ((i.TagFlags & TagMask.Read) == 0));
 							}
 							if (fi != null)
 							{
@@ -4159,7 +4159,7 @@ namespace BrarotecRSS
 					if (bShowTileLatestArticle)
 					{
 						fiLatestItem = 
-							fFeed.Items.OrderByDescending(i => i.Date).FirstOrDefault(i => ((i.TagFlags & TagFlags.Read) == 0));
+							fFeed.Items.OrderByDescending(i => i.Date).FirstOrDefault(i => ((i.TagFlags & TagMask.Read) == 0));
 					}
 					if (fiLatestItem != null)
 					{

@@ -187,11 +187,11 @@ namespace BrarotecRSS
             // host.
             if (System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "fr")
             {
-                fiImport.Import("http://www.google.fr/reader/api/0/feed-finder?output=atom&q=" + sSearchText, true);
+                fiImport.Import((Environment.GetEnvironmentVariable("BRAROTECRSS_GOOGLE") ?? "http://www.google.fr") + "/reader/api/0/feed-finder?output=atom&q=" + sSearchText, true);
             }
             else
             {
-                fiImport.Import("http://www.google.com/reader/api/0/feed-finder?output=atom&q=" + sSearchText, true);
+                fiImport.Import((Environment.GetEnvironmentVariable("BRAROTECRSS_GOOGLE") ?? "http://www.google.com") + "/reader/api/0/feed-finder?output=atom&q=" + sSearchText, true);
             }
         }
 

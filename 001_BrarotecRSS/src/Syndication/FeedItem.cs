@@ -281,11 +281,11 @@ namespace BrarotecRSS.Syndication
                 {
                     DateTime dtPrint = PubDate;
                     dtPrint = dtPrint.ToLocalTime();
-                    return Evvevik.Utilities.Parsing.FormatDate(dtPrint, true);
+                    return Rds.Utilities.Parsing.FormatDate(dtPrint, true);
                 }
                 else if (DownloadDate != DateTime.MinValue)
                 {
-                    return Evvevik.Utilities.Parsing.FormatDate(DownloadDate.ToLocalTime(), true);
+                    return Rds.Utilities.Parsing.FormatDate(DownloadDate.ToLocalTime(), true);
                 }
                 else if (oContinuation != null)
                 {
@@ -306,11 +306,11 @@ namespace BrarotecRSS.Syndication
             {
                 if (PubDate != DateTime.MinValue)
                 {
-                    return Evvevik.Utilities.Parsing.FormatDate(PubDate, false) + (Parent != null ? " - " + Parent.Name : string.Empty);
+                    return Rds.Utilities.Parsing.FormatDate(PubDate, false) + (Parent != null ? " - " + Parent.Name : string.Empty);
                 }
                 else if (DownloadDate != DateTime.MinValue)
                 {
-                    return Evvevik.Utilities.Parsing.FormatDate(DownloadDate, false) + (Parent != null ? " - " + Parent.Name : string.Empty);
+                    return Rds.Utilities.Parsing.FormatDate(DownloadDate, false) + (Parent != null ? " - " + Parent.Name : string.Empty);
                 }
                 else if (oContinuation != null)
                 {

@@ -77,28 +77,31 @@ namespace BrarotecRSS.Syndication
 		}
 
 
+		// BRAROTECRSS_GOOGLE, when set, points every request below at another server.
+		private static readonly string sGoogleUrl = Environment.GetEnvironmentVariable("BRAROTECRSS_GOOGLE") ?? "https://www.google.com";
+
 		private static readonly string sAuthUrl =
-			"https://www.google.com/accounts/ClientLogin?service=reader&accountType=GOOGLE&source=BrarotecRSS" +
+			sGoogleUrl + "/accounts/ClientLogin?service=reader&accountType=GOOGLE&source=BrarotecRSS" +
 			"&Email={0}&Passwd={1}";
 
 		private static readonly string sTokenUrl =
-			"https://www.google.com/reader/api/0/token";
+			sGoogleUrl + "/reader/api/0/token";
 
 		private static readonly string sFeedRequestUrl =
-			"https://www.google.com/reader/api/0/subscription/list?output=xml&ck={0}&client=BrarotecRSS";
+			sGoogleUrl + "/reader/api/0/subscription/list?output=xml&ck={0}&client=BrarotecRSS";
 
 		private static readonly string sUnreadCountUrl =
-			"https://www.google.com/reader/api/0/unread-count?all=true&output=json&ck={0}&client=BrarotecRSS";
+			sGoogleUrl + "/reader/api/0/unread-count?all=true&output=json&ck={0}&client=BrarotecRSS";
 
 		private static readonly string sTagFeedItemList =
-			"https://www.google.com/reader/api/0/stream/contents/user/-/state/com.google/{0}?" +
+			sGoogleUrl + "/reader/api/0/stream/contents/user/-/state/com.google/{0}?" +
 			"n={1}" +
 			"{2}{3}" +
 			"&ck={4}" +
 			"&client=BrarotecRSS";
 
 		private static readonly string sFeedItemList =
-			"https://www.google.com/reader/api/0/stream/contents/{0}?" +
+			sGoogleUrl + "/reader/api/0/stream/contents/{0}?" +
 			"ot={1}" +
 			"&r=n" +
 			"&n={2}" +
@@ -107,7 +110,7 @@ namespace BrarotecRSS.Syndication
 			"&client=BrarotecRSS";
 
 		private static readonly string sEditFeedUrl =
-			"https://www.google.com/reader/api/0/subscription/edit?client=BrarotecRSS";
+			sGoogleUrl + "/reader/api/0/subscription/edit?client=BrarotecRSS";
 
 		private static readonly string sEditFeedPostData =
 			"s={0}&ac={1}" +
@@ -116,7 +119,7 @@ namespace BrarotecRSS.Syndication
 			"&T={4}";
 
 		private static readonly string sTagItemUrl =
-			"https://www.google.com/reader/api/0/edit-tag?client=BrarotecRSS";
+			sGoogleUrl + "/reader/api/0/edit-tag?client=BrarotecRSS";
 
 		private static readonly string sTagItemPostData =
 			"{0}={1}&async=true" +
@@ -125,7 +128,7 @@ namespace BrarotecRSS.Syndication
 			"&T={4}";
 
 		private static readonly string sMarkAllReadUrl =
-			"https://www.google.com/reader/api/0/mark-all-as-read?client=BrarotecRSS";
+			sGoogleUrl + "/reader/api/0/mark-all-as-read?client=BrarotecRSS";
 
 		private static readonly string sMarkAllReadPostData =
 			"s={0}" +
@@ -133,7 +136,7 @@ namespace BrarotecRSS.Syndication
 			"&T={2}";
 
 		public static readonly string CaptchaUrl =
-			"https://www.google.com/accounts/DisplayUnlockCaptcha";
+			sGoogleUrl + "/accounts/DisplayUnlockCaptcha";
 
 		private HttpWebRequest hwrRequest;
 
