@@ -134,9 +134,9 @@ namespace BrarotecRSS
 					if (!bFound)
 					{
 						// The following is necessary to resolve a potential bug with the trim.  The unescape fails with an 'Invalid Sequence' exception
-						try { Uri.UnescapeDataString(fp.Name); } catch { }
-						try { Uri.UnescapeDataString(fp.FeedUrl); } catch { }
-						try { Uri.UnescapeDataString(fp.Category); } catch { }
+						try { fp.Name = Uri.UnescapeDataString(fp.Name); } catch { }
+						try { fp.FeedUrl = Uri.UnescapeDataString(fp.FeedUrl); } catch { }
+						try { fp.Category = Uri.UnescapeDataString(fp.Category); } catch { }
 						App.MainView.AddFeed(new Feed { Name = fp.Name, Url = fp.FeedUrl, CategoryName = fp.Category }, true, true, false, true);
 					}
 				}

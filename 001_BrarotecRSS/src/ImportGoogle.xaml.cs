@@ -30,7 +30,7 @@ namespace BrarotecRSS
         private ApplicationBarIconButton abbImport;
         private ApplicationBarIconButton abbCancel;
         private DateTime dtRequestStart = DateTime.MinValue;
-        private DispatcherTimer dtTimer = new DispatcherTimer();
+        private DispatcherTimer dtTimer;
 
         #endregion
 

@@ -85,7 +85,7 @@ namespace BrarotecRSS.Tests
         }
 
         /// <summary>Starts an import and waits for its one completion, noting whether it came on the UI thread.</summary>
-        private static FeedImportCompleteEventArgs RunImport(string sUrl, bool bSearch, out bool bOnUiThread)
+        internal static FeedImportCompleteEventArgs RunImport(string sUrl, bool bSearch, out bool bOnUiThread)
         {
             FeedImportCompleteEventArgs ficeResult = null;
             int iRaised = 0;

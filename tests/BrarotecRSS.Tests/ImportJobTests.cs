@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BrarotecRSS.Syndication;
+using Xunit;
+
+namespace BrarotecRSS.Tests
+{
+    /// <summary>
+    /// Issue 5's jobs from the start program: OPML from an address and pasted, the feed search,
+    /// the Google Reader import and the export by e-mail; then the reading rules they rest on.
+    /// </summary>
+    [Collection("Store")]
+    public class ImportJobTests : IClassFixture<ServicesFixture>
+    {
+        private readonly ServicesFixture sfServices;
+        private readonly Dictionary<string, string> dSettings;
+
+        public ImportJobTests(ServicesFixture sfFixture)
+        {
+            sfServices = sfFixture;
+            dSettings = new Dictionary<string, string> { { "BRAROTECRSS_GOOGLE", sfServices.BaseUrl } };
+            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "jobs.opml"), Opml("Sea"));
+        }
+
+        private string Url(string sFile)
+        {
+            return sfServices.BaseUrl + "/feeds/" + sFile;
+        }
+
+        /// <summary>Three feeds of the fixture, two of them in a folder, on one line.</summary>
+        private string Opml(string sFolder)
+        {
+            return "<?xml version=\"1.0\"?><opml version=\"1.0\"><head/><body><outline title=\"" + sFolder + "\">" +
+                "<outline text=\"Harbour News\" xmlUrl=\"" + Url("harbour.xml") + "\"/><outline text=\"Tide Science\" xmlUrl=\"" + Url("science.rdf") + "\"/>" +
+                "</outline><outline text=\"Garden Diary\" xmlUrl=\"" + Url("garden.atom") + "\"/></body></opml>";
+        }
+
+        /// <summary>Pastes the text on ImportFeeds' text pivot and confirms.</summary>
+        private static string PasteOpml(PhoneSession psPhone, string sOpml)
+        {
+            psPhone.Do("bar add feeds");
+            psPhone.Do("tap import opml");
+            psPhone.Do("tap text");
+            psPhone.Do("type tbOpmlText " + sOpml);
+            Assert.Contains("message: confirm: Continue with the direct OPML import?", psPhone.Do("tap import"));
+            return psPhone.Do("answer ok");
+        }
+
+        /// <summary>SettingsPage's export: the e-mail's subject and its OPML body.</summary>
+        private static string Export(PhoneSession psPhone)
+        {
+            psPhone.Do("bar settings");
+            string sScreen = psPhone.Do("tap export feeds to email");
+            Assert.Contains("opened: e-mail to", sScreen);
+            Assert.Contains("subject: BrarotecRSS Free feed export", sScreen);
+            int iStart = sScreen.IndexOf("<?xml");
+            return sScreen.Substring(iStart, sScreen.IndexOf("</opml>") + 7 - iStart);
+        }
+
+        [Fact]
+        public void ImportOpmlFromAddress_TicksTheSubscribedFeeds_AndSavesTheTickedOnes()
+        {
+            string sStore = PhoneSession.NewStore();
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
+            {
+                psPhone.Do("bar add feeds");
+                psPhone.Do("tap import opml");
+                psPhone.Do("type tbUrl " + Url("missing.opml"));
+                psPhone.Do("tap import");
+                Assert.Contains("message: error: Failed to download feeds from " + Url("missing.opml") + ".", psPhone.Do("wait failed"));
+                psPhone.Do("answer ok");
+
+                psPhone.Do("type tbUrl " + Url("jobs.opml"));
+                psPhone.Do("tap import");
+                Assert.Contains("- [ ] · Garden Diary · " + Url("garden.atom"), psPhone.Do("wait Garden Diary"));
+                psPhone.Do("tap Harbour News");
+                psPhone.Do("tap Garden Diary");
+                string sScreen = psPhone.Do("tap Garden Diary");
+                Assert.Contains("- [x] · Harbour News", sScreen);
+                Assert.Contains("- [ ] · Garden Diary", sScreen);
+                sScreen = psPhone.Do("bar save");
+                Assert.Contains("[/MainPage.xaml]", sScreen);
+                Assert.Contains("- Harbour News ·", sScreen);
+                Assert.DoesNotContain("Garden Diary", sScreen);
+
+                // Again: the feed now subscribed comes ticked.
+                psPhone.Do("bar add feeds");
+                psPhone.Do("tap import opml");
+                psPhone.Do("type tbUrl " + Url("jobs.opml"));
+                psPhone.Do("tap import");
+                sScreen = psPhone.Do("wait Tide Science");
+                Assert.Contains("- [x] · Harbour News", sScreen);
+                Assert.Contains("- [ ] · Tide Science", sScreen);
+                psPhone.Do("tap Tide Science");
+                psPhone.Do("bar save");
+            }
+
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
+            {
+                Assert.Contains("- Harbour News ·", psPhone.Screen);
+                Assert.Contains("- Tide Science ·", psPhone.Screen);
+                Assert.DoesNotContain("Garden Diary", psPhone.Screen);
+            }
+
+            Directory.Delete(sStore, true);
+        }
+
+        [Fact]
+        public void ImportPastedOpml_AddsTheFeedsWithTheirFolders_Unescaped()
+        {
+            string sStore = PhoneSession.NewStore();
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
+            {
+                string sScreen = PasteOpml(psPhone, Opml("Sea%20Side"));
+                Assert.Contains("[/MainPage.xaml]", sScreen);
+                Assert.Contains("- Sea Side ·", sScreen);
+                Assert.Contains("- Garden Diary ·", sScreen);
+            }
+
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
+            {
+                string sScreen = psPhone.Do("tap Sea Side");
+                Assert.Contains("- Harbour News ·", sScreen);
+                Assert.Contains("- Tide Science ·", sScreen);
+            }
+
+            Directory.Delete(sStore, true);
+        }
+
+        [Fact]
+        public void SearchForFeed_ListsTheFinderResults_AndSavesTheTickedOne()
+        {
+            string sStore = PhoneSession.NewStore();
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
+            {
+                psPhone.Do("bar add feeds");
+                psPhone.Do("tap search for feed");
+                psPhone.Do("type tbSearch tide");
+                psPhone.Do("tap search");
+                string sScreen = psPhone.Do("wait Tide Science");
+                Assert.Contains("- [ ] · Harbour News · " + Url("harbour.xml"), sScreen);
+                Assert.Contains("- [ ] · Tide Science · " + Url("science.rdf"), sScreen);
+                Assert.DoesNotContain("Garden Diary", sScreen);
+
+                psPhone.Do("tap Tide Science");
+                sScreen = psPhone.Do("bar save");
+                Assert.Contains("[/MainPage.xaml]", sScreen);
+                Assert.Contains("- Tide Science ·", sScreen);
+                Assert.DoesNotContain("Harbour News", sScreen);
+            }
+
+            Directory.Delete(sStore, true);
+        }
+
+        [Fact]
+        public void ImportGoogleReader_RefusesAWrongPassword_ThenAddsTheSubscriptionsWithTheirFolders()
+        {
+            string sStore = PhoneSession.NewStore();
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
+            {
+                psPhone.Do("bar add feeds");
+                psPhone.Do("tap import from google reader");
+                psPhone.Do("type tbEmail ann@example.org");
+                psPhone.Do("type pbPassword wrong");
+                psPhone.Do("bar import");
+                Assert.Contains("message: Google Reader login failed.", psPhone.Do("wait login failed"));
+                psPhone.Do("answer ok");
+
+                psPhone.Do("type pbPassword secret");
+                psPhone.Do("bar import");
+                Assert.Contains("message: confirm: Import 2 feeds from Google Reader?", psPhone.Do("wait Import 2"));
+                string sScreen = psPhone.Do("answer ok");
+                Assert.Contains("[/MainPage.xaml]", sScreen);
+                Assert.Contains("- Sea ·", sScreen);
+                Assert.Contains("- Garden Diary ·", sScreen);
+            }
+
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
+                Assert.Contains("- Harbour News ·", psPhone.Do("tap Sea"));
+
+            Directory.Delete(sStore, true);
+        }
+
+        [Fact]
+        public void ExportByEmail_GivesOpmlThatImportsToTheSameFeeds()
+        {
+            string sStore = PhoneSession.NewStore();
+            string sExported;
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
+            {
+                PasteOpml(psPhone, Opml("Sea"));
+                sExported = Export(psPhone);
+            }
+
+            Assert.Equal(new[] { "Garden Diary||" + Url("garden.atom"), "Harbour News|Sea|" + Url("harbour.xml"), "Tide Science|Sea|" + Url("science.rdf") },
+                FeedImport.ImportOmpl(sExported).Select(fp => fp.Name + "|" + fp.Category + "|" + fp.FeedUrl).OrderBy(s => s, StringComparer.Ordinal));
+
+            // The mail's text, pasted on another phone, gives the same feeds there.
+            string sOther = PhoneSession.NewStore();
+            using (PhoneSession psPhone = new PhoneSession(sOther, null, dSettings))
+            {
+                PasteOpml(psPhone, string.Join("", sExported.Split('\n').Select(s => s.Trim())));
+                Assert.Equal(sExported, Export(psPhone));
+            }
+
+            Directory.Delete(sStore, true);
+            Directory.Delete(sOther, true);
+        }
+
+        [Fact]
+        public void Import_FeedFinderAnswer_SkipsEntriesWithoutAFeedAddress_AndTakesARellessLinkAsTheSite()
+        {
+            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "finder.xml"),
+                "<feed xmlns=\"http://www.w3.org/2005/Atom\"><title>answer</title>" +
+                "<entry><title>Site only</title><link rel=\"alternate\" href=\"http://127.0.0.1/site\"/></entry>" +
+                "<entry><title>Plain</title><link href=\"http://127.0.0.1/plain\"/><link rel=\"self\" href=\"http://127.0.0.1/plain.xml\"/></entry>" +
+                "<entry><link rel=\"self\" href=\"http://127.0.0.1/bare.xml\"/><summary>No title</summary></entry></feed>");
+
+            bool bUi;
+            FeedImportCompleteEventArgs ficeArgs = ImportTests.RunImport(Url("finder.xml"), true, out bUi);
+
+            Assert.Equal(new[] { "Plain|http://127.0.0.1/plain.xml|http://127.0.0.1/plain|", "|http://127.0.0.1/bare.xml||No title" },
+                ficeArgs.Feeds.Select(fp => fp.Name + "|" + fp.FeedUrl + "|" + fp.HtmlUrl + "|" + fp.Description));
+        }
+
+        [Fact]
+        public void Import_ReadsADownloadedOpmlWithAByteOrderMarkAndLeadingBlankLines()
+        {
+            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "bom.opml"), "\r\n\r\n" + Opml("Sea"), new UTF8Encoding(true));
+
+            bool bUi;
+            FeedImportCompleteEventArgs ficeArgs = ImportTests.RunImport(Url("bom.opml"), false, out bUi);
+
+            Assert.Null(ficeArgs.Error);
+            Assert.Equal(new[] { "Harbour News|Sea", "Tide Science|Sea", "Garden Diary|" }, ficeArgs.Feeds.Select(fp => fp.Name + "|" + fp.Category));
+        }
+    }
+}
