@@ -147,15 +147,15 @@ namespace BrarotecRSS
         int iStart, iPos;
         string sTag, sTitle, sURL;
 
-        // Scans the rendered HTML, lowered once, for link tags whose rel is alternate and whose
-        // type is RSS or Atom, quoted or unquoted.
+        // Scans the rendered HTML, ignoring case, for link tags whose rel is alternate and whose
+        // type is RSS or Atom, quoted or unquoted; titles and addresses keep their case.
         string sHTML = wbBrowser.SaveToString();
         fplFeeds.Clear();
         if (!string.IsNullOrEmpty(sHTML))
         {
-          sHTML = sHTML.ToLowerInvariant();
           iStart = 0;
-          while ((iStart = sHTML.ExtractString(iStart, "<link ", ">", true, out sTag)) >= 0)
+          // The tag keeps its closing ">", which ends an unquoted last attribute below.
+          while ((iStart = Parsing.ExtractString(sHTML, iStart, "<link ", ">", true, false, true, out sTag)) >= 0)
           {
             if (sTag.ToLower().Contains("rel=\"alternate\"") || sTag.ToLower().Contains("rel=alternate"))
             {
@@ -203,7 +203,8 @@ namespace BrarotecRSS
                   //we merge the url together and check it's valid
                   if (sURL.StartsWith("/"))
                   {
-                    currentUrl = currentUrl + sURL.Substring(1);
+                    // An address from the site's root goes on the host, not on the page's folder.
+                    currentUrl = new Uri(new Uri(slWebHistory[slWebHistory.Count - 1]), sURL).AbsoluteUri;
                   }
                   else
                   {
@@ -242,6 +243,10 @@ namespace BrarotecRSS
       if (fplFeeds.Count > 0)
       {
         tbFeedsFound.Text = string.Format(Resource.FeedsFound, fplFeeds.Count);
+        // The found feeds slide open, as they slide shut when the next page starts loading.
+        daFoundFeedsSlide.From = rdFoundFeedsRow.Height.Value;
+        daFoundFeedsSlide.To = rdFoundFeedsRow.MaxHeight;
+        sbFoundFeedsSlide.Begin();
       }
       else
       {

@@ -454,7 +454,12 @@ namespace System.Windows.Markup
 
         private static void Attach(DependencyObject target, Type owner, string property, object value)
         {
-            RuntimeHelpers.RunClassConstructor(owner.TypeHandle);
+            for (Type t = owner; t != null; t = t.BaseType)
+            {
+                // A property may be registered by a base class (Storyboard.TargetName by Timeline).
+                RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+            }
+
             DependencyProperty dp = DependencyProperty.Find(owner, property);
             if (dp != null && target != null)
             {
