@@ -203,7 +203,14 @@ namespace System.Windows.Navigation
                     Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(cause).Throw();
                 }
 
-                frame.RaiseNavigationFailed(new NavigationFailedEventArgs(source, cause));
+                var failed = new NavigationFailedEventArgs(source, cause);
+                frame.RaiseNavigationFailed(failed);
+                if (!failed.Handled)
+                {
+                    // A failure the app leaves unhandled becomes its unhandled exception, as on the phone.
+                    Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(cause).Throw();
+                }
+
                 return;
             }
 
