@@ -120,6 +120,9 @@ namespace BrarotecRSS
 
             // Set default value of UI
             this.FeedList.SelectedIndex = -1;
+            // A feed deleted from EditFeedPage opened here asks for a second step back that only
+            // AddFeed or FeedPage would take; this page is the end of it.
+            App.MainView.DoubleGoBack = false;
 
             // Subscribe to the main view events
             App.MainView.PropertyChanged += MainView_PropertyChanged;
@@ -147,7 +150,7 @@ namespace BrarotecRSS
 
             // Get the edit mode and feed index variables from tombstoning
             Tombstone.GetStateSetting("CatPageEditMode", this.State, out bEditMode);
-            if(Tombstone.GetStateSetting("CatPageIndex", this.State, out iSelectedFeedIndex) == true)
+            if(Tombstone.GetStateSetting("CatPageFeedIndex", this.State, out iSelectedFeedIndex) == true)
             {
                 FeedList.SelectedIndex = iSelectedFeedIndex;
             }
@@ -552,12 +555,18 @@ namespace BrarotecRSS
                 if (feedToRead.IsCategory == true)
                 {
                     // If so, mark the whole category read
-                    App.MainView.MarkAllRead(-1, feedToRead.Name);
+                    if (!App.MainView.MarkAllRead(-1, feedToRead.Name))
+                    {
+                        return;
+                    }
                 }
                 else
                 {
                     // Mark this feed all read
-                    App.MainView.MarkAllRead(feedToRead.Id, null);
+                    if (!App.MainView.MarkAllRead(feedToRead.Id, null))
+                    {
+                        return;
+                    }
                 }
                 // The local feed object is emptied and zeroed as well, so its row shows no unread
                 // items straight away.

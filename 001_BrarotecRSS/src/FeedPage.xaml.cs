@@ -34,6 +34,7 @@ namespace BrarotecRSS
 
         private bool bContinuationClicked = false;
         private ListBoxItem lbiContextItem = null;
+        private bool bRestartWorker = false;
         #endregion
 		
 		#region CONSTRUCTOR
@@ -74,6 +75,14 @@ namespace BrarotecRSS
         {
             try
             {
+                // A run cancelled by UpdateUI is followed by the run UpdateUI asked for.
+                if (bRestartWorker)
+                {
+                    bRestartWorker = false;
+                    bwWorker.RunWorkerAsync(fFeed);
+                    return;
+                }
+
                 // A cancelled or failed run leaves the list as it was and only clears the loading
                 // flag.
                 if (!e.Cancelled && (object)e.Error == null)
@@ -331,13 +340,14 @@ namespace BrarotecRSS
 
             UpdateApplicationBar();
 
-            // A worker cannot be started while busy, so the old run is cancelled and the UI thread
-            // waits in 20 ms steps until it exits.
+            // A worker cannot be started while busy, and its end is posted to this thread, so it
+            // cannot be waited for here: the old run is cancelled and its completed handler starts
+            // the new one.
             if (bwWorker.IsBusy)
             {
                 bwWorker.CancelAsync();
-                while (bwWorker.IsBusy)
-                    Thread.Sleep(20);
+                bRestartWorker = true;
+                return;
             }
             bwWorker.RunWorkerAsync(fFeed);
         }
@@ -618,6 +628,8 @@ namespace BrarotecRSS
                     // This flips the state, so the same menu item both marks read and marks
                     // unread, to match the header chosen when the menu opened.
                     fi.IsRead = !fi.IsRead;
+                    // Flags the unread counts for recalculation when the feed lists show again.
+                    App.MainView.UpdateUnreadCountNeeded = true;
                 }
             }
         }

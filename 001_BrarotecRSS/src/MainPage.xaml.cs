@@ -182,6 +182,9 @@ namespace BrarotecRSS
             // Returning from a category page leaves SelectedCategory set; it is cleared here so
             // this page shows no category filter.
             App.MainView.SelectedCategory = string.Empty;
+            // A feed deleted from EditFeedPage opened here asks for a second step back that only
+            // AddFeed or FeedPage would take; this page is the end of it.
+            App.MainView.DoubleGoBack = false;
 
             // Handlers are attached on every arrival and detached in OnNavigatedFrom. Both must
             // stay paired, or events would be delivered twice or to a page that is no longer
@@ -192,6 +195,8 @@ namespace BrarotecRSS
             App.MainView.FeedDatabase.OnRebuildIndexComplete += new EventHandler<RebuildIndexEventArgs>(FeedDatabase_OnRebuildIndexComplete);
             App.MainView.FeedDatabase.OnDeleteInvalidIndexesComplete += new EventHandler<RebuildIndexEventArgs>(FeedDatabase_OnDeleteInvalidIndexesComplete);
             App.MainView.DisplayFeeds.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(DisplayFeeds_CollectionChanged);
+            // Feeds added or removed while this page was left have not updated the prompt.
+            DisplayFeeds_CollectionChanged(this, null);
 
             if (App.MainView.ShowFeedListImages == true)
             {
@@ -1003,6 +1008,9 @@ namespace BrarotecRSS
                     fiItem.IsRead = true;
                 }
             }
+
+            // As for a single item marked read, the feeds page counts again when it loads.
+            App.MainView.UpdateUnreadCountNeeded = true;
         }
 
         private void abbMarkAllRead_Click(object sender, EventArgs e)
@@ -1023,11 +1031,17 @@ namespace BrarotecRSS
 
                 if (feedTag.IsCategory == true)
                 {
-                    App.MainView.MarkAllRead(-1, feedTag.Name);
+                    if (!App.MainView.MarkAllRead(-1, feedTag.Name))
+                    {
+                        return;
+                    }
                 }
                 else
                 {
-                    App.MainView.MarkAllRead(feedTag.Id, null);
+                    if (!App.MainView.MarkAllRead(feedTag.Id, null))
+                    {
+                        return;
+                    }
                 }
 
                 // The feed's cached items and count are cleared locally so the tile and list

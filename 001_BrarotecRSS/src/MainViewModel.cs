@@ -3411,7 +3411,7 @@ namespace BrarotecRSS
 			Feed fFeed = null;
 
 			// Update current tiles.
-			if (bShowTileUnreadCounts)
+			if (bShowTileLatestArticle)
 			{
 				foreach (ShellTile tile in ShellTile.ActiveTiles)
 				{
@@ -3445,7 +3445,7 @@ namespace BrarotecRSS
 				{
 					tile.Update(new StandardTileData()
 					{
-						BackContent = (string)null
+						BackContent = string.Empty
 					});
 				}
 			}

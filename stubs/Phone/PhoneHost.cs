@@ -54,10 +54,14 @@ namespace Microsoft.Phone
                 createApp();
                 Frame = PhoneApplicationFrame.Last;
                 Running = true;
+            });
+
+            // Launching may ask a question (a message box) before the first page opens.
+            Do(() =>
+            {
                 PhoneApplicationService.Current.RaiseLaunching();
                 Frame.Navigate(new Uri(page, UriKind.Relative));
             });
-            WaitIdle();
         }
 
         /// <summary>Runs an action on the UI thread, as a finger does, and waits until the phone is idle.</summary>
@@ -106,6 +110,18 @@ namespace Microsoft.Phone
                     }
                 }
             });
+        }
+
+        /// <summary>The screen locks: an app that disabled its idle detection runs on under the lock screen (true), any other is deactivated.</summary>
+        public static bool Lock()
+        {
+            if (PhoneApplicationService.Current.ApplicationIdleDetectionMode == IdleDetectionMode.Disabled)
+            {
+                return true;
+            }
+
+            Leave();
+            return false;
         }
 
         /// <summary>The person switches to another app (Deactivated) or comes back to this one (Activated).</summary>
@@ -164,6 +180,10 @@ namespace Microsoft.Phone
 
                 answer = result;
                 Monitor.PulseAll(gate);
+                while (answer != null)
+                {
+                    Monitor.Wait(gate);
+                }
             }
 
             WaitIdle();
@@ -218,6 +238,7 @@ namespace Microsoft.Phone
                 MessageBoxResult result = button == MessageBoxButton.OK ? MessageBoxResult.OK : answer.Value;
                 answer = null;
                 Question = null;
+                Monitor.PulseAll(gate);
                 return result;
             }
         }

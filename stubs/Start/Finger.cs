@@ -7,6 +7,8 @@
 //   link <text or address>    follows a link of the page in the browser
 //   swipe left|right, back, answer ok|cancel, leave, return (switch away and back),
 //   open <page address> (a tile or link from outside), tiles, wait [text], screen, help
+//   lock                      the screen locks (return unlocks it if the app was deactivated)
+//   crash <message>           an exception no code catches, raised on the UI thread as the phone's runtime does
 // After each action the screen is read again (Screen.cs).
 using System;
 using System.Collections.Generic;
@@ -63,13 +65,19 @@ namespace Start
                 case "open":
                     PhoneHost.Open(new Uri(rest, UriKind.Relative));
                     break;
+                case "lock":
+                    problem = PhoneHost.Lock() ? "locked: the app runs under the lock screen" : "locked: the app was deactivated";
+                    break;
+                case "crash":
+                    PhoneHost.Do(() => { throw new Exception(rest); });
+                    break;
                 case "tiles":
                     return string.Join(Environment.NewLine, ShellTile.ActiveTiles.Select(t => t.ToString()));
                 case "wait":
                     Wait(rest);
                     break;
                 case "help":
-                    return "tap <text|name> | type <box> <text> | enter | pick <picker> <item> | hold <row> [/ <item>] | choose <item> | bar <text> | link <text> | swipe left|right | back | answer ok|cancel | leave | return | open <page> | tiles | wait [text] | screen";
+                    return "tap <text|name> | type <box> <text> | enter | pick <picker> <item> | hold <row> [/ <item>] | choose <item> | bar <text> | link <text> | swipe left|right | back | answer ok|cancel | leave | return | open <page> | tiles | wait [text] | screen | lock | crash <message>";
                 default:
                     problem = OnUi(() => Act(verb, rest));
                     break;
@@ -207,7 +215,7 @@ namespace Start
         {
             Func<FrameworkElement, bool> named = e => e.Name == target;
             Func<FrameworkElement, bool> shows = e => Screen.Text(e).Equals(target, StringComparison.OrdinalIgnoreCase);
-            var button = seen.OfType<ButtonBase>().FirstOrDefault(b => named(b) || Screen.Caption(b).Equals(target, StringComparison.OrdinalIgnoreCase));
+            var button = seen.OfType<ButtonBase>().FirstOrDefault(b => named(b) || string.Equals(Screen.Caption(b), target, StringComparison.OrdinalIgnoreCase));
             if (button != null)
             {
                 if (!button.IsEnabled)

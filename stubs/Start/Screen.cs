@@ -1,4 +1,4 @@
-// The phone's screen read as text: the page, its pivot, its texts, boxes, buttons and list rows, the
+// The phone's screen read as text: the page, its pivot, its texts, boxes, buttons, images and list rows, the
 // browser's text and links, the application bar, an open message box and what a launcher opened.
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ namespace Start
         public static string Read()
         {
             var sb = new StringBuilder();
-            Dispatcher.UI.Invoke(() =>
+            Action render = () =>
             {
                 var page = PhoneHost.Frame == null ? null : PhoneHost.Frame.Content as PhoneApplicationPage;
                 if (page != null)
@@ -30,7 +30,18 @@ namespace Start
                     Render(page, 0, sb);
                     Bar(page.ApplicationBar, sb);
                 }
-            });
+            };
+
+            // An open message box holds the UI thread until it is answered: the screen is read as it stands.
+            if (PhoneHost.Question != null)
+            {
+                render();
+            }
+            else
+            {
+                Dispatcher.UI.Invoke(render);
+            }
+
             foreach (string opened in PhoneHost.TakeOpened())
             {
                 sb.AppendLine("opened: " + opened);
@@ -222,6 +233,11 @@ namespace Start
             if (e is AdControl)
             {
                 return "[ad]";
+            }
+
+            if (e is Image)
+            {
+                return string.IsNullOrEmpty(Convert.ToString(((Image)e).Source)) ? null : "[image]";
             }
 
             var cc = e as ContentControl;

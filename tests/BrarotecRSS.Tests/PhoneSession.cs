@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace BrarotecRSS.Tests
 {
@@ -57,9 +58,10 @@ namespace BrarotecRSS.Tests
         public string Close()
         {
             process.StandardInput.Close();
-            string rest = process.StandardOutput.ReadToEnd();
+            // A program that hangs is not waited for past the limit; Dispose then ends it.
+            Task<string> rest = process.StandardOutput.ReadToEndAsync();
             process.WaitForExit(20000);
-            return rest;
+            return rest.Wait(5000) ? rest.Result : string.Empty;
         }
 
         public void Dispose()

@@ -444,7 +444,8 @@ namespace BrarotecRSS.Syndication
         }
 
         /// <summary>
-        /// Marks every item held in memory read. The notices go out through ItemPropertyChanged.
+        /// Marks every item held in memory read and counts none unread; the callers have marked
+        /// the stored items read. The notices go out through ItemPropertyChanged.
         /// </summary>
         public void MarkAllItemsRead()
         {
@@ -453,6 +454,8 @@ namespace BrarotecRSS.Syndication
                 if (!fiItem.IsContinuation)
                     fiItem.IsRead = true;
             }
+
+            SetUnreadCount(0);
         }
 
         void fiItem_PropertyChanged(object sender, PropertyChangedEventArgs e)
