@@ -389,7 +389,7 @@ namespace BrarotecRSS
 
             if (fiItem != null)
             {
-                if (fFeed == null)
+                if (fFeed == null || !String.IsNullOrEmpty(sFeedCollection))
                 {
                     // For the shared collections fFeed is not set above, so the item's parent feed
                     // is used. Speech needs fFeed.Language.
@@ -845,7 +845,7 @@ namespace BrarotecRSS
                     {
                         uriUri = new Uri(fiItem.Parent.Url);
 
-                        sNewUri = string.Format("{0}://{1}{2}", uriUri.Scheme, uriUri.DnsSafeHost, sNewUri);
+                        sNewUri = string.Format("{0}://{1}{2}", uriUri.Scheme, uriUri.Authority, sNewUri);
                     }
                     else
                     {
@@ -1515,6 +1515,7 @@ namespace BrarotecRSS
             }
 
             CloseLists();
+            lbMediaLinks.SelectedIndex = -1;
             if (mlLink.Url == Resource.ReadArticle)
             {
                 if (abbPlayMedia.Text != Resource.StopMedia)

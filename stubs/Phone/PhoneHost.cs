@@ -189,13 +189,17 @@ namespace Microsoft.Phone
             WaitIdle();
         }
 
-        /// <summary>What the launchers opened since the last call.</summary>
-        public static string[] TakeOpened()
+        /// <summary>What the launchers opened since the last call; with keep, it is shown again next time.</summary>
+        public static string[] TakeOpened(bool keep = false)
         {
             lock (gate)
             {
                 string[] all = opened.ToArray();
-                opened.Clear();
+                if (!keep)
+                {
+                    opened.Clear();
+                }
+
                 return all;
             }
         }

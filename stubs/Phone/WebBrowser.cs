@@ -1,6 +1,7 @@
-// Stand-in for the phone's WebBrowser control: it really fetches pages over HTTP, so SaveToString gives
-// the loaded document, and raises Navigating, Navigated and LoadCompleted as the phone does. It runs no
-// script and draws nothing; the screen shows its text and links.
+// Stand-in for the phone's WebBrowser control: it really fetches pages of this machine over HTTP, so
+// SaveToString gives the loaded document, and raises Navigating, Navigated and LoadCompleted as the phone
+// does; a page of another site is a plain page naming its address, as no test may reach the internet.
+// It runs no script and draws nothing; the screen shows its text and links.
 using System;
 using System.ComponentModel;
 using System.Net.Http;
@@ -66,7 +67,7 @@ namespace Microsoft.Phone.Controls
         internal void Follow(string href)
         {
             Uri target;
-            if (!Uri.TryCreate(href, UriKind.Absolute, out target))
+            if (!Uri.TryCreate(href, UriKind.RelativeOrAbsolute, out target) || !target.IsAbsoluteUri)
             {
                 target = Source == null ? new Uri("about:" + href) : new Uri(Source, href);
             }
@@ -88,6 +89,20 @@ namespace Microsoft.Phone.Controls
             }
 
             int mine = ++request;
+            if (uri.Scheme.StartsWith("http") && !uri.IsLoopback)
+            {
+                Dispatcher.BeginInvoke(() =>
+                {
+                    if (mine == request)
+                    {
+                        Html = "<html><body>" + uri.AbsoluteUri + " cannot be shown: the phone stand-in reaches only this machine</body></html>";
+                        Source = uri;
+                        Done(uri);
+                    }
+                });
+                return;
+            }
+
             PhoneHost.Busy(true);
             client.GetStringAsync(uri).ContinueWith(t => Dispatcher.BeginInvoke(() =>
             {

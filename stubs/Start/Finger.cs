@@ -98,7 +98,7 @@ namespace Start
         {
             for (int i = 0; i < 150 && PhoneHost.Running && PhoneHost.Question == null; i++)
             {
-                if (text.Length > 0 && Screen.Read().IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (text.Length > 0 && Screen.Read(true).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return;
                 }

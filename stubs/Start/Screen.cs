@@ -18,7 +18,8 @@ namespace Start
 {
     public static class Screen
     {
-        public static string Read()
+        /// <summary>The screen; with keepOpened, what the launchers opened is shown again on the next read.</summary>
+        public static string Read(bool keepOpened = false)
         {
             var sb = new StringBuilder();
             Action render = () =>
@@ -42,7 +43,7 @@ namespace Start
                 Dispatcher.UI.Invoke(render);
             }
 
-            foreach (string opened in PhoneHost.TakeOpened())
+            foreach (string opened in PhoneHost.TakeOpened(keepOpened))
             {
                 sb.AppendLine("opened: " + opened);
             }

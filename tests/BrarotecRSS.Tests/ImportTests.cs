@@ -35,7 +35,7 @@ namespace BrarotecRSS.Tests
 
         public readonly string BaseUrl = "http://127.0.0.1:" + iPort;
         public readonly string FeedsDir = Path.Combine(Path.GetTempPath(), "brarotec-services-" + Guid.NewGuid().ToString("N"));
-        private readonly Services.Server sServer;
+        internal readonly Services.Server sServer;
 
         public ServicesFixture()
         {

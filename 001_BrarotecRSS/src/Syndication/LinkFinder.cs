@@ -25,8 +25,8 @@ namespace BrarotecRSS.Syndication
 				if (mHref.Success)
 				{
 					ml.Url = mHref.Groups[1].Value;
-					if (!ml.Url.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase))
-						ml.Url = sBaseUrl + ml.Url;
+					if (Uri.TryCreate(sBaseUrl, UriKind.Absolute, out Uri uriBase) && Uri.TryCreate(uriBase, ml.Url, out Uri uriLink))
+						ml.Url = uriLink.AbsoluteUri;
 
 					if (Parsing.IsMediaLink(ml.Url) || Parsing.IsYoutubeLink(ml.Url))
 					{
@@ -78,8 +78,8 @@ namespace BrarotecRSS.Syndication
 				if (mSource.Success)
 				{
 					ml.Url = mSource.Groups[1].Value;
-					if (!ml.Url.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase))
-						ml.Url = sBaseUrl + ml.Url;
+					if (Uri.TryCreate(sBaseUrl, UriKind.Absolute, out Uri uriBase) && Uri.TryCreate(uriBase, ml.Url, out Uri uriLink))
+						ml.Url = uriLink.AbsoluteUri;
 
 					if (Parsing.IsYoutubeLink(ml.Url))
 					{
