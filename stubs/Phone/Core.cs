@@ -161,11 +161,6 @@ namespace System.Windows
             }
         }
 
-        public void ClearValue(DependencyProperty dp)
-        {
-            values.Remove(dp);
-        }
-
         /// <summary>A control changed one of its values: two-way bindings on it write it back.</summary>
         internal void Changed(string property)
         {
@@ -281,8 +276,6 @@ namespace System.Windows
         }
 
         public Type TargetType { get; set; }
-
-        public Style BasedOn { get; set; }
 
         public SetterBaseCollection Setters
         {

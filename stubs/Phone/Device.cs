@@ -73,13 +73,7 @@ namespace Microsoft.Advertising.Mobile.UI
     {
         public AdControl(string applicationId, string adUnitId, bool isAutoRefreshEnabled)
         {
-            ApplicationId = applicationId;
-            AdUnitId = adUnitId;
         }
-
-        public string ApplicationId { get; private set; }
-
-        public string AdUnitId { get; private set; }
 
         public string Keywords { get; set; }
 

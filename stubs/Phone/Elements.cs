@@ -54,21 +54,15 @@ namespace System.Windows
             }
         }
 
-        public double Opacity { get; set; } = 1;
-
         public bool IsHitTestVisible { get; set; } = true;
 
         public event MouseButtonEventHandler MouseLeftButtonDown;
-
-        public event MouseButtonEventHandler MouseLeftButtonUp;
 
         public event KeyEventHandler KeyDown;
 
         public event KeyEventHandler KeyUp;
 
         public event RoutedEventHandler GotFocus;
-
-        public event RoutedEventHandler LostFocus;
 
         public event EventHandler<ManipulationCompletedEventArgs> ManipulationCompleted;
 
@@ -96,11 +90,6 @@ namespace System.Windows
                 {
                     el.MouseLeftButtonDown(el, e);
                 }
-
-                if (el.MouseLeftButtonUp != null)
-                {
-                    el.MouseLeftButtonUp(el, e);
-                }
             }
         }
 
@@ -121,12 +110,11 @@ namespace System.Windows
             }
         }
 
-        internal void RaiseFocus(bool got)
+        internal void RaiseGotFocus()
         {
-            RoutedEventHandler h = got ? GotFocus : LostFocus;
-            if (h != null)
+            if (GotFocus != null)
             {
-                h(this, new RoutedEventArgs { OriginalSource = this });
+                GotFocus(this, new RoutedEventArgs { OriginalSource = this });
             }
         }
     }
@@ -153,11 +141,6 @@ namespace System.Windows
         public double ActualWidth
         {
             get { return double.IsNaN(Width) ? 480 : Width; }
-        }
-
-        public double ActualHeight
-        {
-            get { return double.IsNaN(Height) ? 800 : Height; }
         }
 
         public Style Style { get; set; }
@@ -189,8 +172,6 @@ namespace System.Windows
         }
 
         public event RoutedEventHandler Loaded;
-
-        public event RoutedEventHandler Unloaded;
 
         public object FindName(string name)
         {
@@ -256,14 +237,6 @@ namespace System.Windows
             if (Loaded != null)
             {
                 Loaded(this, new RoutedEventArgs { OriginalSource = this });
-            }
-        }
-
-        internal void RaiseUnloaded()
-        {
-            if (Unloaded != null)
-            {
-                Unloaded(this, new RoutedEventArgs { OriginalSource = this });
             }
         }
     }
@@ -453,16 +426,6 @@ namespace System.Windows
 
         public GridUnitType GridUnitType { get; private set; }
 
-        public bool IsAuto
-        {
-            get { return GridUnitType == GridUnitType.Auto; }
-        }
-
-        public bool IsStar
-        {
-            get { return GridUnitType == GridUnitType.Star; }
-        }
-
         public bool IsAbsolute
         {
             get { return GridUnitType == GridUnitType.Pixel; }
@@ -492,11 +455,6 @@ namespace System.Windows.Input
 
         public Key Key { get; private set; }
 
-        public int PlatformKeyCode
-        {
-            get { return (int)Key; }
-        }
-
         public bool Handled { get; set; }
     }
 
@@ -520,15 +478,13 @@ namespace System.Windows.Input
     public sealed class ManipulationDelta
     {
         public Point Translation { get; internal set; }
-
-        public Point Scale { get; internal set; }
     }
 
     public sealed class ManipulationCompletedEventArgs : RoutedEventArgs
     {
         public ManipulationCompletedEventArgs(double x, double y)
         {
-            TotalManipulation = new ManipulationDelta { Translation = new Point(x, y), Scale = new Point(1, 1) };
+            TotalManipulation = new ManipulationDelta { Translation = new Point(x, y) };
         }
 
         public ManipulationDelta TotalManipulation { get; private set; }
@@ -641,14 +597,8 @@ namespace System.Windows.Controls
 
         public bool Focus()
         {
-            Control old = FocusManager.Focused;
             FocusManager.Focused = this;
-            if (old != null && old != this)
-            {
-                old.RaiseFocus(false);
-            }
-
-            RaiseFocus(true);
+            RaiseGotFocus();
             return true;
         }
     }
@@ -801,17 +751,11 @@ namespace System.Windows.Controls
         public Orientation Orientation { get; set; }
     }
 
-    public class Canvas : Panel
-    {
-    }
-
     public class RowDefinition : DependencyObject
     {
         public GridLength Height { get; set; } = new GridLength(1, GridUnitType.Star);
 
         public double MaxHeight { get; set; } = double.PositiveInfinity;
-
-        public double MinHeight { get; set; }
     }
 
     public class ColumnDefinition : DependencyObject
@@ -850,11 +794,6 @@ namespace System.Windows.Controls
         public static int GetRow(UIElement element)
         {
             return (int)element.GetValue(RowProperty);
-        }
-
-        public static void SetRow(UIElement element, int value)
-        {
-            element.SetValue(RowProperty, value);
         }
     }
 
@@ -934,25 +873,13 @@ namespace System.Windows.Controls
 
                 text = value ?? string.Empty;
                 Changed("Text");
-                if (TextChanged != null)
-                {
-                    TextChanged(this, new TextChangedEventArgs());
-                }
             }
         }
-
-        public event TextChangedEventHandler TextChanged;
 
         public void SelectAll()
         {
         }
     }
-
-    public class TextChangedEventArgs : RoutedEventArgs
-    {
-    }
-
-    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
 
     public sealed class PasswordBox : Control
     {
@@ -1000,8 +927,6 @@ namespace System.Windows.Controls
     public class ProgressBar : Control
     {
         public bool IsIndeterminate { get; set; }
-
-        public double Value { get; set; }
     }
 
     public class Image : FrameworkElement

@@ -30,16 +30,6 @@ namespace System.IO.IsolatedStorage
             }
         }
 
-        public int Count
-        {
-            get { return values.Count; }
-        }
-
-        public ICollection<string> Keys
-        {
-            get { return values.Keys; }
-        }
-
         public object this[string key]
         {
             get { return values[key]; }
@@ -61,19 +51,6 @@ namespace System.IO.IsolatedStorage
             return values.Remove(key);
         }
 
-        public bool TryGetValue<T>(string key, out T value)
-        {
-            object o;
-            if (values.TryGetValue(key, out o) && o is T)
-            {
-                value = (T)o;
-                return true;
-            }
-
-            value = default(T);
-            return false;
-        }
-
         public void Save()
         {
             var doc = new XElement("settings", values.Where(kv => kv.Value != null).Select(kv => new XElement(
@@ -83,12 +60,6 @@ namespace System.IO.IsolatedStorage
             {
                 doc.Save(file);
             }
-        }
-
-        /// <summary>The phone drops the settings the app never saved when it ends.</summary>
-        internal static void Forget()
-        {
-            applicationSettings = null;
         }
 
         private static IsolatedStorageSettings Load()

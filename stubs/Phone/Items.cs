@@ -46,11 +46,6 @@ namespace System.Windows.Controls
             return index >= 0 && index < owner.Containers.Count ? owner.Containers[index] : null;
         }
 
-        public DependencyObject ContainerFromItem(object item)
-        {
-            return ContainerFromIndex(owner.Items.IndexOf(item));
-        }
-
         public int IndexFromContainer(DependencyObject container)
         {
             return owner.Containers.IndexOf(container as FrameworkElement);
@@ -420,8 +415,6 @@ namespace Microsoft.Phone.Controls
     {
         public object Header { get; set; }
 
-        public DataTemplate FullModeItemTemplate { get; set; }
-
         internal override ContentControl NewContainer()
         {
             return new ListPickerItem();
@@ -518,11 +511,6 @@ namespace Microsoft.Phone.Controls
         public static ContextMenu GetContextMenu(DependencyObject element)
         {
             return element.GetValue(ContextMenuProperty) as ContextMenu;
-        }
-
-        public static void SetContextMenu(DependencyObject element, ContextMenu value)
-        {
-            element.SetValue(ContextMenuProperty, value);
         }
     }
 

@@ -80,7 +80,6 @@ namespace System.Windows.Media
 
     public abstract class Brush : DependencyObject
     {
-        public double Opacity { get; set; } = 1;
     }
 
     public sealed class SolidColorBrush : Brush
@@ -172,16 +171,6 @@ namespace System.Windows.Media.Animation
             get { return children; }
         }
 
-        public static void SetTargetName(Timeline element, string name)
-        {
-            element.SetValue(TargetNameProperty, name);
-        }
-
-        public static void SetTargetProperty(Timeline element, string path)
-        {
-            element.SetValue(TargetPropertyProperty, path);
-        }
-
         public void Begin()
         {
             foreach (Timeline t in children)
@@ -214,16 +203,6 @@ namespace System.Net
         public static string HtmlDecode(string html)
         {
             return WebUtility.HtmlDecode(html);
-        }
-
-        public static string HtmlEncode(string html)
-        {
-            return WebUtility.HtmlEncode(html);
-        }
-
-        public static string UrlEncode(string url)
-        {
-            return WebUtility.UrlEncode(url);
         }
     }
 }

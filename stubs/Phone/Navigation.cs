@@ -81,14 +81,6 @@ namespace System.Windows
 
 namespace System.Windows.Navigation
 {
-    public enum NavigationMode
-    {
-        New = 0,
-        Back = 1,
-        Forward = 2,
-        Refresh = 3,
-    }
-
     public class NavigationEventArgs : EventArgs
     {
         public NavigationEventArgs(object content, Uri uri)
@@ -100,8 +92,6 @@ namespace System.Windows.Navigation
         public object Content { get; private set; }
 
         public Uri Uri { get; private set; }
-
-        public NavigationMode NavigationMode { get; internal set; }
     }
 
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
@@ -184,7 +174,7 @@ namespace System.Windows.Navigation
                 }
 
                 KeyValuePair<Page, Uri> entry = back.Pop();
-                Enter(entry.Key, entry.Value, NavigationMode.Back);
+                Enter(entry.Key, entry.Value);
             });
         }
 
@@ -219,17 +209,16 @@ namespace System.Windows.Navigation
                 back.Push(new KeyValuePair<Page, Uri>((Page)frame.Content, CurrentSource));
             }
 
-            Enter(page, source, NavigationMode.New);
+            Enter(page, source);
         }
 
-        private void Enter(Page page, Uri source, NavigationMode mode)
+        private void Enter(Page page, Uri source)
         {
             var old = frame.Content as Page;
-            var e = new NavigationEventArgs(page, source) { NavigationMode = mode };
+            var e = new NavigationEventArgs(page, source);
             if (old != null)
             {
                 old.NavigatedFrom(e);
-                old.RaiseUnloaded();
             }
 
             page.NavigationService = this;

@@ -148,7 +148,7 @@ namespace Microsoft.Phone
                 var page = Frame.Content as Page;
                 if (page != null)
                 {
-                    page.NavigatedTo(new NavigationEventArgs(page, Frame.NavigationService.CurrentSource) { NavigationMode = NavigationMode.Back });
+                    page.NavigatedTo(new NavigationEventArgs(page, Frame.NavigationService.CurrentSource));
                 }
             });
         }
@@ -258,7 +258,7 @@ namespace Microsoft.Phone
             var page = Frame.Content as Page;
             if (page != null)
             {
-                page.NavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/")) { NavigationMode = NavigationMode.Back });
+                page.NavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/")));
             }
 
             PhoneApplicationService.Current.RaiseClosing();

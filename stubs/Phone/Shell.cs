@@ -51,8 +51,6 @@ namespace Microsoft.Phone.Shell
 
         public bool IsMenuEnabled { get; set; } = true;
 
-        public double Opacity { get; set; } = 1;
-
         public IList Buttons
         {
             get { return buttons; }
@@ -153,8 +151,6 @@ namespace Microsoft.Phone.Shell
         }
 
         public static PhoneApplicationService Current { get; private set; }
-
-        public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
 
         public IdleDetectionMode UserIdleDetectionMode { get; set; }
 
@@ -368,15 +364,5 @@ namespace Microsoft.Phone.Shell
     public static class SystemTray
     {
         public static readonly DependencyProperty IsVisibleProperty = DependencyProperty.RegisterAttached("IsVisible", typeof(bool), typeof(SystemTray), new PropertyMetadata(true));
-
-        public static bool GetIsVisible(DependencyObject element)
-        {
-            return (bool)element.GetValue(IsVisibleProperty);
-        }
-
-        public static void SetIsVisible(DependencyObject element, bool value)
-        {
-            element.SetValue(IsVisibleProperty, value);
-        }
     }
 }

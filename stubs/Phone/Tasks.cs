@@ -27,8 +27,6 @@ namespace Microsoft.Phone.Tasks
     {
         public string To { get; set; }
 
-        public string Cc { get; set; }
-
         public string Subject { get; set; }
 
         public string Body { get; set; }
@@ -73,11 +71,9 @@ namespace Microsoft.Phone.Tasks
 
         public Uri LinkUri { get; set; }
 
-        public string Message { get; set; }
-
         public void Show()
         {
-            PhoneHost.Open("share link: " + Title + " " + LinkUri + (string.IsNullOrEmpty(Message) ? string.Empty : " " + Message));
+            PhoneHost.Open("share link: " + Title + " " + LinkUri);
         }
     }
 

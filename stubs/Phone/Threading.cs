@@ -123,11 +123,6 @@ namespace System.Windows.Threading
             {
                 dispatcher.Invoke(() => d(state));
             }
-
-            public override SynchronizationContext CreateCopy()
-            {
-                return this;
-            }
         }
     }
 
