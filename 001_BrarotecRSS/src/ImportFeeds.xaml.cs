@@ -57,9 +57,8 @@ namespace BrarotecRSS
 			if (Rds.Utilities.Controls.Tombstone.GetStateSetting("OpmlUrl", State, out sValue))
 				tbUrl.Text = sValue;
 
-			// Restored feeds are appended, not replaced, so the list is only filled from page
-			// state here.
-			if (Rds.Utilities.Controls.Tombstone.GetStateSetting("FoundFeeds", State, out ofpList))
+			// A kept page still holds its list; a rebuilt page is filled from the saved one.
+			if (Rds.Utilities.Controls.Tombstone.GetStateSetting("FoundFeeds", State, out ofpList) && ofpList != FoundFeeds)
 				foreach (FeedProperties fp in ofpList)
 					FoundFeeds.Add(fp);
 		}
@@ -242,7 +241,7 @@ namespace BrarotecRSS
 						}
 
 						if (!bFound)
-							App.MainView.AddFeed(new Feed { Name = fp.Name, Url = fp.FeedUrl }, true, true, false, true);
+							App.MainView.AddFeed(new Feed { Name = fp.Name, Url = fp.FeedUrl, CategoryName = fp.Category }, true, true, false, true);
 					}
 				}
 

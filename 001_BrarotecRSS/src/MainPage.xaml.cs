@@ -771,7 +771,7 @@ namespace BrarotecRSS
                 if (fRss.IsCategory == true)
                 {
                     App.MainView.SelectedCategory = fRss.Name;
-                    NavigationService.Navigate(new Uri("/CategoryPage.xaml?Category=" + fRss.Name, UriKind.Relative));
+                    NavigationService.Navigate(new Uri("/CategoryPage.xaml?Category=" + Uri.EscapeDataString(fRss.Name), UriKind.Relative));
                 }
                 else
                 {
@@ -1488,7 +1488,7 @@ namespace BrarotecRSS
 
                 if (fTag.IsCategory == true)
                 {
-                    App.MainView.PinToStart(fTag.Name, "/CategoryPage.xaml?Category=" + fTag.Name,
+                    App.MainView.PinToStart(fTag.Name, "/CategoryPage.xaml?Category=" + Uri.EscapeDataString(fTag.Name),
                                         fTag.UnreadCount, null);
                 }
                 else

@@ -22,7 +22,7 @@ namespace BrarotecRSS.Tests
         {
             sfServices = sfFixture;
             dSettings = new Dictionary<string, string> { { "BRAROTECRSS_GOOGLE", sfServices.BaseUrl } };
-            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "jobs.opml"), Opml("Sea"));
+            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "jobs.opml"), Opml("Sea &amp; Shore"));
         }
 
         private string Url(string sFile)
@@ -61,7 +61,7 @@ namespace BrarotecRSS.Tests
         }
 
         [Fact]
-        public void ImportOpmlFromAddress_TicksTheSubscribedFeeds_AndSavesTheTickedOnes()
+        public void ImportOpmlFromAddress_TicksTheSubscribedFeeds_AndSavesTheTickedOnesInTheirFolder()
         {
             string sStore = PhoneSession.NewStore();
             using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
@@ -76,6 +76,8 @@ namespace BrarotecRSS.Tests
                 psPhone.Do("type tbUrl " + Url("jobs.opml"));
                 psPhone.Do("tap import");
                 Assert.Contains("- [ ] · Garden Diary · " + Url("garden.atom"), psPhone.Do("wait Garden Diary"));
+                psPhone.Do("leave");
+                Assert.Single(psPhone.Do("return").Split('\n'), sLine => sLine.Contains("· Garden Diary ·"));
                 psPhone.Do("tap Harbour News");
                 psPhone.Do("tap Garden Diary");
                 string sScreen = psPhone.Do("tap Garden Diary");
@@ -83,7 +85,7 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("- [ ] · Garden Diary", sScreen);
                 sScreen = psPhone.Do("bar save");
                 Assert.Contains("[/MainPage.xaml]", sScreen);
-                Assert.Contains("- Harbour News ·", sScreen);
+                Assert.Contains("- Sea & Shore ·", sScreen);
                 Assert.DoesNotContain("Garden Diary", sScreen);
 
                 // Again: the feed now subscribed comes ticked.
@@ -100,9 +102,14 @@ namespace BrarotecRSS.Tests
 
             using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
             {
-                Assert.Contains("- Harbour News ·", psPhone.Screen);
-                Assert.Contains("- Tide Science ·", psPhone.Screen);
                 Assert.DoesNotContain("Garden Diary", psPhone.Screen);
+                string sScreen = psPhone.Do("tap Sea & Shore");
+                Assert.Contains("[/CategoryPage.xaml?Category=Sea%20%26%20Shore]", sScreen);
+                Assert.Contains("- Harbour News ·", sScreen);
+                Assert.Contains("- Tide Science ·", sScreen);
+                psPhone.Do("back");
+                psPhone.Do("hold Sea & Shore / pin to start");
+                Assert.Contains("[tile /CategoryPage.xaml?Category=Sea%20%26%20Shore] Sea & Shore", psPhone.Do("tiles"));
             }
 
             Directory.Delete(sStore, true);

@@ -3,14 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using BrarotecRSS;
 using BrarotecRSS.Syndication;
+using Microsoft.Phone.Shell;
 using Xunit;
 
 namespace BrarotecRSS.Tests
 {
     /// <summary>
-    /// The rules issue 6's jobs rest on, in the view model and storage: folder rows count their
-    /// feeds' unread items and marking a folder read counts only its feeds; arranging moves whole
-    /// folders at the top and single feeds inside one, stored as zero-padded sort positions.
+    /// The rules issue 6's jobs rest on, in the view model and storage: folder rows and tiles
+    /// count their feeds' unread items and marking a folder read counts only its feeds; arranging
+    /// moves whole folders at the top and single feeds inside one, stored as zero-padded sort
+    /// positions.
     /// </summary>
     [Collection("Store")]
     public class ReadRulesTests
@@ -28,37 +30,43 @@ namespace BrarotecRSS.Tests
         }
 
         [Fact]
-        public void FolderRowsSumTheirFeedsUnreadCounts_AndMarkingAFolderReadCountsOnlyItsFeeds()
+        public void FolderRowsAndTilesSumTheirFeedsUnreadCounts_AndMarkingAFolderReadCountsOnlyItsFeeds()
         {
             Store.Clear();
             Store.Open();
-            Feed fA = Store.AddFeed("A", "http://127.0.0.1/a", "Sea");
-            Feed fB = Store.AddFeed("B", "http://127.0.0.1/b", "Sea");
+            Feed fA = Store.AddFeed("A", "http://127.0.0.1/a", "Sea & Shore");
+            Feed fB = Store.AddFeed("B", "http://127.0.0.1/b", "Sea & Shore");
             Feed fC = Store.AddFeed("C", "http://127.0.0.1/c");
             AddItems(fA, 2);
             AddItems(fB, 3);
             AddItems(fC, 1);
 
             Feed fFolder = null;
+            string sUrl = "/CategoryPage.xaml?Category=Sea%20%26%20Shore";
+            Func<int> fTileCount = () => ShellTile.ActiveTiles.Single(t => t.NavigationUri.OriginalString == sUrl).Count;
             Store.Ui(() =>
             {
+                App.MainView.PinToStart("Sea & Shore", sUrl, 0, null);
                 App.MainView.UpdateUnreadCount();
                 App.MainView.UpdateDisplayFeeds(true);
                 fFolder = App.MainView.DisplayFeeds.Single(f => f.IsCategory);
             });
-            Assert.Equal(new[] { "Sea", "C" }, Names(App.MainView.DisplayFeeds));
+            Assert.Equal(new[] { "Sea & Shore", "C" }, Names(App.MainView.DisplayFeeds));
             Assert.Equal(5, fFolder.UnreadCount);
+            Assert.Equal(5, fTileCount());
 
             bool bMarked = false;
             Store.Ui(() =>
             {
                 App.MainView.ShowMarkAllReadConfirmation = false;
-                bMarked = App.MainView.MarkAllRead(-1, "Sea");
+                bMarked = App.MainView.MarkAllRead(-1, "Sea & Shore");
                 App.MainView.ShowMarkAllReadConfirmation = true;
             });
             Assert.True(bMarked);
             Assert.Equal(new[] { 0, 0, 1 }, new[] { fA, fB, fC }.Select(f => f.UnreadCount));
             Assert.Equal(0, fFolder.UnreadCount);
+            Assert.Equal(0, fTileCount());
+            Store.Ui(() => App.MainView.PinToStart("Sea & Shore", sUrl, 0, null));
             Assert.Equal(new[] { "C0" }, App.MainView.FeedDatabase.SelectUnread(null).Where(fi => !fi.IsContinuation).Select(fi => fi.Title));
 
             Store.Close();
