@@ -3367,7 +3367,8 @@ namespace BrarotecRSS
 					}
 					else if (Rds.Utilities.Parsing.ExtractString(tile.NavigationUri.OriginalString, 0, "Category=", "&", true, true, out sCategory) > 0)
 					{
-						iCount = Feeds.Where(f => f.CategoryName == Uri.UnescapeDataString(sCategory)).Sum(f => f.UnreadCount);
+						sCategory = Uri.UnescapeDataString(sCategory);
+						iCount = Feeds.Where(f => f.CategoryName == sCategory).Sum(f => f.UnreadCount);
 					}
 					// Tile counts are capped at 1000 here, in UpdateTile and in PinToStart.
 					if (iCount > 1000)
