@@ -32,17 +32,10 @@ namespace BrarotecRSS
 
             PopularFeeds = ReadPopularFeeds();
 
-            // A feed already subscribed to, compared without regard to case, is shown ticked.
+            // A feed already subscribed to is shown ticked.
             foreach (FeedProperties feedPopular in PopularFeeds)
             {
-                foreach (Feed feedSubscribed in App.MainView.Feeds)
-                {
-                    if (feedSubscribed.Url.Equals(feedPopular.FeedUrl, StringComparison.OrdinalIgnoreCase))
-                    {
-                        feedPopular.Selected = true;
-                        break;
-                    }
-                }
+                SearchForFeed.SelectSubscribed(feedPopular);
             }
 
             DataContext = this;
@@ -119,35 +112,7 @@ namespace BrarotecRSS
         {
             EvvevikDebug.Log("AddPopularFeed: Save...");
 
-            bool bFound;
-
-            foreach (FeedProperties feedProperties in PopularFeeds)
-            {
-                if (feedProperties.Selected == true)
-                {
-                    bFound = false;
-
-                    foreach (Feed feedOld in App.MainView.Feeds)
-                    {
-                        if (feedOld.Url.Equals(feedProperties.FeedUrl, StringComparison.OrdinalIgnoreCase))
-                        {
-                            bFound = true;
-                            break;
-                        }
-                    }
-
-                    if (bFound == false)
-                    {
-                        Feed feed = new Feed();
-
-                        feed.Name = feedProperties.Name;
-                        feed.Url = feedProperties.FeedUrl;
-                        feed.CategoryName = App.MainView.SelectedCategory;
-
-                        App.MainView.AddFeed(feed, true, true, false, true);
-                    }
-                }
-            }
+            SearchForFeed.AddSelectedFeeds(PopularFeeds);
 
             try
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
@@ -225,19 +226,9 @@ namespace BrarotecRSS
             }
             else
             {
-                // A result whose URL already matches a subscribed feed, compared without regard to
-                // case, is pre-checked so the user can see it is already followed.
                 foreach (FeedProperties feedFound in e.Feeds)
                 {
-                    foreach (Feed feedSubscribed in App.MainView.Feeds)
-                    {
-                        if (feedSubscribed.Url.Equals(feedFound.FeedUrl, StringComparison.OrdinalIgnoreCase))
-                        {
-                            feedFound.Selected = true;
-                            break;
-                        }
-                    }
-
+                    SelectSubscribed(feedFound);
                     FoundFeeds.Add(feedFound);
                 }
 
@@ -266,17 +257,31 @@ namespace BrarotecRSS
         #endregion
 
         /// <summary>
+        /// A result whose URL already matches a subscribed feed, compared without regard to case,
+        /// is pre-checked so the user can see it is already followed.
+        /// </summary>
+        internal static void SelectSubscribed(FeedProperties feedFound)
+        {
+            foreach (Feed feedSubscribed in App.MainView.Feeds)
+            {
+                if (feedSubscribed.Url.Equals(feedFound.FeedUrl, StringComparison.OrdinalIgnoreCase))
+                {
+                    feedFound.Selected = true;
+                    break;
+                }
+            }
+        }
+
+        /// <summary>
         /// Only checked results whose URL is not already subscribed are added, and they go into the
         /// currently selected category. The URL comparison ignores case, so pre-checked existing
         /// feeds are skipped.
         /// </summary>
-        private void abbSave_Click(object sender, EventArgs e)
+        internal static void AddSelectedFeeds(IEnumerable<FeedProperties> ieFeeds)
         {
-            EvvevikDebug.Log("SearchForFeed: Save...");
-
             bool bFound;
 
-            foreach (FeedProperties feedProperties in FoundFeeds)
+            foreach (FeedProperties feedProperties in ieFeeds)
             {
                 if (feedProperties.Selected == true)
                 {
@@ -303,6 +308,13 @@ namespace BrarotecRSS
                     }
                 }
             }
+        }
+
+        private void abbSave_Click(object sender, EventArgs e)
+        {
+            EvvevikDebug.Log("SearchForFeed: Save...");
+
+            AddSelectedFeeds(FoundFeeds);
 
             // DoubleGoBack is set before navigating back so the previous page can react to it.
             // Navigation exceptions are logged rather than allowed to reach the
