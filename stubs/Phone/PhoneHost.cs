@@ -127,17 +127,7 @@ namespace Microsoft.Phone
         /// <summary>The person switches to another app (Deactivated) or comes back to this one (Activated).</summary>
         public static void Leave()
         {
-            Do(() =>
-            {
-                var page = Frame.Content as Page;
-                if (page != null)
-                {
-                    page.NavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/")));
-                }
-
-                PhoneApplicationService.Current.RaiseDeactivated();
-                IsolatedStorageSettings.ApplicationSettings.Save();
-            });
+            Do(() => LeaveApp(PhoneApplicationService.Current.RaiseDeactivated));
         }
 
         public static void Return()
@@ -255,15 +245,21 @@ namespace Microsoft.Phone
 
         private static void End()
         {
+            LeaveApp(PhoneApplicationService.Current.RaiseClosing);
+            Running = false;
+        }
+
+        /// <summary>The page is left for outside the app, the service raises its event, and the settings are saved.</summary>
+        private static void LeaveApp(Action raise)
+        {
             var page = Frame.Content as Page;
             if (page != null)
             {
                 page.NavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/")));
             }
 
-            PhoneApplicationService.Current.RaiseClosing();
+            raise();
             IsolatedStorageSettings.ApplicationSettings.Save();
-            Running = false;
         }
     }
 
