@@ -25,16 +25,16 @@ namespace BrarotecRSS.Tests
         public ArticleTests(ServicesFixture sfFixture)
         {
             sfServices = sfFixture;
-            sLink = Url("pier.html?a=1&b=2");
-            Write("quay.xml", "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>Quay</title>" +
-                Item("Storm warning", "storm.html", "Wind.", "08", "<enclosure url=\"" + Url("storm.mp3") + "\" type=\"audio/mpeg\" length=\"1\"/>") +
+            sLink = sfServices.Url("pier.html?a=1&b=2");
+            sfServices.Write("quay.xml", "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>Quay</title>" +
+                Item("Storm warning", "storm.html", "Wind.", "08", "<enclosure url=\"" + sfServices.Url("storm.mp3") + "\" type=\"audio/mpeg\" length=\"1\"/>") +
                 Item("Pier &amp; Quay: 50% off?", "pier.html?a=1&amp;b=2", "<![CDATA[<p>Boats.</p><a href=\"https://www.youtube.com/watch?v=abcdefghijk\">Pier video</a> " +
                     "<a href=\"/feeds/pier.html\">more</a>]]>", "07") + Item("Ferry late", "ferry.html", "Late.", "05") + "</channel></rss>");
-            Write("tides.xml", "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>Tides</title>" + Item("Neap tide", "tide.html", "Low.", "06") + "</channel></rss>");
-            Write("storm.html", "<p>Storm page.</p><a href=\"tide.html\">Tide page</a> <a href=\"https://cdn.example/gale.mp3\">Gale sound</a> " +
+            sfServices.Write("tides.xml", "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>Tides</title>" + Item("Neap tide", "tide.html", "Low.", "06") + "</channel></rss>");
+            sfServices.Write("storm.html", "<p>Storm page.</p><a href=\"tide.html\">Tide page</a> <a href=\"https://cdn.example/gale.mp3\">Gale sound</a> " +
                 "<a href=\"/feeds/wave.mp3\">Wave sound</a>");
-            Write("tide.html", "Tide page text.");
-            Write("pier.html", "Pier page.");
+            sfServices.Write("tide.html", "Tide page text.");
+            sfServices.Write("pier.html", "Pier page.");
         }
 
         public void Dispose()
@@ -42,12 +42,8 @@ namespace BrarotecRSS.Tests
             lsStores.ForEach(s => Directory.Delete(s, true));
         }
 
-        private string Url(string sFile) => sfServices.BaseUrl + "/feeds/" + sFile;
-
-        private void Write(string sFile, string sText) => File.WriteAllText(Path.Combine(sfServices.FeedsDir, sFile), sText);
-
         private string Item(string sTitle, string sPage, string sText, string sDay, string sMore = "") =>
-            "<item><title>" + sTitle + "</title><link>" + Url(sPage) + "</link><description>" + sText + "</description>" + sMore +
+            "<item><title>" + sTitle + "</title><link>" + sfServices.Url(sPage) + "</link><description>" + sText + "</description>" + sMore +
             "<pubDate>" + sDay + " May 2024 10:00:00 GMT</pubDate></item>";
 
         /// <summary>The lines in turn; the last screen.</summary>
@@ -65,7 +61,7 @@ namespace BrarotecRSS.Tests
                 {
                     foreach (string[] saFeed in new[] { new[] { "Tides", "German (Germany)", "Neap tide" }, new[] { "Quay", "French (France)", "Ferry late" } })
                     {
-                        Do(psPhone, "bar add feeds", "tap add feed manually", "type tbName " + saFeed[0], "type tbUrl " + Url(saFeed[0].ToLower() + ".xml"),
+                        Do(psPhone, "bar add feeds", "tap add feed manually", "type tbName " + saFeed[0], "type tbUrl " + sfServices.Url(saFeed[0].ToLower() + ".xml"),
                             "pick lpLanguage " + saFeed[1], "bar save", "tap " + saFeed[0]);
                         Assert.Contains(saFeed[2], psPhone.Do("wait " + saFeed[2]));
                         psPhone.Do("back");
@@ -139,13 +135,13 @@ namespace BrarotecRSS.Tests
         {
             using (PhoneSession psPhone = Phone())
             {
-                Assert.Contains(Lines("- read article", "- " + Url("storm.mp3")), Do(psPhone, "tap Storm warning", "bar play media"));
-                Assert.Contains("opened: media player: " + Url("storm.mp3"), psPhone.Do("tap " + Url("storm.mp3")));
-                Assert.Contains("opened: media player: " + Url("storm.mp3"), Do(psPhone, "bar play media", "tap " + Url("storm.mp3")));
+                Assert.Contains(Lines("- read article", "- " + sfServices.Url("storm.mp3")), Do(psPhone, "tap Storm warning", "bar play media"));
+                Assert.Contains("opened: media player: " + sfServices.Url("storm.mp3"), psPhone.Do("tap " + sfServices.Url("storm.mp3")));
+                Assert.Contains("opened: media player: " + sfServices.Url("storm.mp3"), Do(psPhone, "bar play media", "tap " + sfServices.Url("storm.mp3")));
 
                 // On the article's web page: its own links, an https one and one from the site's root.
-                Assert.Contains(Lines("- " + Url("storm.mp3"), "- https://cdn.example/gale.mp3", "- " + Url("wave.mp3")), Do(psPhone, "bar open link", "bar play media"));
-                Assert.Contains("opened: media player: " + Url("wave.mp3"), psPhone.Do("tap " + Url("wave.mp3")));
+                Assert.Contains(Lines("- " + sfServices.Url("storm.mp3"), "- https://cdn.example/gale.mp3", "- " + sfServices.Url("wave.mp3")), Do(psPhone, "bar open link", "bar play media"));
+                Assert.Contains("opened: media player: " + sfServices.Url("wave.mp3"), psPhone.Do("tap " + sfServices.Url("wave.mp3")));
                 Assert.Contains("opened: media player: https://cdn.example/gale.mp3", psPhone.Do("link Gale sound"));
 
                 Assert.Contains("opened: web browser: http://www.youtube.com/watch?v=abcdefghijk",

@@ -22,20 +22,15 @@ namespace BrarotecRSS.Tests
         {
             sfServices = sfFixture;
             dSettings = new Dictionary<string, string> { { "BRAROTECRSS_GOOGLE", sfServices.BaseUrl } };
-            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "jobs.opml"), Opml("Sea &amp; Shore"));
-        }
-
-        private string Url(string sFile)
-        {
-            return sfServices.BaseUrl + "/feeds/" + sFile;
+            sfServices.Write("jobs.opml", Opml("Sea &amp; Shore"));
         }
 
         /// <summary>Three feeds of the fixture, two of them in a folder, on one line.</summary>
         private string Opml(string sFolder)
         {
             return "<?xml version=\"1.0\"?><opml version=\"1.0\"><head/><body><outline title=\"" + sFolder + "\">" +
-                "<outline text=\"Harbour News\" xmlUrl=\"" + Url("harbour.xml") + "\"/><outline text=\"Tide Science\" xmlUrl=\"" + Url("science.rdf") + "\"/>" +
-                "</outline><outline text=\"Garden Diary\" xmlUrl=\"" + Url("garden.atom") + "\"/></body></opml>";
+                "<outline text=\"Harbour News\" xmlUrl=\"" + sfServices.Url("harbour.xml") + "\"/><outline text=\"Tide Science\" xmlUrl=\"" + sfServices.Url("science.rdf") + "\"/>" +
+                "</outline><outline text=\"Garden Diary\" xmlUrl=\"" + sfServices.Url("garden.atom") + "\"/></body></opml>";
         }
 
         /// <summary>Pastes the text on ImportFeeds' text pivot and confirms.</summary>
@@ -68,14 +63,14 @@ namespace BrarotecRSS.Tests
             {
                 psPhone.Do("bar add feeds");
                 psPhone.Do("tap import opml");
-                psPhone.Do("type tbUrl " + Url("missing.opml"));
+                psPhone.Do("type tbUrl " + sfServices.Url("missing.opml"));
                 psPhone.Do("tap import");
-                Assert.Contains("message: error: Failed to download feeds from " + Url("missing.opml") + ".", psPhone.Do("wait failed"));
+                Assert.Contains("message: error: Failed to download feeds from " + sfServices.Url("missing.opml") + ".", psPhone.Do("wait failed"));
                 psPhone.Do("answer ok");
 
-                psPhone.Do("type tbUrl " + Url("jobs.opml"));
+                psPhone.Do("type tbUrl " + sfServices.Url("jobs.opml"));
                 psPhone.Do("tap import");
-                Assert.Contains("- [ ] · Garden Diary · " + Url("garden.atom"), psPhone.Do("wait Garden Diary"));
+                Assert.Contains("- [ ] · Garden Diary · " + sfServices.Url("garden.atom"), psPhone.Do("wait Garden Diary"));
                 psPhone.Do("leave");
                 Assert.Single(psPhone.Do("return").Split('\n'), sLine => sLine.Contains("· Garden Diary ·"));
                 psPhone.Do("tap Harbour News");
@@ -91,7 +86,7 @@ namespace BrarotecRSS.Tests
                 // Again: the feed now subscribed comes ticked.
                 psPhone.Do("bar add feeds");
                 psPhone.Do("tap import opml");
-                psPhone.Do("type tbUrl " + Url("jobs.opml"));
+                psPhone.Do("type tbUrl " + sfServices.Url("jobs.opml"));
                 psPhone.Do("tap import");
                 sScreen = psPhone.Do("wait Tide Science");
                 Assert.Contains("- [x] · Harbour News", sScreen);
@@ -148,8 +143,8 @@ namespace BrarotecRSS.Tests
                 psPhone.Do("type tbSearch tide");
                 psPhone.Do("tap search");
                 string sScreen = psPhone.Do("wait Tide Science");
-                Assert.Contains("- [ ] · Harbour News · " + Url("harbour.xml"), sScreen);
-                Assert.Contains("- [ ] · Tide Science · " + Url("science.rdf"), sScreen);
+                Assert.Contains("- [ ] · Harbour News · " + sfServices.Url("harbour.xml"), sScreen);
+                Assert.Contains("- [ ] · Tide Science · " + sfServices.Url("science.rdf"), sScreen);
                 Assert.DoesNotContain("Garden Diary", sScreen);
 
                 psPhone.Do("tap Tide Science");
@@ -202,7 +197,7 @@ namespace BrarotecRSS.Tests
                 sExported = Export(psPhone);
             }
 
-            Assert.Equal(new[] { "Garden Diary||" + Url("garden.atom"), "Harbour News|Sea|" + Url("harbour.xml"), "Tide Science|Sea|" + Url("science.rdf") },
+            Assert.Equal(new[] { "Garden Diary||" + sfServices.Url("garden.atom"), "Harbour News|Sea|" + sfServices.Url("harbour.xml"), "Tide Science|Sea|" + sfServices.Url("science.rdf") },
                 FeedImport.ImportOmpl(sExported).Select(fp => fp.Name + "|" + fp.Category + "|" + fp.FeedUrl).OrderBy(s => s, StringComparer.Ordinal));
 
             // The mail's text, pasted on another phone, gives the same feeds there.
@@ -220,14 +215,14 @@ namespace BrarotecRSS.Tests
         [Fact]
         public void Import_FeedFinderAnswer_SkipsEntriesWithoutAFeedAddress_AndTakesARellessLinkAsTheSite()
         {
-            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "finder.xml"),
+            sfServices.Write("finder.xml",
                 "<feed xmlns=\"http://www.w3.org/2005/Atom\"><title>answer</title>" +
                 "<entry><title>Site only</title><link rel=\"alternate\" href=\"http://127.0.0.1/site\"/></entry>" +
                 "<entry><title>Plain</title><link href=\"http://127.0.0.1/plain\"/><link rel=\"self\" href=\"http://127.0.0.1/plain.xml\"/></entry>" +
                 "<entry><link rel=\"self\" href=\"http://127.0.0.1/bare.xml\"/><summary>No title</summary></entry></feed>");
 
             bool bUi;
-            FeedImportCompleteEventArgs ficeArgs = ImportTests.RunImport(Url("finder.xml"), true, out bUi);
+            FeedImportCompleteEventArgs ficeArgs = ImportTests.RunImport(sfServices.Url("finder.xml"), true, out bUi);
 
             Assert.Equal(new[] { "Plain|http://127.0.0.1/plain.xml|http://127.0.0.1/plain|", "|http://127.0.0.1/bare.xml||No title" },
                 ficeArgs.Feeds.Select(fp => fp.Name + "|" + fp.FeedUrl + "|" + fp.HtmlUrl + "|" + fp.Description));
@@ -239,7 +234,7 @@ namespace BrarotecRSS.Tests
             File.WriteAllText(Path.Combine(sfServices.FeedsDir, "bom.opml"), "\r\n\r\n" + Opml("Sea"), new UTF8Encoding(true));
 
             bool bUi;
-            FeedImportCompleteEventArgs ficeArgs = ImportTests.RunImport(Url("bom.opml"), false, out bUi);
+            FeedImportCompleteEventArgs ficeArgs = ImportTests.RunImport(sfServices.Url("bom.opml"), false, out bUi);
 
             Assert.Null(ficeArgs.Error);
             Assert.Equal(new[] { "Harbour News|Sea", "Tide Science|Sea", "Garden Diary|" }, ficeArgs.Feeds.Select(fp => fp.Name + "|" + fp.Category));

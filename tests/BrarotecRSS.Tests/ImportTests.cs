@@ -63,6 +63,31 @@ namespace BrarotecRSS.Tests
             sServer = Services.Server.Start(iPort, FeedsDir, Path.Combine(FeedsDir, "accounts.txt"));
         }
 
+        /// <summary>The address the stand-in serves a file of FeedsDir at.</summary>
+        public string Url(string sFile)
+        {
+            return BaseUrl + "/feeds/" + sFile;
+        }
+
+        public void Write(string sFile, string sText)
+        {
+            File.WriteAllText(Path.Combine(FeedsDir, sFile), sText);
+        }
+
+        /// <summary>AddFeed, "add feed manually", the name and a served file's address, the folder, save.</summary>
+        public string AddByHand(PhoneSession psPhone, string sName, string sFile, string sFolderPick = null, string sNewFolder = null)
+        {
+            psPhone.Do("bar add feeds");
+            psPhone.Do("tap add feed manually");
+            psPhone.Do("type tbName " + sName);
+            psPhone.Do("type tbUrl " + Url(sFile));
+            if (sFolderPick != null)
+                psPhone.Do("pick lpFolder " + sFolderPick);
+            if (sNewFolder != null)
+                psPhone.Do("type tbFolder " + sNewFolder);
+            return psPhone.Do("bar save");
+        }
+
         public void Dispose()
         {
             sServer.Stop();

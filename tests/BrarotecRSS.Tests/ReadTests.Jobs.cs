@@ -200,11 +200,11 @@ namespace BrarotecRSS.Tests
         [Fact]
         public void SwipingToTheNextFeedWhileTheItemsStillLoad_DoesNotHangTheFeedPage()
         {
-            Write("pile.xml", Rss("Pile", string.Concat(Enumerable.Range(1, 3000).Select(i => RssItem("Pile " + i, "-", "01 Jan 2024")))));
+            sfServices.Write("pile.xml", Rss("Pile", string.Concat(Enumerable.Range(1, 3000).Select(i => RssItem("Pile " + i, "-", "01 Jan 2024")))));
             string sStore = Updated();
             using (PhoneSession psPhone = new PhoneSession(sStore))
             {
-                Add(psPhone, "Pile", "pile.xml");
+                sfServices.AddByHand(psPhone, "Pile", "pile.xml");
             }
 
             using (PhoneSession psPhone = new PhoneSession(sStore))

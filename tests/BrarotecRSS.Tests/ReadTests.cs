@@ -32,23 +32,18 @@ namespace BrarotecRSS.Tests
         /// <summary>Harbour (RSS 2.0), Tides (RSS 1.0), Garden (Atom) and Log (RSS 2.0, iLog items); bNews adds one item to the first three.</summary>
         private void WriteFeeds(bool bNews, int iLog)
         {
-            Write("harbour.xml", Rss("Harbour News", (bNews ? RssItem("Storm warning", "Wind.", "08 May 2024") : "") +
+            sfServices.Write("harbour.xml", Rss("Harbour News", (bNews ? RssItem("Storm warning", "Wind.", "08 May 2024") : "") +
                 RssItem("New pier opens", "A pier opened.", "07 May 2024") + RssItem("Ferry late again", "The ferry was late.", "06 May 2024")));
-            Write("tides.rdf", "<?xml version=\"1.0\"?><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\" xmlns=\"http://purl.org/rss/1.0/\" " +
+            sfServices.Write("tides.rdf", "<?xml version=\"1.0\"?><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\" xmlns=\"http://purl.org/rss/1.0/\" " +
                 "xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><channel rdf:about=\"urn:tides\"><title>Tide Science</title></channel>" +
                 (bNews ? "<item rdf:about=\"urn:t2\"><title>Neap tides</title><link>http://127.0.0.1/t2</link><dc:date>2024-05-09T12:00:00Z</dc:date></item>" : "") +
                 "<item rdf:about=\"urn:t1\"><title>Spring tides explained</title><link>http://127.0.0.1/t1</link><description>The moon pulls.</description>" +
                 "<dc:date>2024-05-02T12:00:00Z</dc:date></item></rdf:RDF>");
-            Write("garden.atom", "<?xml version=\"1.0\"?><feed xmlns=\"http://www.w3.org/2005/Atom\"><title>Garden Diary</title>" +
+            sfServices.Write("garden.atom", "<?xml version=\"1.0\"?><feed xmlns=\"http://www.w3.org/2005/Atom\"><title>Garden Diary</title>" +
                 (bNews ? "<entry><title>Tulips</title><id>urn:g2</id><updated>2024-05-10T08:00:00Z</updated><summary>Yellow.</summary></entry>" : "") +
                 "<entry><title>Roses in bloom</title><id>urn:g1</id><link href=\"http://127.0.0.1/g1\"/><updated>2024-05-03T08:00:00Z</updated>" +
                 "<summary>Red roses.</summary></entry></feed>");
-            Write("log.xml", Rss("Ship Log", string.Concat(Enumerable.Range(1, iLog).Select(i => RssItem("Log entry " + i.ToString("00"), "Entry " + i + ".", i + " Apr 2024")))));
-        }
-
-        private void Write(string sFile, string sText)
-        {
-            File.WriteAllText(Path.Combine(sfServices.FeedsDir, sFile), sText);
+            sfServices.Write("log.xml", Rss("Ship Log", string.Concat(Enumerable.Range(1, iLog).Select(i => RssItem("Log entry " + i.ToString("00"), "Entry " + i + ".", i + " Apr 2024")))));
         }
 
         private static string Rss(string sTitle, string sItems)
@@ -106,11 +101,11 @@ namespace BrarotecRSS.Tests
                 string sStore = PhoneSession.NewStore();
                 using (PhoneSession psPhone = new PhoneSession(sStore))
                 {
-                    Add(psPhone, "Harbour", "harbour.xml", "new folder", "Sea");
-                    Add(psPhone, "Tides", "tides.rdf", "Sea");
-                    Add(psPhone, "Garden", "garden.atom");
-                    Add(psPhone, "Broken", "broken.xml");
-                    Assert.Contains("- Log · 0 · never updated", Add(psPhone, "Log", "log.xml"));
+                    sfServices.AddByHand(psPhone, "Harbour", "harbour.xml", "new folder", "Sea");
+                    sfServices.AddByHand(psPhone, "Tides", "tides.rdf", "Sea");
+                    sfServices.AddByHand(psPhone, "Garden", "garden.atom");
+                    sfServices.AddByHand(psPhone, "Broken", "broken.xml");
+                    Assert.Contains("- Log · 0 · never updated", sfServices.AddByHand(psPhone, "Log", "log.xml"));
                 }
 
                 sAddedStore = sStore;
@@ -136,19 +131,6 @@ namespace BrarotecRSS.Tests
             }
 
             return Store(sUpdatedStore);
-        }
-
-        private string Add(PhoneSession psPhone, string sName, string sFile, string sPick = null, string sNewFolder = null)
-        {
-            psPhone.Do("bar add feeds");
-            psPhone.Do("tap add feed manually");
-            psPhone.Do("type tbName " + sName);
-            psPhone.Do("type tbUrl " + sfServices.BaseUrl + "/feeds/" + sFile);
-            if (sPick != null)
-                psPhone.Do("pick lpFolder " + sPick);
-            if (sNewFolder != null)
-                psPhone.Do("type tbFolder " + sNewFolder);
-            return psPhone.Do("bar save");
         }
 
         private static string RefreshAll(PhoneSession psPhone)

@@ -20,9 +20,9 @@ namespace BrarotecRSS.Tests
         public SubscribeTests(ServicesFixture sfFixture)
         {
             sfServices = sfFixture;
-            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "quay.xml"), Rss("Quay Notes", "Ferry late", "Tide high"));
-            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "Moor-Walks.xml"), Rss("Moor Walks", "Heather in bloom"));
-            File.WriteAllText(Path.Combine(sfServices.FeedsDir, "walks.html"),
+            sfServices.Write("quay.xml", Rss("Quay Notes", "Ferry late", "Tide high"));
+            sfServices.Write("Moor-Walks.xml", Rss("Moor Walks", "Heather in bloom"));
+            sfServices.Write("walks.html",
                 "<HTML><HEAD><TITLE>Walks</TITLE>" +
                 "<LINK REL=\"alternate\" TYPE=\"application/rss+xml\" TITLE=\"Quay Notes\" HREF=\"/feeds/quay.xml\">" +
                 "<link rel=\"stylesheet\" href=\"walks.css\">" +
@@ -34,25 +34,6 @@ namespace BrarotecRSS.Tests
         {
             return "<rss version=\"2.0\"><channel><title>" + sTitle + "</title>" + string.Concat(saItems.Select((s, i) =>
                 "<item><title>" + s + "</title><link>http://127.0.0.1/" + i + "</link><pubDate>0" + (i + 1) + " Apr 2024 10:00 GMT</pubDate></item>")) + "</channel></rss>";
-        }
-
-        private string Url(string sFile)
-        {
-            return sfServices.BaseUrl + "/feeds/" + sFile;
-        }
-
-        /// <summary>AddFeed, "add feed manually", the fields, save.</summary>
-        private string AddByHand(PhoneSession psPhone, string sName, string sFile, string sFolderPick = null, string sNewFolder = null)
-        {
-            psPhone.Do("bar add feeds");
-            psPhone.Do("tap add feed manually");
-            psPhone.Do("type tbName " + sName);
-            psPhone.Do("type tbUrl " + Url(sFile));
-            if (sFolderPick != null)
-                psPhone.Do("pick lpFolder " + sFolderPick);
-            if (sNewFolder != null)
-                psPhone.Do("type tbFolder " + sNewFolder);
-            return psPhone.Do("bar save");
         }
 
         [Fact]
@@ -70,7 +51,7 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("message: error: Please enter a URL. [ok]", psPhone.Do("bar save"));
                 Assert.Contains("[/EditFeedPage.xaml?FeedId=-1]", psPhone.Do("answer ok"));
 
-                psPhone.Do("type tbUrl " + Url("harbour.xml"));
+                psPhone.Do("type tbUrl " + sfServices.Url("harbour.xml"));
                 psPhone.Do("pick lpFolder new folder");
                 psPhone.Do("type tbFolder Sea");
                 string sScreen = psPhone.Do("bar save");
@@ -78,7 +59,7 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("- Sea ·", sScreen);
                 Assert.DoesNotContain("Please add some feeds", sScreen);
 
-                Assert.Contains("- Garden Diary ·", AddByHand(psPhone, "Garden Diary", "garden.atom"));
+                Assert.Contains("- Garden Diary ·", sfServices.AddByHand(psPhone, "Garden Diary", "garden.atom"));
             }
 
             using (PhoneSession psPhone = new PhoneSession(sStore))
@@ -86,7 +67,7 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("- Garden Diary ·", psPhone.Screen);
                 Assert.Contains("- Harbour News ·", psPhone.Do("tap Sea"));
                 string sScreen = psPhone.Do("hold Harbour News / edit feed");
-                Assert.Contains("[tbUrl: " + Url("harbour.xml") + "]", sScreen);
+                Assert.Contains("[tbUrl: " + sfServices.Url("harbour.xml") + "]", sScreen);
                 Assert.Contains("lpFolder: < Sea >", sScreen);
             }
         }
@@ -97,12 +78,12 @@ namespace BrarotecRSS.Tests
             string sStore = PhoneSession.NewStore();
             using (PhoneSession psPhone = new PhoneSession(sStore))
             {
-                AddByHand(psPhone, "Harbour News", "harbour.xml");
-                AddByHand(psPhone, "Garden Diary", "garden.atom");
+                sfServices.AddByHand(psPhone, "Harbour News", "harbour.xml");
+                sfServices.AddByHand(psPhone, "Garden Diary", "garden.atom");
 
                 Assert.Contains("[/EditFeedPage.xaml?FeedId=2]", psPhone.Do("hold Garden Diary / edit feed"));
                 psPhone.Do("type tbName Quay Notes");
-                psPhone.Do("type tbUrl " + Url("quay.xml"));
+                psPhone.Do("type tbUrl " + sfServices.Url("quay.xml"));
                 psPhone.Do("pick lpFolder new folder");
                 psPhone.Do("type tbFolder Sea");
                 psPhone.Do("pick lpLanguage French");
@@ -124,7 +105,7 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("- Quay Notes ·", psPhone.Do("tap Sea"));
                 Assert.Contains("- Harbour Log ·", psPhone.Screen);
                 string sScreen = psPhone.Do("hold Quay Notes / edit feed");
-                Assert.Contains("[tbUrl: " + Url("quay.xml") + "]", sScreen);
+                Assert.Contains("[tbUrl: " + sfServices.Url("quay.xml") + "]", sScreen);
                 Assert.Contains("lpFolder: < Sea >", sScreen);
                 Assert.Contains("lpLanguage: < French >", sScreen);
             }
@@ -136,10 +117,10 @@ namespace BrarotecRSS.Tests
             string sStore = PhoneSession.NewStore();
             using (PhoneSession psPhone = new PhoneSession(sStore))
             {
-                AddByHand(psPhone, "Quay Notes", "quay.xml", "new folder", "Sea");
-                AddByHand(psPhone, "Moor Walks", "Moor-Walks.xml", "Sea");
-                AddByHand(psPhone, "Garden Diary", "garden.atom");
-                AddByHand(psPhone, "Harbour News", "harbour.xml");
+                sfServices.AddByHand(psPhone, "Quay Notes", "quay.xml", "new folder", "Sea");
+                sfServices.AddByHand(psPhone, "Moor Walks", "Moor-Walks.xml", "Sea");
+                sfServices.AddByHand(psPhone, "Garden Diary", "garden.atom");
+                sfServices.AddByHand(psPhone, "Harbour News", "harbour.xml");
                 psPhone.Do("bar update");
                 Assert.Equal(3, Directory.GetFiles(sStore, "Item*.dat", SearchOption.AllDirectories).Length);
 
@@ -183,8 +164,8 @@ namespace BrarotecRSS.Tests
                 psPhone.Do("enter");
                 string sScreen = psPhone.Do("wait feeds found");
                 Assert.Contains("2 feeds found", sScreen);
-                Assert.Contains("- Quay Notes · " + Url("quay.xml"), sScreen);
-                Assert.Contains("- Moor Walks · " + Url("Moor-Walks.xml"), sScreen);
+                Assert.Contains("- Quay Notes · " + sfServices.Url("quay.xml"), sScreen);
+                Assert.Contains("- Moor Walks · " + sfServices.Url("Moor-Walks.xml"), sScreen);
 
                 sScreen = psPhone.Do("tap Moor Walks");
                 Assert.Contains("[/MainPage.xaml]", sScreen);
