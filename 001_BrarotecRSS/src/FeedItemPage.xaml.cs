@@ -1186,6 +1186,7 @@ namespace BrarotecRSS
             CloseLists();
 
             fiItem.IsRead = !fiItem.IsRead;
+            App.MainView.UpdateUnreadCountNeeded = true;
             if (fiItem.IsRead)
             {
                 if (App.MainView.GoogleReaderMode)

@@ -3607,7 +3607,7 @@ namespace BrarotecRSS
 					{
 						sMessage = MiveRex.Resource.MarkAllReadAreYouSureListReader;
 					}
-					else if (!string.IsNullOrEmpty(App.MainView.SelectedCategory))
+					else if (!string.IsNullOrEmpty(sCat2))
 					{
 						sMessage = MiveRex.Resource.MarkAllReadAreYouSureCategory;
 					}

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Runtime.CompilerServices;
@@ -48,6 +49,12 @@ namespace Microsoft.Phone
         /// <summary>Starts the UI thread, makes the app, raises Launching and opens the first page.</summary>
         public static void Launch(Func<Application> createApp, string page)
         {
+            // A phone always has a display language: a machine with none (the invariant culture) gets en-US.
+            if (CultureInfo.CurrentCulture.Name == "" && CultureInfo.CurrentUICulture.Name == "")
+            {
+                CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = new CultureInfo("en-US");
+            }
+
             Dispatcher.UI.Start();
             Dispatcher.UI.Invoke(() =>
             {

@@ -117,7 +117,7 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("browser: Storm page.", Do(psPhone, "tap Storm warning", "bar open link"));
                 Assert.Contains("browser: Tide page text.", psPhone.Do("link Tide page"));
                 Assert.Contains("browser: Storm page.", psPhone.Do("back"));
-                Assert.Contains(Lines("Storm warning", "05/08/2024 - Quay", "browser: Wind."), psPhone.Do("back"));
+                Assert.Contains(Lines("Storm warning", "5/8/2024 - Quay", "browser: Wind."), psPhone.Do("back"));
                 Assert.Contains("[/FeedPage.xaml?FeedId=", psPhone.Do("back"));
 
                 // A link of the summary from the site's root is read against the feed's address.
@@ -158,7 +158,7 @@ namespace BrarotecRSS.Tests
                 // Each sound shows once, on the screen read after it began to play.
                 string sScreens = Do(psPhone, "back", "tap all", "tap Storm warning", "bar play media", "tap read article") +
                     psPhone.Do("wait | read article | next (disabled)");
-                Assert.Contains(Lines("Ferry late", "05/05/2024 - Quay", "browser: Late."), sScreens);
+                Assert.Contains(Lines("Ferry late", "5/5/2024 - Quay", "browser: Late."), sScreens);
                 Assert.Equal(new[] { "0.3 s of speech (4800 bytes)", "1.4 s of speech (22080 bytes)", "0.2 s of speech (3840 bytes)", "0.3 s of speech (4800 bytes)" },
                     Regex.Matches(sScreens, "opened: sound: (.*)").Select(m => m.Groups[1].Value.Trim()));
 

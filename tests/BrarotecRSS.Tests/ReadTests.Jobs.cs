@@ -28,7 +28,13 @@ namespace BrarotecRSS.Tests
                 psPhone.Do("hold Log entry 25 / mark read");
                 psPhone.Do("tap Roses in bloom");
                 psPhone.Do("bar pin item");
+                psPhone.Do("back");
+                Assert.Contains("- Garden · 0 ·", psPhone.Do("tap feeds"));
+                psPhone.Do("tap all");
+                psPhone.Do("tap Roses in bloom");
                 Assert.Contains("... mark read | unpin item", psPhone.Do("bar mark unread"));
+                psPhone.Do("back");
+                Assert.Contains("- Garden · 1 ·", psPhone.Do("tap feeds"));
             }
 
             using (PhoneSession psPhone = new PhoneSession(sStore))
@@ -50,6 +56,8 @@ namespace BrarotecRSS.Tests
             {
                 Assert.Contains("mark all items in this feed as read", psPhone.Do("hold Garden / all read"));
                 Assert.Contains("- Garden · 1 ·", psPhone.Do("answer cancel"));
+                Assert.Contains("mark all items in this folder as read", psPhone.Do("hold Sea / all read"));
+                psPhone.Do("answer cancel");
                 psPhone.Do("tap Log");
                 Assert.Contains("mark all items in this feed as read", psPhone.Do("bar all read"));
                 Assert.DoesNotContain(Rows(psPhone.Do("answer ok")), s => s.EndsWith("unread"));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -76,7 +77,7 @@ namespace BrarotecRSS.Tests
         public void EditFeed_FromTheRowMenuAndFromFeedPage_StoresNameAddressFolderAndLanguage()
         {
             string sStore = PhoneSession.NewStore();
-            using (PhoneSession psPhone = new PhoneSession(sStore))
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, new Dictionary<string, string> { { "LC_ALL", "C.UTF-8" } }))
             {
                 sfServices.AddByHand(psPhone, "Harbour News", "harbour.xml");
                 sfServices.AddByHand(psPhone, "Garden Diary", "garden.atom");
@@ -108,6 +109,8 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("[tbUrl: " + sfServices.Url("quay.xml") + "]", sScreen);
                 Assert.Contains("lpFolder: < Sea >", sScreen);
                 Assert.Contains("lpLanguage: < French >", sScreen);
+                psPhone.Do("back");
+                Assert.Contains("lpLanguage: < English (United States) >", psPhone.Do("hold Harbour Log / edit feed"));
             }
         }
 
