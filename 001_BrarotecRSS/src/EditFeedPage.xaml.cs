@@ -75,7 +75,8 @@ namespace BrarotecRSS
       {
         Tombstone.SaveStateSetting("FeedEditName", base.State, tbName.Text);
         Tombstone.SaveStateSetting("FeedEditUrl", base.State, tbUrl.Text);
-        Tombstone.SaveStateSetting("FeedEditFolder", base.State, tbFolder.Text);
+        Tombstone.SaveStateSetting("FeedEditFolder", base.State, lpFolder.SelectedItem as string);
+        Tombstone.SaveStateSetting("FeedEditNewFolder", base.State, tbFolder.Text);
         Tombstone.SaveStateSetting("FeedEditId", base.State, iFeedId);
         Tombstone.SaveStateSetting("FeedEditEdit", base.State, bEdit);
 
@@ -96,6 +97,7 @@ namespace BrarotecRSS
       // missing, the page rebuilds from the query string.
       if (Tombstone.GetStateSetting("FeedEditName", base.State, out sFeedName) && Tombstone.GetStateSetting("FeedEditUrl", base.State, out sFeedUrl)
         && Tombstone.GetStateSetting("FeedEditFolder", base.State, out sSavedFolder)
+        && Tombstone.GetStateSetting("FeedEditNewFolder", base.State, out sTemp)
         && Tombstone.GetStateSetting("FeedEditId", base.State, out iFeedId)
         && Tombstone.GetStateSetting("FeedEditEdit", base.State, out bEdit)
           && Tombstone.GetFocus(this, "FocusedElement", base.State)
@@ -105,6 +107,7 @@ namespace BrarotecRSS
 
         tbName.Text = sFeedName;
         tbUrl.Text = sFeedUrl;
+        tbFolder.Text = sTemp;
 
         sFeedFolder = sSavedFolder;
 

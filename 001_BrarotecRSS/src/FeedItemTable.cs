@@ -275,8 +275,8 @@ namespace BrarotecRSS
         }
 
         /// <summary>
-        /// Adds a single new item. The ID is obtained before the locks are taken. Two concurrent
-        /// Inserts can therefore receive the same ID.
+        /// Adds a single new item. The ID is obtained under the table lock, so two concurrent
+        /// Inserts receive different IDs.
         /// </summary>
         public bool Insert(FeedItem fiItem)
         {
@@ -284,7 +284,6 @@ namespace BrarotecRSS
                 return false;
 
             FeedItemIndex fiiNew = new FeedItemIndex(fiItem, -1);
-            fiiNew.FeedItemId = this.GetAvailableId();
 
             lock (fiItem)
             {
@@ -293,6 +292,7 @@ namespace BrarotecRSS
                     if (this.Shutdown)
                         return false;
 
+                    fiiNew.FeedItemId = this.GetAvailableId();
                     fiItem.Id = fiiNew.FeedItemId;
                     this.fiilIndexes.Add(fiiNew);
                     this.fiilIndexes.Sort();

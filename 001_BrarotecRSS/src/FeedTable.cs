@@ -217,17 +217,6 @@ namespace BrarotecRSS
             }
 
             FeedIndex fiTemp = new FeedIndex(fFeed);
-            // The id is chosen before the table lock is taken, so two concurrent inserts can
-            // receive the same id.
-            fiTemp.FeedId = this.GetAvailableId();
-            if (String.IsNullOrEmpty(fFeed.SortPos) == true)
-            {
-                // A missing sort position defaults to the id padded to five digits, e.g. id 7
-                // becomes "00007", so new feeds sort by id. Ids above 99999 get more digits and no
-                // longer sort in numeric order as strings.
-                fFeed.SortPos = fiTemp.FeedId.ToString("00000");
-            }
-            fiTemp.SortPos = fFeed.SortPos;
 
             lock (fFeed)
             {
@@ -237,6 +226,17 @@ namespace BrarotecRSS
                     {
                         return false;
                     }
+                    // The id is chosen under the table lock, so two concurrent inserts receive
+                    // different ids.
+                    fiTemp.FeedId = this.GetAvailableId();
+                    if (String.IsNullOrEmpty(fFeed.SortPos) == true)
+                    {
+                        // A missing sort position defaults to the id padded to five digits, e.g.
+                        // id 7 becomes "00007", so new feeds sort by id. Ids above 99999 get more
+                        // digits and no longer sort in numeric order as strings.
+                        fFeed.SortPos = fiTemp.FeedId.ToString("00000");
+                    }
+                    fiTemp.SortPos = fFeed.SortPos;
                     // The feed's Id must be set before SaveFeed, because SaveFeed builds the
                     // folder name from fFeed.Id.
                     fFeed.Id = fiTemp.FeedId;

@@ -1054,8 +1054,10 @@ namespace BrarotecRSS
 
 			bSoundStopped = false;
 			// The worker polls every 100 ms until the clip's estimated end (dtPlayStop) or until
-			// StopSound sets bSoundStopped. When stopped early, sMore is set to null so
-			// PlaySoundComplete does not continue reading the rest.
+			// StopSound sets bSoundStopped or releases this clip, as the next PlaySound does. When
+			// stopped early, sMore is set to null so PlaySoundComplete does not continue reading
+			// the rest.
+			SoundEffect seClip = seSound;
 			ThreadPool.QueueUserWorkItem((args) =>
 			{
 				if (!bSoundStopped)
@@ -1063,14 +1065,14 @@ namespace BrarotecRSS
 					while (PlayingSound())
 					{
 						Thread.Sleep(100);
-						if (bSoundStopped)
+						if (bSoundStopped || seClip.IsDisposed)
 						{
 							break;
 						}
 					}
 				}
 
-				if (bSoundStopped)
+				if (bSoundStopped || seClip.IsDisposed)
 				{
 					sMore = null;
 				}
@@ -2414,10 +2416,18 @@ namespace BrarotecRSS
 			if ((!string.IsNullOrEmpty(fCurFeed.CategoryName)) &&
 				(fCurFeed.CategoryName.Equals(SelectedCategory, StringComparison.CurrentCultureIgnoreCase)))
 			{
-				// Within a category, the feed is sent to the end of the whole list, not only to
-				// the end of its category.
+				// Within a category, the feed is sent to the end of its category, which may also
+				// be the end of the whole list.
+				iEndFeed = FindLastCategoryFeed(fCurFeed);
 				SortedFeeds.Remove(fCurFeed);
-				SortedFeeds.Add(fCurFeed);
+				if (iEndFeed == -1)
+				{
+					SortedFeeds.Add(fCurFeed);
+				}
+				else
+				{
+					SortedFeeds.Insert(iEndFeed, fCurFeed);
+				}
 			}
 			else
 			{
@@ -2428,7 +2438,9 @@ namespace BrarotecRSS
 				}
 
 				sCategory = SortedFeeds[iEndFeed].CategoryName;
-				for (int i = iEndFeed; i < SortedFeeds.Count; i--, i++)
+				// Each block feed goes to the end and the next one moves up into slot i; the
+				// moved feeds are not visited again, so a block already at the end stops.
+				for (int i = iEndFeed, iEnd = SortedFeeds.Count; i < iEnd; iEnd--)
 				{
 					if (!SortedFeeds[i].CategoryName.Equals(sCategory, StringComparison.CurrentCultureIgnoreCase))
 					{

@@ -130,6 +130,14 @@ namespace BrarotecRSS.Tests
             Assert.False(bOpened);
             Assert.True(mreDone.Wait(10000), "rebuild did not complete");
             Assert.True(riaResult.IndexesRebuilt, riaResult.Error?.ToString());
+
+            // The clean-up after a failed rebuild keeps every stored item whose feed is kept, also
+            // those whose ids are no feed's id.
+            mreDone.Reset();
+            fdDamaged.OnDeleteInvalidIndexesComplete += (s, e) => { riaResult = e; mreDone.Set(); };
+            Store.Ui(() => fdDamaged.DeleteInvalidIndexes());
+            Assert.True(mreDone.Wait(10000), "clean-up did not complete");
+            Assert.True(riaResult.IndexesRebuilt, riaResult.Error?.ToString());
             fdDamaged.Shutdown();
 
             IFeedDatabase fdDatabase = Store.Open();

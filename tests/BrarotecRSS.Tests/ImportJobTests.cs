@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using BrarotecRSS.Syndication;
 using Xunit;
@@ -183,6 +185,29 @@ namespace BrarotecRSS.Tests
             using (PhoneSession psPhone = new PhoneSession(sStore, null, dSettings))
                 Assert.Contains("- Harbour News ·", psPhone.Do("tap Sea"));
 
+            Directory.Delete(sStore, true);
+        }
+
+        [Fact]
+        public void ImportGoogleReader_FromAServerThatDoesNotAnswer_GivesUpAfterItsTimeOut()
+        {
+            // A listener that accepts no connection: the sign-in request waits for an answer.
+            TcpListener tlSilent = new TcpListener(IPAddress.Loopback, 0);
+            tlSilent.Start();
+            string sStore = PhoneSession.NewStore();
+            using (PhoneSession psPhone = new PhoneSession(sStore, null, new Dictionary<string, string> { { "BRAROTECRSS_GOOGLE", "http://127.0.0.1:" + ((IPEndPoint)tlSilent.LocalEndpoint).Port } }))
+            {
+                psPhone.Do("bar add feeds");
+                psPhone.Do("tap import from google reader");
+                psPhone.Do("type tbEmail ann@example.org");
+                psPhone.Do("type pbPassword secret");
+                Assert.Contains("bar: import (disabled)", psPhone.Do("bar import"));
+                string sScreen = psPhone.Do("wait login failed");
+                Assert.Contains("message: Google Reader login failed.", sScreen);
+                Assert.Contains("bar: import | cancel", sScreen);
+            }
+
+            tlSilent.Stop();
             Directory.Delete(sStore, true);
         }
 

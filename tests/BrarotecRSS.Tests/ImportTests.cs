@@ -255,5 +255,26 @@ namespace BrarotecRSS.Tests
                                  "Garden Diary|" + sfServices.BaseUrl + "/feeds/garden.atom|" },
                 ((List<Feed>)greaFeeds.Return).Select(f => f.Name + "|" + f.Url + "|" + f.CategoryName));
         }
+
+        [Fact]
+        public void GoogleReader_ARequestMadeBeforeSignInOrRefusedForAnOldSignIn_IsSentAgainAfterSignIn()
+        {
+            // Neither reader has an OnLoggedIn handler: the sign-in the request starts is its own.
+            GoogleReaderEventArgs greaQueued = null, greaRefused = null;
+            GoogleReader grQueued = new GoogleReader { User = "ann@example.org", Password = "secret" };
+            GoogleReader grRefused = new GoogleReader("ann@example.org", "secret", "old-auth", "old-token");
+            grQueued.OnFeedsReceived += (s, e) => greaQueued = e;
+            grRefused.OnFeedsReceived += (s, e) => greaRefused = e;
+
+            grQueued.GetFeeds(false);
+            grRefused.GetFeeds(false);
+            Store.WaitUntil(() => greaQueued != null && greaRefused != null, "both subscription lists");
+
+            Assert.Equal(2, ((List<Feed>)greaQueued.Return).Count);
+            Assert.Equal(2, ((List<Feed>)greaRefused.Return).Count);
+            Assert.True(grRefused.IsLoggedIn);
+            // The new write token as the server wrote it, with no line end taken along.
+            Assert.Matches("^[0-9A-F]{48}\\z", grRefused.Token);
+        }
     }
 }

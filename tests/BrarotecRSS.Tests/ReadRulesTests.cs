@@ -100,9 +100,18 @@ namespace BrarotecRSS.Tests
             Assert.Equal(new[] { fA.Id, -1, fX.Id, -1 }, new[] { App.MainView.GetNextFeedId(fB), App.MainView.GetNextFeedId(fA),
                 App.MainView.GetNextFeedId(fY), App.MainView.GetPrevFeedId(fY) });
 
+            // To the bottom inside a folder is to the end of that folder, not of the whole list.
+            Store.Ui(() =>
+            {
+                App.MainView.SelectedCategory = "Sea";
+                App.MainView.MoveFeedBottom(fB);
+                App.MainView.SelectedCategory = string.Empty;
+            });
+            Assert.Equal(new[] { "A", "B", "Y", "X" }, Names(App.MainView.SortedFeeds));
+
             Store.Close();
             Store.Open();
-            Assert.Equal(new[] { "B", "A", "Y", "X" }, Names(App.MainView.SortedFeeds));
+            Assert.Equal(new[] { "A", "B", "Y", "X" }, Names(App.MainView.SortedFeeds));
             Assert.Equal(new[] { "00000", "00001", "00002", "00003" }, App.MainView.SortedFeeds.Select(f => f.SortPos));
         }
     }

@@ -117,6 +117,10 @@ namespace BrarotecRSS.Tests
                 psPhone.Do("bar move up");
                 psPhone.Do("tap Sea");
                 Assert.Equal(new[] { "Log", "Garden", "Broken", "Sea" }, Heads(psPhone.Do("bar move to bottom"), 1));
+                // A folder of two feeds that is already at the bottom stays there.
+                Task<string> tBottom = Task.Run(() => psPhone.Do("bar move to bottom"));
+                Assert.True(tBottom.Wait(30000), "moving the last folder to the bottom hung");
+                Assert.Equal(new[] { "Log", "Garden", "Broken", "Sea" }, Heads(tBottom.Result, 1));
                 psPhone.Do("tap Log");
                 psPhone.Do("bar move down");
                 Assert.Contains("bar: add feeds", psPhone.Do("bar save"));

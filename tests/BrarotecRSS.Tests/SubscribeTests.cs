@@ -70,6 +70,9 @@ namespace BrarotecRSS.Tests
                 string sScreen = psPhone.Do("hold Harbour News / edit feed");
                 Assert.Contains("[tbUrl: " + sfServices.Url("harbour.xml") + "]", sScreen);
                 Assert.Contains("lpFolder: < Sea >", sScreen);
+                // The picked folder outlives a switch to another app and back.
+                psPhone.Do("leave");
+                Assert.Contains("lpFolder: < Sea >", psPhone.Do("return"));
             }
         }
 

@@ -1087,8 +1087,8 @@ namespace BrarotecRSS.Syndication
 					return;
 				}
 
-				// The token is stored as the body exactly as read.
-				Token = sContent;
+				// The token is stored without the line end that a plain-text body is read with.
+				Token = sContent.Trim();
 				if (OnLoggedIn != null)
 				{
 					OnLoggedIn(this, new GoogleReaderEventArgs
@@ -1097,9 +1097,9 @@ namespace BrarotecRSS.Syndication
 						Error = null,
 						Tag = ((GoogleReaderState)iarResult.AsyncState).Tag
 					});
-					// The queued request is replayed only when an OnLoggedIn handler is attached.
-					GetPendingRequest();
 				}
+				// The queued request is replayed whether or not an OnLoggedIn handler is attached.
+				GetPendingRequest();
 
 				if (OnProcessComplete != null)
 					OnProcessComplete(this, new ProcessingEventArgs("Login"));
@@ -1809,7 +1809,8 @@ namespace BrarotecRSS.Syndication
 						if (grrNewRequest.Parameters == null ||
 							grrNewRequest.Parameters.Length < 3 ||
 							!(grrNewRequest.Parameters[0] is string) ||
-							!(grrNewRequest.Parameters[1] is string) ||
+							(grrNewRequest.Parameters[1] != null &&
+							!(grrNewRequest.Parameters[1] is string)) ||
 							!(grrNewRequest.Parameters[2] is int))
 						{
 							grrNewRequest = null;
@@ -1824,8 +1825,10 @@ namespace BrarotecRSS.Syndication
 							grrNewRequest.Parameters.Length < 5 ||
 							!(grrNewRequest.Parameters[0] is string) ||
 							!(grrNewRequest.Parameters[1] is string) ||
-							!(grrNewRequest.Parameters[2] is string) ||
-							!(grrNewRequest.Parameters[3] is string) ||
+							(grrNewRequest.Parameters[2] != null &&
+							!(grrNewRequest.Parameters[2] is string)) ||
+							(grrNewRequest.Parameters[3] != null &&
+							!(grrNewRequest.Parameters[3] is string)) ||
 							!(grrNewRequest.Parameters[4] is bool))
 						{
 							grrNewRequest = null;
@@ -1845,7 +1848,8 @@ namespace BrarotecRSS.Syndication
 							!(grrNewRequest.Parameters[0] is string) ||
 							(grrNewRequest.Parameters[1] != null &&
 							!(grrNewRequest.Parameters[1]  is string)) ||
-							!(grrNewRequest.Parameters[2] is string) ||
+							(grrNewRequest.Parameters[2] != null &&
+							!(grrNewRequest.Parameters[2] is string)) ||
 							!(grrNewRequest.Parameters[3] is int))
 						{
 							grrNewRequest = null;
@@ -2090,13 +2094,15 @@ namespace BrarotecRSS.Syndication
 						IsCaptchaNeeded = true;
 					}
 
-					// A retry moves the current request to pending and drops both credentials.
-					// Login then runs, and on success GetTokenCallback replays the request.
+					// A retry moves the current request to pending, ready as a request parked
+					// before sign-in is, and drops both credentials. Login then runs, and on
+					// success GetTokenCallback replays the request.
 					if (bRetry)
 					{
 						RdsDebug.Log("GetResponse: WebException - Authorization error trying to login and reprocess...");
 						grrPendingRequest = grrCurrentRequest;
 						grrCurrentRequest = null;
+						grrPendingRequest.State = GoogleReaderRequestState.Ready;
 						Auth = null;
 						Token = null;
 						Login(null);
@@ -2114,7 +2120,9 @@ namespace BrarotecRSS.Syndication
 			}
 			finally
 			{
-				grrCurrentRequest.State = GoogleReaderRequestState.Complete;
+				// An aborted request, or a failed re-login, leaves no current request.
+				if (grrCurrentRequest != null)
+					grrCurrentRequest.State = GoogleReaderRequestState.Complete;
 				RdsDebug.Log("GoogleReader.GetResponse: Complete.");
 			}
 			return 1;
