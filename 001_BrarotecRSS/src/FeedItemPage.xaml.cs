@@ -1573,7 +1573,10 @@ namespace BrarotecRSS
             {
                 App.MainView.ContinuousRead = false;
                 UpdatePlayButton();
-                abbPlayMedia.IconUri = new Uri("/Images/appbar.play.png", UriKind.Relative);
+                if (abbPlayMedia != null)
+                {
+                    abbPlayMedia.IconUri = new Uri("/Images/appbar.play.png", UriKind.Relative);
+                }
             }
 
             App.MainView.CancelSpeak();

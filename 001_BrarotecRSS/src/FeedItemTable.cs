@@ -172,10 +172,8 @@ namespace BrarotecRSS
             lock (this)
             {
                 this.fiilIndexes.Sort();
-                this.SaveIndex();
+                return this.SaveIndex();
             }
-
-            return true;
         }
 
         /// <summary>
@@ -389,9 +387,9 @@ namespace BrarotecRSS
                 if (fiiFind == null)
                     return false;
 
-                // This compares the item's Id with the entry's FeedId, not FeedId with FeedId.
+                // The sort inputs are the date and the item id, as in FeedItemIndex.CompareTo.
                 if (fiItem.Date != fiiFind.Date ||
-                    fiItem.Id != fiiFind.FeedId)
+                    fiItem.Id != fiiFind.FeedItemId)
                 {
                     bSort = true;
                 }

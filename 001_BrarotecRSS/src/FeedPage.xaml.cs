@@ -55,10 +55,11 @@ namespace BrarotecRSS
         /// </summary>
         private void bwWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            // This is checked once at the start only; a cancel that arrives while item settings
-            // load is passed on through the worker argument.
+            // This is checked at the start; a cancel that arrives while item settings load is
+            // passed on through the worker argument, and either one marks the run cancelled.
             if (bwWorker.CancellationPending)
             {
+                e.Cancel = true;
                 return;
             }
 
@@ -68,6 +69,7 @@ namespace BrarotecRSS
             {
                 App.MainView.GetItemSettings(fFeed.Id, bwWorker);
             }
+            e.Cancel = bwWorker.CancellationPending;
         }
 
 

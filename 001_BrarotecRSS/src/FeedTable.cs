@@ -11,8 +11,8 @@ namespace BrarotecRSS
 {
     /// <summary>
     /// Keeps the sorted index of subscribed feeds in FeedIndex.dat, with each feed's settings
-    /// stored separately as Feed{id}/Settings.dat. Most mutations lock this instance, but
-    /// GetAvailableId, GetIndex and WriteDebug lock the list instead, so the two groups do not
+    /// stored separately as Feed{id}/Settings.dat. Most mutations and GetAvailableId lock this
+    /// instance, but GetIndex and WriteDebug lock the list instead, so the two groups do not
     /// exclude each other.
     /// </summary>
     public class FeedTable
@@ -168,9 +168,8 @@ namespace BrarotecRSS
                 // The list is sorted before saving so the file stays in FeedIndex order after
                 // entries are appended unsorted during a rebuild.
                 this.filIndexes.Sort();
-                this.SaveIndex();
+                return this.SaveIndex();
             }
-            return true;
         }
         //-------------------------------------------------------------
 
@@ -183,8 +182,9 @@ namespace BrarotecRSS
         public int GetAvailableId()
         {
             // Returns the smallest positive id not in use, e.g. ids 1, 2, 4 give 3, and ids 1, 2,
-            // 3 give 4. An empty table gives 1.
-            lock (this.filIndexes)
+            // 3 give 4. An empty table gives 1. It takes the lock that Insert and Delete hold while
+            // they change the list.
+            lock (this)
             {
                 if (this.Shutdown == true)
                 {
@@ -217,6 +217,7 @@ namespace BrarotecRSS
             }
 
             FeedIndex fiTemp = new FeedIndex(fFeed);
+            bool bSaved;
 
             lock (fFeed)
             {
@@ -245,12 +246,12 @@ namespace BrarotecRSS
                     // The list is kept sorted before every save, so the on-disk index stays
                     // ordered.
                     this.filIndexes.Sort();
-                    this.SaveIndex();
-                    this.SaveFeed(fFeed);
+                    bSaved = this.SaveIndex();
+                    bSaved = this.SaveFeed(fFeed) && bSaved;
                 }
             }
             RdsDebug.Log("FeedTable.Insert: Complete.");
-            return true;
+            return bSaved;
         }
         //-------------------------------------------------------------
 

@@ -194,7 +194,7 @@ namespace BrarotecRSS
             // See how long it has been since the last request started
             if (grReader != null && grReader.IsBusy)
             {
-                if ((DateTime.Now - dtRequestStart).TotalSeconds > 0)
+                if ((DateTime.Now - dtRequestStart) >= dtTimer.Interval)
                 {
                     // Timeout
                     dtTimer.Stop();

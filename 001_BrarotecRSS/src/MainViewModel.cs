@@ -1190,8 +1190,6 @@ namespace BrarotecRSS
 			{
 				if (!seiSoundInst.IsDisposed)
 				{
-					seiSoundInst = seSound.CreateInstance();
-
 					if (seiSoundInst.State == SoundState.Playing)
 					{
 						seiSoundInst.Stop();

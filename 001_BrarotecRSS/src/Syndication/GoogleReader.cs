@@ -1940,6 +1940,10 @@ namespace BrarotecRSS.Syndication
 							if (OnMarkedAllRead != null)
 								OnMarkedAllRead(this, greaArgs);
 							break;
+						case GoogleReaderRequestType.EditFeed:
+							if (OnEditFeedComplete != null)
+								OnEditFeedComplete(this, greaArgs);
+							break;
 						default:
 							grrPendingRequest = null;
 							return false;

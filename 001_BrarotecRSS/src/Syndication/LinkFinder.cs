@@ -83,7 +83,7 @@ namespace BrarotecRSS.Syndication
 
 					if (Parsing.IsYoutubeLink(ml.Url))
 					{
-						string sText = Regex.Replace(sElement, "\\s*<.*?>\\s*", "", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+						string sText = Regex.Replace(sElement, "\\s*<.*?>\\s*", "", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
 						ml.Name = Parsing.DecodeUnicode(Parsing.UnescapeHtml(sText));
 
 						if (string.IsNullOrEmpty(ml.Name))
@@ -117,7 +117,7 @@ namespace BrarotecRSS.Syndication
 		// Replaces each matching element whose source is a youtube link by a linked preview image
 		private static string ReplaceYoutubeElements(string sHtml, string sPattern)
 		{
-			MatchCollection mcElements = Regex.Matches(sHtml, sPattern, RegexOptions.IgnoreCase | RegexOptions.Multiline);
+			MatchCollection mcElements = Regex.Matches(sHtml, sPattern, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
 
 			foreach (Match mElement in mcElements)
 			{
