@@ -1467,8 +1467,9 @@ namespace BrarotecRSS
                 return;
             }
 
-            // Related-content URLs use the same {0} link and {1} title format as share links.
-            sShareCompleteUri = string.Format(sShareUri, Uri.EscapeDataString(fiItem.Link), Uri.EscapeDataString(fiItem.Title));
+            // Related-content URLs use the same {0} link and {1} title format as share links. An
+            // item without a link still searches its title.
+            sShareCompleteUri = string.Format(sShareUri, Uri.EscapeDataString(fiItem.Link ?? string.Empty), Uri.EscapeDataString(fiItem.Title));
 
             if (Uri.TryCreate(sShareCompleteUri, UriKind.Absolute, out uriUri) == true)
             {

@@ -2946,6 +2946,7 @@ namespace BrarotecRSS
 					fiNextItem = FeedDatabase.Select(iMaxFeedId);
 					if (fiNextItem != null)
 					{
+						fiNextItem.PropertyChanged += new PropertyChangedEventHandler(fFeed_ItemPropertyChanged);
 						UnreadItems.Add(fiNextItem);
 						UnreadItems.Sort();
 					}

@@ -205,8 +205,8 @@ namespace BrarotecRSS
         }
 
         /// <summary>
-        /// Timeouts and errors are shown through the Dispatcher because this handler may run off
-        /// the UI thread. Searching is cleared on every path, including failure.
+        /// Timeouts, errors and the found feeds are shown through the Dispatcher because this
+        /// handler may run off the UI thread. Searching is cleared on every path, including failure.
         /// </summary>
         private void fiImport_FeedImportComplete(object sender, FeedImportCompleteEventArgs e)
         {
@@ -226,13 +226,16 @@ namespace BrarotecRSS
             }
             else
             {
-                foreach (FeedProperties feedFound in e.Feeds)
+                this.Dispatcher.BeginInvoke(delegate()
                 {
-                    SelectSubscribed(feedFound);
-                    FoundFeeds.Add(feedFound);
-                }
+                    foreach (FeedProperties feedFound in e.Feeds)
+                    {
+                        SelectSubscribed(feedFound);
+                        FoundFeeds.Add(feedFound);
+                    }
 
-                NotifyPropertyChanged("FoundFeeds");               
+                    NotifyPropertyChanged("FoundFeeds");               
+                });
             }
 
             Searching = false;

@@ -13,7 +13,7 @@ namespace BrarotecRSS.Tests
         [Fact]
         public void MarkFromTheRowMenusAndTheArticleMenu_IsStoredAndOutlivesARestart()
         {
-            string sStore = Updated();
+            string sStore = Updated(), sFerry;
             using (PhoneSession psPhone = new PhoneSession(sStore))
             {
                 psPhone.Do("tap Sea");
@@ -21,6 +21,8 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("menu: mark read | pin item", psPhone.Do("hold Ferry late again"));
                 psPhone.Do("choose mark read");
                 Assert.EndsWith("unread · starred", Row(psPhone.Do("hold New pier opens / pin item"), "New pier opens"));
+                sFerry = Regex.Match(psPhone.Do("tap Ferry late again"), @"FeedItemId=\d+").Value;
+                psPhone.Do("back");
                 Assert.Contains("- Harbour · 1 ·", psPhone.Do("back"));
                 psPhone.Do("back");
 
@@ -37,10 +39,16 @@ namespace BrarotecRSS.Tests
                 Assert.Contains("- Garden · 1 ·", psPhone.Do("tap feeds"));
             }
 
+            // A read item opened by the unread list's address, as after a restore, keeps its new mark.
+            using (PhoneSession psPhone = new PhoneSession(sStore, "/FeedItemPage.xaml?FeedCollection=unread&" + sFerry))
+            {
+                Assert.Contains("... mark unread | unpin item", psPhone.Do("bar pin item"));
+            }
+
             using (PhoneSession psPhone = new PhoneSession(sStore))
             {
                 Assert.Equal(new[] { "Sea · 2", "Garden · 1", "Broken · 0", "Log · 24" }, Heads(psPhone.Screen, 2));
-                Assert.Equal(new[] { "New pier opens", "Roses in bloom" }, Heads(psPhone.Do("tap starred"), 1));
+                Assert.Equal(new[] { "New pier opens", "Ferry late again", "Roses in bloom" }, Heads(psPhone.Do("tap starred"), 1));
                 string sAll = psPhone.Do("tap all");
                 Assert.DoesNotContain("unread", Row(sAll, "Ferry late again"));
                 Assert.DoesNotContain("unread", Row(sAll, "Log entry 25"));

@@ -2060,7 +2060,10 @@ namespace BrarotecRSS.Syndication
 				hwrResponse = wexException.Response as HttpWebResponse;
 				try
 				{
-					sResult = new StreamReader(hwrResponse.GetResponseStream()).ReadToEnd();
+					using (StreamReader srError = new StreamReader(hwrResponse.GetResponseStream()))
+					{
+						sResult = srError.ReadToEnd();
+					}
 					RdsDebug.Log(sResult);
 				}
 				catch
