@@ -1087,7 +1087,7 @@ namespace BrarotecRSS.Syndication
         /// </summary>
         public bool Equals(Feed other)
         {
-            if ((object)other == null)
+            if (other == null)
                 return false;
 
             if (IsCategory || other.IsCategory)

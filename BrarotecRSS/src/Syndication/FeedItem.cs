@@ -279,9 +279,7 @@ namespace BrarotecRSS.Syndication
             {
                 if (PubDate != DateTime.MinValue)
                 {
-                    DateTime dtPrint = PubDate;
-                    dtPrint = dtPrint.ToLocalTime();
-                    return Rds.Utilities.Parsing.FormatDate(dtPrint, true);
+                    return Rds.Utilities.Parsing.FormatDate(PubDate.ToLocalTime(), true);
                 }
                 else if (DownloadDate != DateTime.MinValue)
                 {
@@ -361,31 +359,31 @@ namespace BrarotecRSS.Syndication
             }
             set
             {
-                TagMask tmTEMPFlags = ((TagMask)((byte)tmTagFlags ^ (byte)value));
+                TagMask tmChangedFlags = tmTagFlags ^ value;
 
-                if(tmTEMPFlags != TagMask.None)
+                if(tmChangedFlags != TagMask.None)
                 {
                     tmTagFlags = value;
 
-                    if ((tmTEMPFlags & TagMask.Read) == TagMask.Read)
+                    if ((tmChangedFlags & TagMask.Read) == TagMask.Read)
                     {
                         NotifyPropertyChanged("IsRead");
                         NotifyPropertyChanged("ReadBrush");
                         NotifyPropertyChanged("UnreadVisibility");
                     }
 
-                    if ((tmTEMPFlags & TagMask.Starred) == TagMask.Starred)
+                    if ((tmChangedFlags & TagMask.Starred) == TagMask.Starred)
                     {
                         NotifyPropertyChanged("IsStarred");
                         NotifyPropertyChanged("StarredVisibility");
                     }
 
-                    if ((tmTEMPFlags & TagMask.Liked) == TagMask.Liked)
+                    if ((tmChangedFlags & TagMask.Liked) == TagMask.Liked)
                     {
                         NotifyPropertyChanged("IsLiked");
                     }
 
-                    if ((tmTEMPFlags & TagMask.Shared) == TagMask.Shared)
+                    if ((tmChangedFlags & TagMask.Shared) == TagMask.Shared)
                     {
                         NotifyPropertyChanged("IsShared");
                     }
@@ -702,7 +700,7 @@ namespace BrarotecRSS.Syndication
         /// </summary>
         public bool GetSettings(BinaryReader brReader, float fVersion, FeedItemIndex fiiIndex)
         {
-            Boolean bRead = false;
+            Boolean bIsContinuation = false;
             int iParentId = -1;
 
             FeedItemMaskV21 fimTags = FeedItemMaskV21.None;
@@ -735,11 +733,11 @@ namespace BrarotecRSS.Syndication
                             Parent = App.MainView.GetFeed(iParentId);
                     }
 
-                    // This flag records whether the item is a continuation marker, not whether it
-                    // was read. It mirrors the IsContinuation write in SaveSettings.
-                    bRead = brReader.ReadBoolean();
+                    // This flag records whether the item is a continuation marker. It mirrors the
+                    // IsContinuation write in SaveSettings.
+                    bIsContinuation = brReader.ReadBoolean();
 
-                    if (bRead)
+                    if (bIsContinuation)
                     {
                         // The continuation shape depends on the current mode, not on what was
                         // saved. Loading a stream written in the other mode misreads the bytes

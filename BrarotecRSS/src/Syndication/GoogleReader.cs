@@ -302,7 +302,7 @@ namespace BrarotecRSS.Syndication
 						 Uri.EscapeDataString(Password));
 
 				// create HttpWebRequest 
-				hwrRequest = (HttpWebRequest)WebRequest.CreateHttp(sUrl);
+				hwrRequest = WebRequest.CreateHttp(sUrl);
 
 				// set request properties and begin request
 				lock (hwrRequest)
@@ -366,7 +366,7 @@ namespace BrarotecRSS.Syndication
 
 				grrCurrentRequest = grrRequest;
 
-				hwrRequest = (HttpWebRequest)WebRequest.CreateHttp(sTokenUrl);
+				hwrRequest = WebRequest.CreateHttp(sTokenUrl);
 
 				lock (hwrRequest)
 				{
@@ -428,7 +428,7 @@ namespace BrarotecRSS.Syndication
 				// format feed request url
 				sUrl = string.Format(sFeedRequestUrl, DateTime.Now.Ticks);
 
-				hwrRequest = (HttpWebRequest)WebRequest.CreateHttp(sUrl);
+				hwrRequest = WebRequest.CreateHttp(sUrl);
 
 				lock (hwrRequest)
 				{
@@ -487,7 +487,7 @@ namespace BrarotecRSS.Syndication
 				// format feed request url
 				sUrl = string.Format(sUnreadCountUrl, DateTime.Now.Ticks);
 
-				hwrRequest = (HttpWebRequest)WebRequest.CreateHttp(sUrl);
+				hwrRequest = WebRequest.CreateHttp(sUrl);
 
 				lock (hwrRequest)
 				{
@@ -520,7 +520,7 @@ namespace BrarotecRSS.Syndication
 			GoogleReaderRequest grrRequest = null;
 			int iMaxCount = -1;
 			string sUrl = null;
-			string sDt = string.Empty;
+			string sCont = string.Empty;
 			try
 			{
 				RdsDebug.Log("GoogleReader.GetFeedItems: Running...");
@@ -538,7 +538,7 @@ namespace BrarotecRSS.Syndication
 
 				// ?continuation token
 				if (!string.IsNullOrEmpty(sContinuation))
-					sDt = string.Format("&c={0}", sContinuation);
+					sCont = string.Format("&c={0}", sContinuation);
 
 				// ?number of itmes to retrieve
 				iMaxCount = iCount;
@@ -551,7 +551,7 @@ namespace BrarotecRSS.Syndication
 					Uri.EscapeDataString(sFeedPath),
 					Parsing.DateTimeToUnixtime(DateTime.Now.AddDays(-365)),
 					iMaxCount,
-					sDt,
+					sCont,
 					DateTime.Now.Ticks);
 				GetFeedItems(sUrl, new GoogleReaderFeedItemRequest
 				{
@@ -577,7 +577,7 @@ namespace BrarotecRSS.Syndication
 			GoogleReaderRequest grrRequest = null;
 			int iMaxCount = -1;
 			string sUrl = null;
-			string sDt = string.Empty;
+			string sCont = string.Empty;
 			string sEx = string.Empty;
 			string sPath = string.Empty;
 			try
@@ -597,7 +597,7 @@ namespace BrarotecRSS.Syndication
 
 				// ?continuation token
 				if (!string.IsNullOrEmpty(sContinuation))
-					sDt = string.Format("&c={0}", sContinuation);
+					sCont = string.Format("&c={0}", sContinuation);
 
 				// ?number of itmes to retrieve
 				iMaxCount = iCount;
@@ -616,7 +616,7 @@ namespace BrarotecRSS.Syndication
 					sTagFeedItemList,
 					sStream,
 					iMaxCount,
-					sDt,
+					sCont,
 					sEx,
 					DateTime.Now.Ticks);
 				GetFeedItems(sUrl, new GoogleReaderFeedItemRequest
@@ -655,7 +655,7 @@ namespace BrarotecRSS.Syndication
 				if (OnProcessing != null)
 					OnProcessing(this, new ProcessingEventArgs("GetFeedItems"));
 
-				hwrRequest = (HttpWebRequest)WebRequest.CreateHttp(sUrl);
+				hwrRequest = WebRequest.CreateHttp(sUrl);
 
 				lock (hwrRequest)
 				{
@@ -752,7 +752,7 @@ namespace BrarotecRSS.Syndication
 				if (OnProcessing != null)
 					OnProcessing(this, new ProcessingEventArgs("EditFeed"));
 
-				hwrRequest = (HttpWebRequest)WebRequest.CreateHttp(sEditFeedUrl);
+				hwrRequest = WebRequest.CreateHttp(sEditFeedUrl);
 
 				lock (hwrRequest)
 				{
@@ -835,7 +835,7 @@ namespace BrarotecRSS.Syndication
 				if (OnProcessing != null)
 					OnProcessing(this, new ProcessingEventArgs("TagItem"));
 
-				hwrRequest = (HttpWebRequest)WebRequest.CreateHttp(sTagItemUrl);
+				hwrRequest = WebRequest.CreateHttp(sTagItemUrl);
 
 				lock (hwrRequest)
 				{
@@ -908,7 +908,7 @@ namespace BrarotecRSS.Syndication
 				if (OnProcessing != null)
 					OnProcessing(this, new ProcessingEventArgs("MarkAllRead"));
 
-				hwrRequest = (HttpWebRequest)WebRequest.CreateHttp(sMarkAllReadUrl);
+				hwrRequest = WebRequest.CreateHttp(sMarkAllReadUrl);
 
 				lock (hwrRequest)
 				{
@@ -1149,7 +1149,7 @@ namespace BrarotecRSS.Syndication
 				// are not called on the UI thread.
 				if (bGoogleReaderMode == false)
 				{
-					ThreadPool.QueueUserWorkItem((func) =>
+					ThreadPool.QueueUserWorkItem((oState) =>
 							{
 								ParseFeedList(sContent, bGoogleReaderMode, out flFeeds);
 
@@ -2211,7 +2211,7 @@ namespace BrarotecRSS.Syndication
 		private int ParseFeedList(string sXml, bool bGoogleReaderMode, out List<Feed> flFeeds)
 		{
 			bool bSubscriptionList = false;
-			bool bFeedItemList = false;
+			bool bFeedObject = false;
 			bool bSkipRead = false;
 			Feed fFeed = null;
 			int iPos;
@@ -2247,10 +2247,10 @@ namespace BrarotecRSS.Syndication
 							{
 								if (xrFeeds.Depth == 2 && xrFeeds.Name == "object")
 								{
-									bFeedItemList = true;
+									bFeedObject = true;
 									fFeed = new Feed();
 								}
-								else if (bFeedItemList)
+								else if (bFeedObject)
 								{
 									if (xrFeeds.Depth == 3 && xrFeeds.Name == "string" && 
 										xrFeeds.GetAttribute("name") == "id")
@@ -2302,9 +2302,9 @@ namespace BrarotecRSS.Syndication
 							}
 							// The object end tag closes the feed. Only feeds with both fields set
 							// are added.
-							if (bFeedItemList && xrFeeds.Depth == 2 && xrFeeds.Name == "object")
+							if (bFeedObject && xrFeeds.Depth == 2 && xrFeeds.Name == "object")
 							{
-								bFeedItemList = false;
+								bFeedObject = false;
 
 								if (!string.IsNullOrEmpty(fFeed.Name) && 
 									!string.IsNullOrEmpty(fFeed.Url))
