@@ -572,11 +572,11 @@ namespace BrarotecRSS
                 {
                     // Strict keyset comparison. Entries equal to the cursor, which was the last
                     // item of the previous page, are excluded, so pages never overlap.
-                    var fiilSelectUrls = (from i in fiilIndexes where i.Date < fcContinuation.Date || (i.Date == fcContinuation.Date && i.FeedItemId < fcContinuation.FeedItemId) orderby i.Date descending, i.FeedItemId descending select i);
+                    var fiilCandidates = (from i in fiilIndexes where i.Date < fcContinuation.Date || (i.Date == fcContinuation.Date && i.FeedItemId < fcContinuation.FeedItemId) orderby i.Date descending, i.FeedItemId descending select i);
                     using (IsolatedStorageFile myStore = IsolatedStorageFile.GetUserStoreForApplication())
                     {
                         filRetVal = new List<FeedItem>();
-                        foreach (FeedItemIndex fiiItem in fiilSelectUrls)
+                        foreach (FeedItemIndex fiiItem in fiilCandidates)
                         {
                             if (this.Shutdown)
                                 return null;
@@ -621,7 +621,7 @@ namespace BrarotecRSS
                             else
                             {
                                 // The file is missing or unreadable, so the index entry is
-                                // dropped. This removes the list element that fiilSelectUrls is
+                                // dropped. This removes the list element that fiilCandidates is
                                 // currently enumerating.
                                 Delete(fiiItem.FeedItemId, myStore);
                             }
@@ -630,7 +630,7 @@ namespace BrarotecRSS
                 }
                 else // Search for a specific Feed 
                 {
-                    var fiilSelectUrls = from i in this.fiilIndexes
+                    var fiilCandidates = from i in this.fiilIndexes
                                          where i.FeedId == iFeedId &&
                                                     (i.Date < fcContinuation.Date ||
                                                         (i.Date == fcContinuation.Date &&
@@ -640,7 +640,7 @@ namespace BrarotecRSS
                     filRetVal = new List<FeedItem>();
                     using (IsolatedStorageFile myStore = IsolatedStorageFile.GetUserStoreForApplication())
                     {
-                        foreach (FeedItemIndex fiiItem in fiilSelectUrls)
+                        foreach (FeedItemIndex fiiItem in fiilCandidates)
                         {
                             if (this.Shutdown)
                                 return null;
@@ -708,7 +708,7 @@ namespace BrarotecRSS
                 if (this.Shutdown)
                     return filRetVal;
 
-                var fiilSelectUrls = from i in this.fiilIndexes
+                var fiilCandidates = from i in this.fiilIndexes
                                      where (i.TagFlags & TagMask.Starred) == TagMask.Starred &&
                                                 (i.Date < fcContinuation.Date ||
                                                 (i.Date == fcContinuation.Date &&
@@ -717,7 +717,7 @@ namespace BrarotecRSS
                                      select i;
 
                 filRetVal = new List<FeedItem>();
-                foreach (FeedItemIndex fiiItem in fiilSelectUrls)
+                foreach (FeedItemIndex fiiItem in fiilCandidates)
                 {
                     fiTmp = this.GetFeedItem(fiiItem.FeedId, fiiItem.FeedItemId);
                     if (fiTmp != null)
@@ -767,7 +767,7 @@ namespace BrarotecRSS
                 if (this.Shutdown)
                     return null;
 
-                var fiilSelectUrls = from i in this.fiilIndexes
+                var fiilCandidates = from i in this.fiilIndexes
                                      where (i.TagFlags & TagMask.Read) != TagMask.Read &&
                                                 (i.Date < fcContinuation.Date ||
                                                 (i.Date == fcContinuation.Date &&
@@ -776,7 +776,7 @@ namespace BrarotecRSS
                                      select i;
 
                 filRetVal = new List<FeedItem>();
-                foreach (FeedItemIndex fiiItem in fiilSelectUrls)
+                foreach (FeedItemIndex fiiItem in fiilCandidates)
                 {
                     fiTmp = this.GetFeedItem(fiiItem.FeedId, fiiItem.FeedItemId);
                     if (fiTmp != null)
@@ -841,7 +841,7 @@ namespace BrarotecRSS
         /// </summary>
         public bool LoadUnreadCounts(IEnumerable<Feed> feFeeds)
         {
-            bool bFoundFeedItem;
+            bool bFoundFeed;
 
             lock (this)
             {
@@ -853,24 +853,24 @@ namespace BrarotecRSS
                                  group i by i.FeedId into g
                                  select new { FeedId = g.Key, UnreadCount = g.Count() };
 
-                foreach (Feed feedItem in feFeeds)
+                foreach (Feed fFeed in feFeeds)
                 {
-                    bFoundFeedItem = false;
+                    bFoundFeed = false;
                     // The grouping query is lazy, so it is re-evaluated on every pass of the outer
                     // loop.
                     foreach (var wValue in everything)
                     {
-                        if (feedItem.Id == wValue.FeedId)
+                        if (fFeed.Id == wValue.FeedId)
                         {
-                            bFoundFeedItem = true;
-                            feedItem.UnreadCount = wValue.UnreadCount;
+                            bFoundFeed = true;
+                            fFeed.UnreadCount = wValue.UnreadCount;
                             break;
                         }
                     }
 
-                    if (!bFoundFeedItem)
+                    if (!bFoundFeed)
                     {
-                        feedItem.UnreadCount = 0;
+                        fFeed.UnreadCount = 0;
                     }
                 }
             }

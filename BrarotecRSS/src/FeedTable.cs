@@ -83,7 +83,7 @@ namespace BrarotecRSS
                             for (i = 0; i < iCount; i++)
                             {
                                 fiTemp = new FeedIndex();
-                                if (fiTemp.GetSettings(brReader, (float)fVersion) == false)
+                                if (fiTemp.GetSettings(brReader, fVersion) == false)
                                 {
                                     // Skips an unreadable entry and keeps reading, so later
                                     // entries still load, assuming GetSettings consumed that
@@ -426,7 +426,7 @@ namespace BrarotecRSS
                                     // Entries that fail to parse are dropped silently. Unlike the
                                     // rebuild, this does not check settings files or sort
                                     // positions.
-                                    if (fiTemp.GetSettings(brReader, (float)fVersion) == true)
+                                    if (fiTemp.GetSettings(brReader, fVersion) == true)
                                     {
                                         this.filIndexes.Add(fiTemp);
                                     }
