@@ -914,7 +914,7 @@ namespace BrarotecRSS
 
 			tmtTextToSpeech = new TtsMsTranslator();
 			tmtTextToSpeech.PlayFunc = PlaySound;
-			tmtTextToSpeech.SpeakItFailed += new EventHandler(TtsMsTranlator_PlaySoundFailed);
+			tmtTextToSpeech.SpeakItFailed += new EventHandler(TtsMsTranslator_PlaySoundFailed);
 
 			FeedDatabase = new FeedDatabase();
 			FeedDatabase.OnImportComplete += new EventHandler<ImportEventArgs>(FeedDatabase_OnImportComplete);
@@ -1087,7 +1087,7 @@ namespace BrarotecRSS
 		#endregion
 
 		#region PlaySoundFailed
-		public void TtsMsTranlator_PlaySoundFailed(object sender, EventArgs e)
+		public void TtsMsTranslator_PlaySoundFailed(object sender, EventArgs e)
 		{
 			if (PlaySoundFailed != null)
 			{
@@ -1350,9 +1350,8 @@ namespace BrarotecRSS
 				iIndex = FindLastCategoryFeed(fFeed);
 				if (!string.IsNullOrEmpty(sNewCategory))
 				{
-					int iEnd = FindNextCategoryFeedEnd(fFeed);
-					iIndex = iEnd;
-					if ((iEnd != -1) && (iIndex < (SortedFeeds.Count - 1)))
+					iIndex = FindNextCategoryFeedEnd(fFeed);
+					if ((iIndex != -1) && (iIndex < (SortedFeeds.Count - 1)))
 					{
 						SortedFeeds.Insert(++iIndex, fFeed);
 					}
@@ -1565,7 +1564,7 @@ namespace BrarotecRSS
 		/// <summary>
 		/// Returns the index of the last feed in the category that follows fFeed's category, so
 		/// that an insert at index + 1 lands after that category. The feed itself is skipped while
-		/// scanning. The results are:
+		/// scanning.
 		/// </summary>
 		private int FindNextCategoryFeedEnd(Feed fFeed)
 		{
@@ -2119,8 +2118,8 @@ namespace BrarotecRSS
 			int iFirstFeedLoc;
 			int iPrevFeedLoc;
 			int iPrevFirstFeedLoc;
-			int iCat1;
-			int iCat2;
+			int iCurSortPos;
+			int iPrevSortPos;
 			string sCategory;
 			Feed fCurFeed = null;
 			Feed fPrevFeed = null;
@@ -2163,8 +2162,8 @@ namespace BrarotecRSS
 					return;
 				}
 
-				if ((iPrevFeedLoc == -1) || (!int.TryParse(fCurFeed.SortPos, out iCat1)) ||
-					(!int.TryParse(fPrevFeed.SortPos, out iCat2)))
+				if ((iPrevFeedLoc == -1) || (!int.TryParse(fCurFeed.SortPos, out iCurSortPos)) ||
+					(!int.TryParse(fPrevFeed.SortPos, out iPrevSortPos)))
 				{
 					return;
 				}
@@ -2214,10 +2213,10 @@ namespace BrarotecRSS
 		public void MoveFeedDown(Feed fFeed)
 		{
 			int iFirstFeedLoc;
-			int iPrevFeedLoc;
+			int iNextFirstFeedLoc;
 			int iNextFeedLoc;
-			int iCat1;
-			int iCat2;
+			int iCurSortPos;
+			int iNextSortPos;
 			string sCategory;
 			Feed fCurFeed = null;
 			Feed fNextFeed = null;
@@ -2257,8 +2256,8 @@ namespace BrarotecRSS
 					return;
 				}
 
-				if ((iNextFeedLoc == -1) || (!int.TryParse(fCurFeed.SortPos, out iCat1)) ||
-					(!int.TryParse(fNextFeed.SortPos, out iCat2)))
+				if ((iNextFeedLoc == -1) || (!int.TryParse(fCurFeed.SortPos, out iCurSortPos)) ||
+					(!int.TryParse(fNextFeed.SortPos, out iNextSortPos)))
 				{
 					return;
 				}
@@ -2269,14 +2268,14 @@ namespace BrarotecRSS
 			else
 			{
 				iFirstFeedLoc = FindFirstCategoryFeed(fCurFeed);
-				iPrevFeedLoc = FindNextCategoryFeed(fCurFeed);
-				if ((iFirstFeedLoc == -1) || (iPrevFeedLoc == -1))
+				iNextFirstFeedLoc = FindNextCategoryFeed(fCurFeed);
+				if ((iFirstFeedLoc == -1) || (iNextFirstFeedLoc == -1))
 				{
 					return;
 				}
 
-				sCategory = SortedFeeds[iPrevFeedLoc].CategoryName;
-				for (int i = iPrevFeedLoc; i < SortedFeeds.Count; i++)
+				sCategory = SortedFeeds[iNextFirstFeedLoc].CategoryName;
+				for (int i = iNextFirstFeedLoc; i < SortedFeeds.Count; i++)
 				{
 					if (!SortedFeeds[i].CategoryName.Equals(sCategory, StringComparison.CurrentCultureIgnoreCase))
 					{
@@ -2285,7 +2284,7 @@ namespace BrarotecRSS
 
 					fCurFeed = SortedFeeds[i];
 					SortedFeeds.RemoveAt(i);
-					SortedFeeds.Insert(iFirstFeedLoc + (i - iPrevFeedLoc), fCurFeed);
+					SortedFeeds.Insert(iFirstFeedLoc + (i - iNextFirstFeedLoc), fCurFeed);
 
 					if (string.IsNullOrEmpty(sCategory))
 					{
@@ -2470,7 +2469,6 @@ namespace BrarotecRSS
 				UpdateSortFeeds();
 			}
 
-			int iTotalCount = SortedFeeds.Count;
 			int iCount;
 			int iIndex = SortedFeeds.IndexOf(fFeed);
 
@@ -2842,7 +2840,7 @@ namespace BrarotecRSS
 		/// </summary>
 		/// <param name="oContinuation">Continuation of a previous request.</param>
 		//---------------------------------------------------------------------
-		public void UpdateAllItems(object oContinuation, int iMaxCount = -1, int iMaxFeedId = -1)
+		public void UpdateAllItems(object oContinuation, int iMaxCount = -1, int iFeedItemId = -1)
 		{
 			FeedContinuation fcContinuation = null;
 			if (GoogleReaderMode)
@@ -2870,7 +2868,7 @@ namespace BrarotecRSS
 				// beginning.
 				fcContinuation = oContinuation is FeedContinuation ? (FeedContinuation)oContinuation : null;
 				AddFeedItems(AllItems, "AllItems",
-					FeedDatabase.Select(-1, fcContinuation, true, iMaxFeedId, null));
+					FeedDatabase.Select(-1, fcContinuation, true, iFeedItemId, null));
 
 				Loading = false;
 			}
@@ -2883,7 +2881,7 @@ namespace BrarotecRSS
 		/// </summary>
 		/// <param name="oContinuation">Continuation of a previous request.</param>
 		//---------------------------------------------------------------------
-		public void UpdateUnreadItems(object oContinuation, int iMaxCount = -1, int iMaxFeedId = -1)
+		public void UpdateUnreadItems(object oContinuation, int iMaxCount = -1, int iFeedItemId = -1)
 		{
 			int iCount, iTotal;
 			FeedContinuation fcContinuation = null;
@@ -2937,13 +2935,13 @@ namespace BrarotecRSS
 					}
 				}
 				AddFeedItems(UnreadItems, "UnreadItems",
-					FeedDatabase.SelectUnread(fcContinuation, iMaxFeedId));
+					FeedDatabase.SelectUnread(fcContinuation, iFeedItemId));
 
-				// When a maximum id is given, that item is added as well and the list is
+				// When an item id is given, that item is added as well and the list is
 				// re-sorted, so it stays visible even if the unread query left it out.
-				if (iMaxFeedId != -1)
+				if (iFeedItemId != -1)
 				{
-					fiNextItem = FeedDatabase.Select(iMaxFeedId);
+					fiNextItem = FeedDatabase.Select(iFeedItemId);
 					if (fiNextItem != null)
 					{
 						fiNextItem.PropertyChanged += new PropertyChangedEventHandler(fFeed_ItemPropertyChanged);
@@ -2963,7 +2961,7 @@ namespace BrarotecRSS
 		/// </summary>
 		/// <param name="oContinuation">Continuation of a previous request.</param>
 		//---------------------------------------------------------------------
-		public void UpdateStarredItems(object oContinuation, int iMaxCount = -1, int iMaxFeedId = -1)
+		public void UpdateStarredItems(object oContinuation, int iMaxCount = -1, int iFeedItemId = -1)
 		{
 			int iCount, iTotal;
 			FeedContinuation fcContinuation = null;
@@ -3015,7 +3013,7 @@ namespace BrarotecRSS
 					}
 				}
 				AddFeedItems(StarredItems, "StarredItems",
-					FeedDatabase.SelectStarred(fcContinuation, iMaxFeedId));
+					FeedDatabase.SelectStarred(fcContinuation, iFeedItemId));
 
 				Loading = false;
 			}
@@ -3070,7 +3068,7 @@ namespace BrarotecRSS
 			int iInsertIndex;
 			int iTotal;
 			bool bFound;
-			int iNextFeedId = -1;
+			int iFirstNewItemId = -1;
 			FeedItem fiCurItem = null;
 
 			if (filFeedItems == null)
@@ -3192,7 +3190,7 @@ namespace BrarotecRSS
 			// plus a marker, iTotal is 20 and ficCollection[20] is the first item of the new page.
 			if ((iTotal >= 0) && (iTotal < ficCollection.Count))
 			{
-				iNextFeedId = ficCollection[iTotal].Id;
+				iFirstNewItemId = ficCollection[iTotal].Id;
 			}
 			Deployment.Current.Dispatcher.BeginInvoke(new Action(() =>
 			{
@@ -3203,7 +3201,7 @@ namespace BrarotecRSS
 						new FeedItemListUpdated
 						{
 							Collection = ficCollection,
-							FirstNewItem = iNextFeedId,
+							FirstNewItem = iFirstNewItemId,
 							FeedId = -1
 						});
 				}
@@ -3217,7 +3215,7 @@ namespace BrarotecRSS
 			int iInsertIndex;
 			int iTotal;
 			bool bFound;
-			int iNextFeedId = -1;
+			int iFirstNewItemId = -1;
 			FeedItem fiCurItem = null;
 
 			if ((fFeed.Items.Count > 0) && (fFeed.Items[fFeed.Items.Count - 1].IsContinuation))
@@ -3281,7 +3279,7 @@ namespace BrarotecRSS
 
 			if ((iTotal >= 0) && (iTotal < fFeed.Items.Count))
 			{
-				iNextFeedId = fFeed.Items[iTotal].Id;
+				iFirstNewItemId = fFeed.Items[iTotal].Id;
 			}
 			Deployment.Current.Dispatcher.BeginInvoke(new Action(() =>
 			{
@@ -3292,7 +3290,7 @@ namespace BrarotecRSS
 						{
 							Collection = fFeed.Items,
 							FeedId = fFeed.Id,
-							FirstNewItem = iNextFeedId
+							FirstNewItem = iFirstNewItemId
 						});
 				}
 			}));
@@ -3494,7 +3492,7 @@ namespace BrarotecRSS
 				}
 				else
 				{
-					std.BackContent = (string)null;
+					std.BackContent = null;
 				}
 				stTile.Update(std);
 			}
@@ -3543,7 +3541,7 @@ namespace BrarotecRSS
 				}
 				else
 				{
-					std.BackContent = (string)null;
+					std.BackContent = null;
 				}
 				ShellTile.Create(new Uri(sUrl, UriKind.Relative), std);
 			}
@@ -3598,17 +3596,16 @@ namespace BrarotecRSS
 		public bool MarkAllRead(int iFeedId, string sCategory = null)
 		{
 			string sMessage = null;
-			string sCat2 = sCategory;
 			Feed fFeed = null;
 
 			RdsDebug.Log("MarkAllRead: Running...");
 
-			if (sCat2 == null)
+			if (sCategory == null)
 			{
-				sCat2 = App.MainView.SelectedCategory;
+				sCategory = App.MainView.SelectedCategory;
 			}
 
-			// A negative feed id means "all feeds", limited to sCat2 when a category is given or
+			// A negative feed id means "all feeds", limited to sCategory when a category is given or
 			// selected. A non-negative id marks just that one feed.
 			if (iFeedId < 0)
 			{
@@ -3618,7 +3615,7 @@ namespace BrarotecRSS
 					{
 						sMessage = MiveRex.Resource.MarkAllReadAreYouSureListReader;
 					}
-					else if (!string.IsNullOrEmpty(sCat2))
+					else if (!string.IsNullOrEmpty(sCategory))
 					{
 						sMessage = MiveRex.Resource.MarkAllReadAreYouSureCategory;
 					}
@@ -3650,9 +3647,9 @@ namespace BrarotecRSS
 						dtTimeStamp = AllItems[0].DownloadDate.AddSeconds(1);
 					}
 
-					if (!string.IsNullOrEmpty(sCat2))
+					if (!string.IsNullOrEmpty(sCategory))
 					{
-						GoogleReader.MarkAllRead("label/" + sCat2, dtTimeStamp);
+						GoogleReader.MarkAllRead("label/" + sCategory, dtTimeStamp);
 					}
 					else
 					{
@@ -3661,12 +3658,12 @@ namespace BrarotecRSS
 				}
 				else
 				{
-					if (!string.IsNullOrEmpty(sCat2))
+					if (!string.IsNullOrEmpty(sCategory))
 					{
-						RdsDebug.Log("MarkAllRead: Marking category " + sCat2); 
+						RdsDebug.Log("MarkAllRead: Marking category " + sCategory); 
 						foreach (var tfFeed in Feeds)
 						{
-							if ((tfFeed.CategoryName != null) && (tfFeed.CategoryName.Equals(sCat2, 
+							if ((tfFeed.CategoryName != null) && (tfFeed.CategoryName.Equals(sCategory, 
 									StringComparison.CurrentCultureIgnoreCase)))
 							{
 								FeedDatabase.MarkAllRead(tfFeed.Id);
@@ -3688,7 +3685,7 @@ namespace BrarotecRSS
 					FeedDatabase.MarkAllRead(-1);
 				}
 
-				if (string.IsNullOrEmpty(sCat2))
+				if (string.IsNullOrEmpty(sCategory))
 				{
 					bPropChangedUpdatesSuspended = true;
 					foreach (Feed tfFeed in Feeds)
