@@ -117,9 +117,9 @@ namespace BrarotecRSS
                 Tombstone.SaveScrollPosition(wbItemText, "FeedItemPageScrollOffset", State);
                 base.OnNavigatedFrom(e);
             }
-            catch (Exception innerException)
+            catch (Exception ex)
             {
-                RdsDebug.Log("FeedItemPage.OnNavigatedFrom: Exception - " + innerException.ToString());
+                RdsDebug.Log("FeedItemPage.OnNavigatedFrom: Exception - " + ex.ToString());
             }
         }
 

@@ -87,7 +87,7 @@ namespace BrarotecRSS
 
                 // A cancelled or failed run leaves the list as it was and only clears the loading
                 // flag.
-                if (!e.Cancelled && (object)e.Error == null)
+                if (!e.Cancelled && e.Error == null)
                 {
                     App.MainView.UpdateFeedItemStatuses(fFeed.Url);
 
@@ -100,7 +100,7 @@ namespace BrarotecRSS
                     for (int i = 0; i < iCount; ++i)
                     {
                         FeedItem fi = FeedListBox.Items[i] as FeedItem;
-                        if ((object)fi == null || !fFeed.Items.Contains(fi))
+                        if (fi == null || !fFeed.Items.Contains(fi))
                         {
                             FeedListBox.Items.RemoveAt(i);
                             --iCount;
@@ -275,7 +275,7 @@ namespace BrarotecRSS
         {
             // The bar is built only once; later calls only refresh whether previous and next are
             // enabled for the current feed.
-            if ((object)(ApplicationBar) == null)
+            if (ApplicationBar == null)
             {
                 ApplicationBar = new ApplicationBar();
 
@@ -445,7 +445,7 @@ namespace BrarotecRSS
                         }
                     }
 
-                    if ((object)e.Collection != null && e.Collection.Count > 0 && (object)FeedListBox != null)
+                    if (e.Collection != null && e.Collection.Count > 0 && FeedListBox != null)
                     {
                         EvvevikDebug.Log("MainView_OnFeedCollectionUpdated: Adding collection to list box.");
 
@@ -500,7 +500,7 @@ namespace BrarotecRSS
 
                     // Only an update asked for by a continuation tap scrolls, and only when
                     // FirstNewItem is a valid index into the feed's items.
-                    if (bContinuationClicked && fFeed != null && (object)FeedListBox != null && e.FirstNewItem >= 0 && e.FirstNewItem < fFeed.Items.Count)
+                    if (bContinuationClicked && fFeed != null && FeedListBox != null && e.FirstNewItem >= 0 && e.FirstNewItem < fFeed.Items.Count)
                     {
                         EvvevikDebug.Log("MainView_OnFeedCollectionUpdated: Scrolling to first item.");
                         FeedListBox.ScrollIntoView(fFeed.Items[e.FirstNewItem]);
@@ -514,7 +514,7 @@ namespace BrarotecRSS
                 // This reset happens even after an exception, so a failed update does not make the
                 // next update scroll.
                 bContinuationClicked = false;
-                if ((object)miUpdateFeed != null)
+                if (miUpdateFeed != null)
                 {
                     miUpdateFeed.IsEnabled = true;
                 }
@@ -565,7 +565,7 @@ namespace BrarotecRSS
                 fi = (from i in fFeed.Items orderby i.Date descending where (i.TagFlags & TagMask.Read) == 0 select i).FirstOrDefault();
             }
 
-            if ((object)fi != null)
+            if (fi != null)
             {
                 App.MainView.PinToStart(fFeed.Name, "/FeedPage.xaml?FeedId=" + fFeed.Id, fFeed.UnreadCount, fi.Title);
             }
@@ -578,23 +578,23 @@ namespace BrarotecRSS
         private void FeedItemContextMenu_Opened(object sender, RoutedEventArgs e)
         {
             ContextMenu cm = sender as ContextMenu;
-            MenuItem mi1 = null;
-            MenuItem mi2 = null;
+            MenuItem miRead = null;
+            MenuItem miStar = null;
             FeedItem fi = null;
 
             // The menu is expected to hold the read toggle first and the star toggle second; any
             // other layout leaves the headers unchanged.
-            if ((object)cm == null || cm.Items.Count < 2)
+            if (cm == null || cm.Items.Count < 2)
                 return;
-            mi1 = cm.Items[0] as MenuItem;
-            if ((object)mi1 == null)
+            miRead = cm.Items[0] as MenuItem;
+            if (miRead == null)
                 return;
-            mi2 = cm.Items[1] as MenuItem;
-            if ((object)mi2 == null)
+            miStar = cm.Items[1] as MenuItem;
+            if (miStar == null)
                 return;
             // lbiContextItem comes from the last press on an item, so the menu acts on the item
             // under the finger, not on the list selection.
-            if ((object)lbiContextItem == null || !(lbiContextItem.Content is FeedItem))
+            if (lbiContextItem == null || !(lbiContextItem.Content is FeedItem))
                 return;
             fi = lbiContextItem.Content as FeedItem;
             if (fi == null)
@@ -602,27 +602,27 @@ namespace BrarotecRSS
 
             if (fi.IsRead)
             {
-                mi1.Header = MiveRex.Resource.MarkUnread;
+                miRead.Header = MiveRex.Resource.MarkUnread;
             }
             else
             {
-                mi1.Header = MiveRex.Resource.MarkReadButton;
+                miRead.Header = MiveRex.Resource.MarkReadButton;
             }
 
             if (fi.IsStarred)
             {
-                mi2.Header = MiveRex.Resource.UnpinItem;
+                miStar.Header = MiveRex.Resource.UnpinItem;
             }
             else
             {
-                mi2.Header = MiveRex.Resource.PinItem;
+                miStar.Header = MiveRex.Resource.PinItem;
             }
         }
 
         private void MarkRead_Click(object sender, RoutedEventArgs e)
         {
             FeedItem fi = null;
-            if ((object)lbiContextItem != null && lbiContextItem.Content is FeedItem)
+            if (lbiContextItem != null && lbiContextItem.Content is FeedItem)
             {
                 fi = lbiContextItem.Content as FeedItem;
                 if (fi != null)
@@ -639,7 +639,7 @@ namespace BrarotecRSS
         private void AddStar_Click(object sender, RoutedEventArgs e)
         {
             FeedItem fi = null;
-            if ((object)lbiContextItem != null && lbiContextItem.Content is FeedItem)
+            if (lbiContextItem != null && lbiContextItem.Content is FeedItem)
             {
                 fi = lbiContextItem.Content as FeedItem;
                 if (fi != null)

@@ -167,7 +167,7 @@ namespace BrarotecRSS
         {
             EvvevikDebug.Log("OnNavigatedTo: Running...");
             int i = -1;
-            bool b = false;
+            bool bSavedEditMode = false;
 
             bLeaving = false;
 
@@ -235,7 +235,7 @@ namespace BrarotecRSS
             };
             SelectedPage = i;
 
-            Tombstone.GetStateSetting<bool>("MainPageEditMode", this.State, out b);
+            Tombstone.GetStateSetting<bool>("MainPageEditMode", this.State, out bSavedEditMode);
 
             // A missing key leaves i at the out value of GetStateSetting, so the selection is
             // restored only when the key was actually saved.
@@ -268,7 +268,7 @@ namespace BrarotecRSS
 
             // Edit mode is applied after the scroll positions and selection are restored. Its
             // setter clears the selection and swaps the item container style.
-            if (b == true)
+            if (bSavedEditMode == true)
             {
                 EditMode = true;
             }
@@ -1454,7 +1454,7 @@ namespace BrarotecRSS
 
         private void FeedListBoxItem_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            Point pListListMouseDownPosition = e.GetPosition(null);
+            Point pMouseDownPosition = e.GetPosition(null);
 
             // The last pressed item is reset first, so a press that misses every ListBoxItem
             // leaves no stale context target.
@@ -1462,7 +1462,7 @@ namespace BrarotecRSS
 
             // The hit test runs in root coordinates, since GetPosition(null) is relative to the
             // root.
-            List<UIElement> lObjectsUnderMouse = (List<UIElement>)VisualTreeHelper.FindElementsInHostCoordinates(pListListMouseDownPosition, this);
+            List<UIElement> lObjectsUnderMouse = (List<UIElement>)VisualTreeHelper.FindElementsInHostCoordinates(pMouseDownPosition, this);
             foreach (UIElement uie in lObjectsUnderMouse)
             {
                 if (uie is ListBoxItem)

@@ -49,9 +49,9 @@ namespace BrarotecRSS
 
             try
             {
-                // A StartPage value of 0 selects the first entry. Any value not listed leaves the
+                // StartPageType.Feeds selects the first entry. Any value not listed leaves the
                 // picker unchanged.
-                if ((int)App.MainView.StartPage == 0) lpStartPage.SelectedIndex = 0;
+                if (App.MainView.StartPage == StartPageType.Feeds) lpStartPage.SelectedIndex = 0;
                 else if (App.MainView.StartPage == StartPageType.All) lpStartPage.SelectedIndex = 1;
                 else if (App.MainView.StartPage == StartPageType.Unread) lpStartPage.SelectedIndex = 2;
                 else if (App.MainView.StartPage == StartPageType.Starred) lpStartPage.SelectedIndex = 3;
@@ -60,9 +60,9 @@ namespace BrarotecRSS
 
             try
             {
-                // A mobilizer value of 0 selects the first entry, in the same way as the start
+                // Mobilizer.None selects the first entry, in the same way as the start
                 // page.
-                if ((int)App.MainView.WebPageMobilizer == 0) lpMobilizer.SelectedIndex = 0;
+                if (App.MainView.WebPageMobilizer == Mobilizer.None) lpMobilizer.SelectedIndex = 0;
                 else if (App.MainView.WebPageMobilizer == Mobilizer.Google) lpMobilizer.SelectedIndex = 1;
                 else if (App.MainView.WebPageMobilizer == Mobilizer.GoogleNoImage) lpMobilizer.SelectedIndex = 2;
                 else if (App.MainView.WebPageMobilizer == Mobilizer.Instapaper) lpMobilizer.SelectedIndex = 3;
