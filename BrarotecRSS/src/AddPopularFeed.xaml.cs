@@ -46,14 +46,14 @@ namespace BrarotecRSS
         }
 
         /// <summary>
-        /// Reads the embedded PopularFeeds.opml with FeedImport.ImportOmpl.
+        /// Reads the embedded PopularFeeds.opml with FeedImport.ImportOpml.
         /// </summary>
         private static List<FeedProperties> ReadPopularFeeds()
         {
             using (Stream stOpml = typeof(AddPopularFeed).Assembly.GetManifestResourceStream("BrarotecRSS.PopularFeeds.opml"))
             using (StreamReader srOpml = new StreamReader(stOpml))
             {
-                return FeedImport.ImportOmpl(srOpml.ReadToEnd());
+                return FeedImport.ImportOpml(srOpml.ReadToEnd());
             }
         }
 

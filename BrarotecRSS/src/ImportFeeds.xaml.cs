@@ -94,7 +94,7 @@ namespace BrarotecRSS
 			}
 		}
 
-		private void btImportOmplText_Click(object sender, RoutedEventArgs e)
+		private void btImportOpmlText_Click(object sender, RoutedEventArgs e)
 		{
 			bool bFound;
 			List<FeedProperties> fpFeeds = null;
@@ -103,12 +103,12 @@ namespace BrarotecRSS
 
 			// The pasted text is parsed in place with no download; an empty result just returns
 			// without a prompt.
-			fpFeeds = FeedImport.ImportOmpl(tbOpmlText.Text);
+			fpFeeds = FeedImport.ImportOpml(tbOpmlText.Text);
 
 			if (fpFeeds.Count == 0)
 			{
 				App.MainView.Loading = false;
-				btImportOmplText.IsEnabled = true;
+				btImportOpmlText.IsEnabled = true;
 				
 				return;
 			}
@@ -141,7 +141,7 @@ namespace BrarotecRSS
 				}
 
 				App.MainView.Loading = false;
-				btImportOmplText.IsEnabled = true;
+				btImportOpmlText.IsEnabled = true;
 
 				// DoubleGoBack is set before going back so the page behind can step back once
 				// more.
@@ -151,7 +151,7 @@ namespace BrarotecRSS
 
 			// Runs on both OK and Cancel, so the loading flag and button are always restored.
 			App.MainView.Loading = false;
-			btImportOmplText.IsEnabled = true;
+			btImportOpmlText.IsEnabled = true;
 		}
 
 		private void UpdateApplicationBar()
@@ -220,7 +220,7 @@ namespace BrarotecRSS
 			// On the text tab, Save does the same as that tab's import button; otherwise only
 			// checked feeds are added.
 			if (pPivot.SelectedItem == piText)
-				btImportOmplText_Click(sender, null);
+				btImportOpmlText_Click(sender, null);
 			else
 			{
 				bool bFound;

@@ -132,9 +132,9 @@ namespace BrarotecRSS.Tests
         }
 
         [Fact]
-        public void ImportOmpl_NestedOutlines_GiveFeedsWithTheEnclosingFolderAsCategory()
+        public void ImportOpml_NestedOutlines_GiveFeedsWithTheEnclosingFolderAsCategory()
         {
-            List<FeedProperties> fplFeeds = FeedImport.ImportOmpl(
+            List<FeedProperties> fplFeeds = FeedImport.ImportOpml(
                 "  <?xml version=\"1.0\"?>\n<opml version=\"2.0\"><head><title>t</title></head><body>" +
                 "<outline text=\"Top\" xmlUrl=\"http://127.0.0.1/top.xml\" htmlUrl=\"http://127.0.0.1/top\" description=\"Top feed\"/>" +
                 "<outline text=\"News\" title=\"News &amp; Views\">" +
@@ -149,12 +149,12 @@ namespace BrarotecRSS.Tests
                                  "Town|Local|http://127.0.0.1/town.xml||" },
                 fplFeeds.Select(fp => fp.Name + "|" + fp.Category + "|" + fp.FeedUrl + "|" + fp.HtmlUrl + "|" + fp.Description));
 
-            Assert.Empty(FeedImport.ImportOmpl("this is not OPML"));
-            Assert.Empty(FeedImport.ImportOmpl(""));
+            Assert.Empty(FeedImport.ImportOpml("this is not OPML"));
+            Assert.Empty(FeedImport.ImportOpml(""));
         }
 
         [Fact]
-        public void Export_IsReadBackByImportOmpl_WithTheSameFeedsAndCategories()
+        public void Export_IsReadBackByImportOpml_WithTheSameFeedsAndCategories()
         {
             Store.Clear();
             Store.Open();
@@ -171,7 +171,7 @@ namespace BrarotecRSS.Tests
                                  "Plain|http://127.0.0.1/plain.xml|",
                                  "Town \"crier\"|http://127.0.0.1/town.xml|Local",
                                  "Weekly|http://127.0.0.1/weekly.xml|News & Views" },
-                FeedImport.ImportOmpl(sOpml).Select(fp => fp.Name + "|" + fp.FeedUrl + "|" + fp.Category).OrderBy(s => s, StringComparer.Ordinal));
+                FeedImport.ImportOpml(sOpml).Select(fp => fp.Name + "|" + fp.FeedUrl + "|" + fp.Category).OrderBy(s => s, StringComparer.Ordinal));
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace BrarotecRSS.Syndication
 		/// <summary>
 		/// Reads pasted OPML text. Text that is not XML gives an empty list, never null.
 		/// </summary>
-		public static List<FeedProperties> ImportOmpl(string sOpml)
+		public static List<FeedProperties> ImportOpml(string sOpml)
 		{
 			try
 			{
@@ -93,7 +93,7 @@ namespace BrarotecRSS.Syndication
 			}
 			catch (Exception ex)
 			{
-				RdsDebug.Log("FeedImport.ImportOmpl: Exception - " + ex);
+				RdsDebug.Log("FeedImport.ImportOpml: Exception - " + ex);
 				return new List<FeedProperties>();
 			}
 		}
@@ -178,7 +178,7 @@ namespace BrarotecRSS.Syndication
 
 		/// <summary>
 		/// The subscribed feeds as OPML, in the feeds' own order; the feeds of a category sit in
-		/// one outline named after it. ImportOmpl reads it back to the same feeds and categories.
+		/// one outline named after it. ImportOpml reads it back to the same feeds and categories.
 		/// </summary>
 		public static string Export()
 		{
