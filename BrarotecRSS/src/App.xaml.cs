@@ -12,7 +12,7 @@ using Microsoft.Phone.Shell;
 using System.IO.IsolatedStorage;
 using System.Reflection;
 using MiveRex;
-using System.Windows.Marketplace;
+using Microsoft.Phone.Marketplace;
 using Evvevik.Diagnostics;
 using Evvevik.Utilities;
 

@@ -233,14 +233,6 @@ namespace System.Windows.Interop
     }
 }
 
-namespace System.Windows.Marketplace
-{
-    /// <summary>The app imports this namespace and uses none of its types.</summary>
-    internal static class Imported
-    {
-    }
-}
-
 namespace System.Windows.Resources
 {
     /// <summary>The app imports this namespace and uses none of its types.</summary>
