@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BrarotecRSS.Tests
 {
-    /// <summary>The rules the article jobs rest on: LinkFinder's media links and their addresses, and the speech service asked part by part.</summary>
+    /// <summary>The rules playing media and reading aloud rest on: LinkFinder's media links and their addresses, and the speech service asked part by part.</summary>
     public partial class ArticleTests
     {
         private static object LinkFinder(string sMethod, params object[] oaArguments)

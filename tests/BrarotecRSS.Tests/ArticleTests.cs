@@ -9,7 +9,7 @@ using Xunit;
 namespace BrarotecRSS.Tests
 {
     /// <summary>
-    /// Issue 7's article jobs from the start program, on a French feed of three articles served here:
+    /// The article page's actions from the start program, on a French feed of three articles served here:
     /// share, related content, open the link, play media, read aloud, ads.
     /// </summary>
     [Collection("Store")]

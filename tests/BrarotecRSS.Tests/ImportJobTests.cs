@@ -11,7 +11,7 @@ using Xunit;
 namespace BrarotecRSS.Tests
 {
     /// <summary>
-    /// Issue 5's jobs from the start program: OPML from an address and pasted, the feed search,
+    /// Importing and exporting feeds from the start program: OPML from an address and pasted, the feed search,
     /// the Google Reader import and the export by e-mail; then the reading rules they rest on.
     /// </summary>
     [Collection("Store")]
@@ -223,7 +223,7 @@ namespace BrarotecRSS.Tests
             }
 
             Assert.Equal(new[] { "Garden Diary||" + sfServices.Url("garden.atom"), "Harbour News|Sea|" + sfServices.Url("harbour.xml"), "Tide Science|Sea|" + sfServices.Url("science.rdf") },
-                FeedImport.ImportOmpl(sExported).Select(fp => fp.Name + "|" + fp.Category + "|" + fp.FeedUrl).OrderBy(s => s, StringComparer.Ordinal));
+                FeedImport.ImportOpml(sExported).Select(fp => fp.Name + "|" + fp.Category + "|" + fp.FeedUrl).OrderBy(s => s, StringComparer.Ordinal));
 
             // The mail's text, pasted on another phone, gives the same feeds there.
             string sOther = PhoneSession.NewStore();

@@ -9,7 +9,7 @@ using Xunit;
 namespace BrarotecRSS.Tests
 {
     /// <summary>
-    /// The rules issue 6's jobs rest on, in the view model and storage: folder rows and tiles
+    /// The rules reading and arranging feeds rest on, in the view model and storage: folder rows and tiles
     /// count their feeds' unread items and marking a folder read counts only its feeds; arranging
     /// moves whole folders at the top and single feeds inside one, stored as zero-padded sort
     /// positions.

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BrarotecRSS.Tests
 {
-    /// <summary>Issue 6's jobs, continued: marks, arranging, tiles, storage repair, and a feed page that must not hang.</summary>
+    /// <summary>Reading feeds from the start program, continued: marks, arranging, tiles, storage repair, and a feed page that must not hang.</summary>
     public partial class ReadTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 namespace BrarotecRSS.Tests
 {
     /// <summary>
-    /// Issue 6's jobs from the start program, on RSS 2.0, RSS 1.0 and Atom documents served here and
+    /// Reading feeds from the start program, on RSS 2.0, RSS 1.0 and Atom documents served here and
     /// one address that answers 404: refresh, browse, read, mark, arrange, tiles, storage repair.
     /// Two stores are made once (feeds added; then refreshed) and each test works on a copy.
     /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 namespace BrarotecRSS.Tests
 {
     /// <summary>
-    /// Issue 7's settings, help, debug page and crash report jobs from the start program, and the
+    /// The settings, help, debug page and crash report from the start program, and the
     /// rules they rest on: the settings kept across a restart and the crash report's filter.
     /// </summary>
     public class SettingsTests

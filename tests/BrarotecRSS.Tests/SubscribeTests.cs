@@ -10,7 +10,7 @@ using Xunit;
 namespace BrarotecRSS.Tests
 {
     /// <summary>
-    /// Issue 4's jobs from the start program: add a feed by hand, edit it, delete feeds and folders,
+    /// Subscribing from the start program: add a feed by hand, edit it, delete feeds and folders,
     /// browse the web for a feed and add popular feeds; then the rules they rest on.
     /// </summary>
     [Collection("Store")]
